@@ -1,0 +1,6 @@
+namespace Elrinex.Desktop.Service.Services;
+
+public interface IRpcServerListenerFactory
+{
+    IRpcServerListener Create();
+}

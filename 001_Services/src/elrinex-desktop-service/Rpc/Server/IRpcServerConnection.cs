@@ -1,0 +1,6 @@
+namespace Elrinex.Desktop.Service.Rpc.Server;
+
+public interface IRpcServerConnection : IDisposable, IRpcServerApi
+{
+    Task WaitForDisconnect(CancellationToken cancellationToken);
+}

@@ -1,0 +1,3 @@
+namespace Elrinex.Desktop.Common.Models.Telemetry.Events;
+
+public sealed record AppUnhandledExceptionEvent;

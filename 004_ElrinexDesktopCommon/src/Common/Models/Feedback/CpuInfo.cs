@@ -1,0 +1,3 @@
+namespace Elrinex.Desktop.Common.Models.Feedback;
+
+public record CpuInfo(string Name);

@@ -1,0 +1,9 @@
+using System;
+
+namespace Elrinex.Desktop.Common.Models.Telemetry.ServiceEvents;
+
+public sealed record ServiceUpdateInstallFailedEvent(
+    string InstallerPath,
+    Version UpdateSystemExePath,
+    string ErrorMessage
+);

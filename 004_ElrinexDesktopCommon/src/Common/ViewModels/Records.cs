@@ -1,0 +1,3 @@
+namespace Elrinex.Desktop.App.ViewModels;
+
+public sealed record DoNotShowCompatibilityMessagesEvent(string Message);

@@ -1,0 +1,16 @@
+namespace Elrinex.Desktop.Common.Services.Impl;
+
+public class DateTimeService : IDateTimeService
+{
+    public DateTime UtcNow
+    {
+        get => DateTime.UtcNow;
+        set => throw new InvalidOperationException();
+    }
+
+    public DateTimeOffset UtcNowOffset
+    {
+        get => DateTimeOffset.Now;
+        set => throw new InvalidOperationException();
+    }
+}

@@ -1,0 +1,16 @@
+namespace Elrinex.Desktop.Common.Messages;
+
+/// <summary>
+/// The client should go through the prelogin stage again.
+/// </summary>
+public sealed record AgentLoginExpiredMessage(ExpiryReason Reason);
+
+/// <summary>
+/// The login expiration reason.
+/// </summary>
+public enum ExpiryReason
+{
+    Unknown,
+    Password,
+    Subscription
+}

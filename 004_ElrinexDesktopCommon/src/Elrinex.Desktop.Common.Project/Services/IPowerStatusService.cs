@@ -1,0 +1,12 @@
+namespace Elrinex.Desktop.Common.Services
+{
+    public interface IPowerStatusService
+    {
+        bool IsEnabled { get; set; }
+
+        bool IsPluggedIn();
+
+        string GetBatteryStatus();
+
+    }
+}

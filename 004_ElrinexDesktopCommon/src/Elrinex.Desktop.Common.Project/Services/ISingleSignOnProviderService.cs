@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+using IdentityModel.OidcClient;
+
+namespace Elrinex.Desktop.Common.Services
+{
+    public interface ISingleSignOnProviderService
+    {
+        void Initialize();
+        Task<LoginResult> BeginLoginAsync(string idpConnectionString);
+        Task LogoutAsync();
+    }
+}

@@ -1,0 +1,22 @@
+using Elrinex.Desktop.Common.Models.UserContext;
+using System;
+using Microsoft.Win32;
+
+namespace Elrinex.Desktop.Common.Services
+{
+    public enum ProductType
+    {
+        AT, //Audio Translate
+        NC, //Neutral Converter
+        Unknown, //Unknown
+    }
+    public interface IUserContextService
+    {
+        UserContext Context { get; }
+        void Initialize(string userName);
+        void UpdateContext<T>(ContextType key, T value, bool isProductTypeMismatch = false);
+        void ClearContext(bool forceClearOldScheme = false);
+        bool IsAccessTokenValid();
+        bool IsRefreshTokenValid();
+    }
+}

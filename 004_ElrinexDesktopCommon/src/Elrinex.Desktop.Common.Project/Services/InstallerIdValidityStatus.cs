@@ -1,0 +1,9 @@
+namespace Elrinex.Desktop.Common.Services
+{
+    public enum InstallerIdValidityStatus
+    {
+        Valid,
+        Invalid,
+        Unknown
+    }
+}

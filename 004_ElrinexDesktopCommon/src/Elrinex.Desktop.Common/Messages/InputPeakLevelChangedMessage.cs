@@ -1,0 +1,2 @@
+namespace Elrinex.Desktop.Common.Messages;
+public record InputPeakLevelChangedMessage(int Volume);

@@ -1,0 +1,6 @@
+namespace Elrinex.Desktop.Common.Models.Telemetry.Events
+{
+    public sealed record ALCChangedEvent(bool AgentALC)
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace Elrinex.Desktop.Common.Models.Telemetry.Events
+{
+    public sealed record DeviceNotFoundEvent(string DeviceNotFound);
+}

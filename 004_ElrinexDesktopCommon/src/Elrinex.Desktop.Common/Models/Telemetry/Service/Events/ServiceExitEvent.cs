@@ -1,0 +1,4 @@
+namespace Elrinex.Desktop.Common.Models.Telemetry.ServiceEvents
+{
+    public sealed record ServiceExitEvent();
+}

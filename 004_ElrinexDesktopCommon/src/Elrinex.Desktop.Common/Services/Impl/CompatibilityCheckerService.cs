@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Elrinex.Desktop.Common.Models.Compatibility;
+using Elrinex.Desktop.Common.Models.Compatibility.Checkers;
+
+namespace Elrinex.Desktop.Common.Services.Impl;
+
+public class CompatibilityCheckerService: ICompatibilityCheckerService
+{
+    private readonly Dictionary<Type, Func<ICompatibilityChecker>> _testFactories;
+    private readonly Collection<Type> _availableCheckers;
+
+    public ICollection<Type> AvailableCheckers => _availableCheckers;
+    
+    public CompatibilityCheckerService(
+        Func<HeadsetChecker> headsetTestFactory,
+        Func<DefaultMicChecker> defaultMicTestFactory,
+        Func<OperatingSystemChecker> operatingSystemTestFactory,
+        Func<CpuManufacturerAndModelChecker> cpuManufacturerAndModelTestFactory,
+        Func<ClockSpeedChecker> clockSpeedTestFactory,
+        Func<CpuCoresChecker> cpuCoresTestFactory,
+        Func<CpuGenerationChecker> cpuGenerationTestFactory,
+        Func<SystemMemoryChecker> systemMemoryTestFactory,
+        Func<AudioProcessingAppChecker> audioProcessingAppTestFactory,
+        Func<AudioSessionsAppChecker> audioSessionAppTestFactory)
+    {
+        _testFactories = new Dictionary<Type, Func<ICompatibilityChecker>>
+        {
+            { typeof(HeadsetChecker), headsetTestFactory },
+            { typeof(DefaultMicChecker), defaultMicTestFactory },
+            { typeof(OperatingSystemChecker), operatingSystemTestFactory },
+            { typeof(CpuManufacturerAndModelChecker), cpuManufacturerAndModelTestFactory },
+            { typeof(ClockSpeedChecker), clockSpeedTestFactory },
+            { typeof(CpuCoresChecker), cpuCoresTestFactory },
+            { typeof(CpuGenerationChecker), cpuGenerationTestFactory },
+            { typeof(SystemMemoryChecker), systemMemoryTestFactory },
+            { typeof(AudioProcessingAppChecker), audioProcessingAppTestFactory },
+            { typeof(AudioSessionsAppChecker), audioSessionAppTestFactory }
+        };
+        _availableCheckers = new Collection<Type>(_testFactories.Keys.ToList());
+    }
+
+    public ICollection<ICompatibilityReport> PerformCompatibilityCheck(
+        CompatibilityChecklist checklist,
+        CompatibilityCpuInfo currentCpu,
+        IEnumerable<Type> selectedCheckers = null)
+    {
+        var compatibilityReports = new List<ICompatibilityReport>();
+
+        var checkerCollection = selectedCheckers != null
+            ? selectedCheckers.Select(f => _testFactories[f])
+            : _testFactories.Values;
+            
+        var checkers = checkerCollection
+                           .Select(f => f());
+            
+        foreach (var checker in checkers)
+        {
+                
+            var report = checker.PerformCheck(checklist, currentCpu);
+            compatibilityReports.Add(report);
+        }
+            
+        return compatibilityReports;
+    }
+    
+    public ICompatibilityReport PerformSingularCompatibilityCheck(
+        CompatibilityChecklist checklist,
+        Type checkerType,
+        string value)
+    {
+        if (_testFactories.TryGetValue(checkerType, out var checkerFactory) && checkerFactory != null)
+        {
+            var checker = checkerFactory();
+            var report = checker.PerformCheck(checklist, null, value);
+            return report;
+        }
+        return null;
+    }
+}

@@ -1,0 +1,6 @@
+using Elrinex.Desktop.Common.Models;
+
+namespace Elrinex.Desktop.Common.Messages
+{
+	public record PerformanceCounterMessage(SystemPerformanceInfo PerformanceInfo, int CpuSystemUsage, int CpuProcessUsage, int SystemMemoryUsage);
+}

@@ -1,0 +1,4 @@
+namespace Elrinex.Desktop.Common.Messages
+{
+	public record UpdateFailedMessage(string ErrorText);
+}

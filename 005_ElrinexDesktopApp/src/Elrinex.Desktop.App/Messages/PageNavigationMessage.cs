@@ -1,0 +1,6 @@
+using Elrinex.Desktop.App.ViewModels;
+
+namespace Elrinex.Desktop.App.Messages
+{
+    public record PageNavigationMessage(PageNavigationTarget Target);
+}

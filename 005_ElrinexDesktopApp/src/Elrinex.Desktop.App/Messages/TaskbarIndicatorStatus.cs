@@ -1,0 +1,8 @@
+namespace Elrinex.Desktop.App.Messages
+{
+    public enum TaskbarIndicatorStatus
+    {
+        None = 0,
+        Red = 1,
+    }
+}

@@ -1,0 +1,5 @@
+namespace Elrinex.Desktop.App.Messages;
+
+public record UpdateTaskbarIndicatorMessage(
+    TaskbarIndicatorStatus Status, 
+    string ToolTip);

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+using Elrinex.Desktop.Common.Models.Telemetry.Events;
+
+namespace Elrinex.Desktop.Common.Messages
+{
+    public sealed record AutoUpdateStartInstallMessage(AutoUpdateTriggerReason Reason);
+}

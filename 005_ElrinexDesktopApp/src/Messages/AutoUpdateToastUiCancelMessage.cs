@@ -1,0 +1,6 @@
+namespace Elrinex.Desktop.App.Messages
+{
+    public sealed record AutoUpdateToastUiCancelMessage()
+    {
+    }
+}

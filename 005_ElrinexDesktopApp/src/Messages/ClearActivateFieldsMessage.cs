@@ -1,0 +1,4 @@
+namespace Elrinex.Desktop.App.Messages
+{
+    public sealed record ClearActivateFieldsMessage(bool ClearInputFields);
+}
