@@ -28,7 +28,7 @@ public static class Reflection
             if (r == null) return null;
 
             return ((dynamic)r)[
-                Convert.ToInt32(objectPath[0].Extract('[', ']'))
+                Convert.ToInt32(objectPath[0].Extract(indexerStart + 1, objectPath[0].IndexOf(']')))
             ];
         }
 

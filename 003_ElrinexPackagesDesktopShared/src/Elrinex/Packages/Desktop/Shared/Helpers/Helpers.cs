@@ -1,0 +1,4 @@
+// The helpers namespace that AppSettings imports; it holds no type yet.
+namespace Elrinex.Packages.Desktop.Shared.Helpers
+{
+}
