@@ -80,10 +80,7 @@ public class UpdateRunner
 
     private async Task StopServiceAsync(string installerPath)
     {
-        await WindowsServiceHelper.StopService(
-            installerPath.Contains("AccentTranslator", StringComparison.InvariantCultureIgnoreCase)
-            ? "Elrinex.AccentTranslatorService" : "Elrinex.NoiseCancellationService", 
-            _logger);
+        await WindowsServiceHelper.StopService(UpdateSettings.ServiceName, _logger);
     }
 
     private static string GetInstallerLog()

@@ -17,7 +17,7 @@ try
     using ServiceProvider provider = services.BuildServiceProvider();
 
     var allCommands = provider.GetServices<Command>();
-    telemetryService = provider.GetService<AppInsightsTelemetryService>();
+    telemetryService = provider.GetService<Common.Services.ITelemetryService>() as AppInsightsTelemetryService;
     telemetryService?.StartSession("Elrinex update start");
 
     var rootCommand = new RootCommand(description: "Elrinex Desktop Update System Mode");
