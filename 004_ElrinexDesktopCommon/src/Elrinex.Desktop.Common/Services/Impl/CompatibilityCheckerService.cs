@@ -42,6 +42,13 @@ public class CompatibilityCheckerService: ICompatibilityCheckerService
         _availableCheckers = new Collection<Type>(_testFactories.Keys.ToList());
     }
 
+    // The app hands over one instance of each checker (App.xaml.cs); each instance then stands as its own factory.
+    public CompatibilityCheckerService(IEnumerable<ICompatibilityChecker> checkers)
+    {
+        _testFactories = checkers.ToDictionary(c => c.GetType(), c => (Func<ICompatibilityChecker>)(() => c));
+        _availableCheckers = new Collection<Type>(_testFactories.Keys.ToList());
+    }
+
     public ICollection<ICompatibilityReport> PerformCompatibilityCheck(
         CompatibilityChecklist checklist,
         CompatibilityCpuInfo currentCpu,
