@@ -92,8 +92,8 @@ public sealed class FeedbackFileService : IFeedbackFileService
         {
             try
             {
-                var inMemoryFile = LoadFromFile(logFilename);
-                inMemoryFiles.Add(inMemoryFile);
+                var logFile = LoadFromFile(logFilename);
+                inMemoryFiles.Add(logFile);
             }
             catch (Exception ex)
             {

@@ -6,18 +6,19 @@ namespace Elrinex.Desktop.Common.Services;
 
 public interface IRestApiClient : IDisposable
 {
-    Task<AuthenticatedApiResult<TOut>> GetAsync<TOut>(string route, bool authorize, RequestAuthenticationType type);
+    Task<AuthenticatedApiResult<TOut>> GetAsync<TOut>(string route, bool authorize = false, RequestAuthenticationType type = RequestAuthenticationType.None);
 
-    Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize,
-        RequestAuthenticationType type, Dictionary<string, string>? queryParmeters = null);
+    Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize = false,
+        RequestAuthenticationType type = RequestAuthenticationType.None, Dictionary<string, string>? queryParmeters = null);
 
     Task<AuthenticatedApiResult<TOut>> PatchAsync<TIn, TOut>(string route, TIn item, bool authorize,
         RequestAuthenticationType type);
 
-    Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool authorize, RequestAuthenticationType type);
+    Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool isR2Auth, RequestAuthenticationType type);
 
-    Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool authorize,
-        RequestAuthenticationType type, Dictionary<string, string>? queryParmeters = null);
+    Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool isR2Auth = true,
+        RequestAuthenticationType authenticationType = RequestAuthenticationType.AccessToken,
+        Dictionary<string, string>? additionalHeaders = null, bool useGZipCompression = false);
 
     Task<RestApiResult> PatchAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool authorize,
         RequestAuthenticationType type);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO.Pipes;
 using Elrinex.Desktop.Common.Helpers;
 using Elrinex.Desktop.Common.Rpc.Shared;
-using Elrinex.Desktop.Common.Rpc.Shared.Logging;
 using SystemProcess = System.Diagnostics.Process;
 
 namespace Elrinex.Desktop.Common.Services

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using IdentityModel.OidcClient;
+using Duende.IdentityModel.OidcClient;
 
 namespace Elrinex.Desktop.Common.Services
 {

@@ -14,7 +14,7 @@ namespace Elrinex.Desktop.Common.Services
     {
         UserContext Context { get; }
         void Initialize(string userName);
-        void UpdateContext<T>(ContextType key, T value, bool isProductTypeMismatch = false);
+        void UpdateContext<T>(ContextType key, T value, bool isProductTypeMismatch = false, bool persistContext = true);
         void ClearContext(bool forceClearOldScheme = false);
         bool IsAccessTokenValid();
         bool IsRefreshTokenValid();

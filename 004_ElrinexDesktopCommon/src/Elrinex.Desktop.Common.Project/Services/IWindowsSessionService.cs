@@ -1,4 +1,3 @@
-using Elrinex.Desktop.Common.Models.RegistryService;
 
 namespace Elrinex.Desktop.Common.Services
 {

@@ -1,13 +1,12 @@
 using Elrinex.Desktop.Common.Models.Agent;
 using Elrinex.Desktop.Common.Models.Rpc;
 using Elrinex.Desktop.Common.Rpc.Shared;
-using Elrinex.Desktop.Common.Rpc.Shared.Dto;
 using System;
 using System.IO.Pipes;
 
 namespace Elrinex.Desktop.Common.Services
 {
-    public interface IRpcConnectionManager : IRpcApi, IDisposable
+    public interface IRpcConnectionManager : IRpcApi, IRpcCallbackApi, IDisposable
     {
         void StartConnectionKeepAlive();
         void StopConnectionKeepAlive();

@@ -239,14 +239,14 @@ public class CallTrackingService : ICallTrackingService, IDisposable
 
                 // 4) Log a telemetry event for new/changed session state
                 _telemetryService.LogEvent(new AudioSessionStateChangedEvent(
-                    processName: sessionEventsHandler.ProcessName,
-                    state: sessionEventsHandler.State,
-                    synthesisEnabled: _audioPipelineService.IsSynthesisEnabled,
-                    modelVersion: _modelService.ModelVersion,
-                    specialization: _commonSettings.Specialization,
-                    isElrinexMicrophoneMuted: _audioDeviceService.IsElrinexMicrophoneMuted(),
-                    isElrinexSpeakerMuted: isElrinexSpeakerMuted,
-                    isEndpointMuted: _audioDeviceService.IsSelectedInputDeviceMuted()));
+                    ProcessName: sessionEventsHandler.ProcessName,
+                    State: sessionEventsHandler.State,
+                    IsElrinexEnabled: _audioPipelineService.IsSynthesisEnabled,
+                    ModelVersion: _modelService.ModelVersion,
+                    ModelSpecialization: _commonSettings.Specialization,
+                    IsElrinexMicrophoneMuted: _audioDeviceService.IsElrinexMicrophoneMuted(),
+                    WasElrinexSpeakerMuted: isElrinexSpeakerMuted,
+                    IsInputDeviceMuted: _audioDeviceService.IsSelectedInputDeviceMuted()));
                 
                 // 5) If the session is disconnected, remove it from the UI collection
                 if (state == AudioSessionState.AudioSessionStateExpired)
@@ -269,16 +269,16 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                     if (duration >= TimeSpan.FromSeconds(60))
                     {
                         var callEndedEvent = new CallEndedEvent(
-                            endpointDevice: endpointDevice?.DisplayName ?? string.Empty,
-                            processName: sessionEventsHandler.ProcessName,
-                            microphoneMuted: isElrinexMicMuted,
-                            speakerMuted: isElrinexSpeakerMuted,
-                            callDuration: duration,
-                            synthesisEnabled: _audioPipelineService.IsSynthesisEnabled,
-                            modelVersion: _modelService.ModelVersion,
-                            specialization: _modelService.SpecializationDisplay,
-                            engineVersion: _machineInfoService.EngineVersion,
-                            callStartedAt: callStartedAt);
+                            InputDeviceName: endpointDevice?.DisplayName ?? string.Empty,
+                            ProcessName: sessionEventsHandler.ProcessName,
+                            IsElrinexMicMuted: isElrinexMicMuted,
+                            IsElrinexSpeakerMuted: isElrinexSpeakerMuted,
+                            CallDuration: duration,
+                            IsElrinexEnabled: _audioPipelineService.IsSynthesisEnabled,
+                            ModelVersion: _modelService.ModelVersion,
+                            ModelSpecialization: _modelService.SpecializationDisplay,
+                            EngineVersion: _machineInfoService.EngineVersion,
+                            CallEndTimeUtc: callStartedAt);
 
                         _logger.Information($"CallTrackingService.OnAudioSessionChanged() Call ended with ({sessionEventsHandler.DisplayName}): Telemetry: {callEndedEvent}");
                         _telemetryService.LogEvent(callEndedEvent);
@@ -293,15 +293,15 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                     _logger.Information("CallTrackingService.OnAudioSessionChanged() Call Started with:: (" + sessionEventsHandler.DisplayName + ")");  
 
                     var callStartedEvent = new CallStartedEvent(
-                        callSource: endpointDevice?.DisplayName ?? string.Empty,
-                        processName: sessionEventsHandler.ProcessName,
-                        microphoneMuted: isElrinexMicMuted,
-                        speakerMuted: isElrinexSpeakerMuted,
-                        synthesisEnabled: _audioPipelineService.IsSynthesisEnabled,
-                        moderlVersion: _modelService.ModelVersion,
-                        specialization: _modelService.SpecializationDisplay,
-                        engineVersion: _machineInfoService.EngineVersion,
-                        callStartedAt: callStartedAt);
+                        InputDeviceName: endpointDevice?.DisplayName ?? string.Empty,
+                        ProcessName: sessionEventsHandler.ProcessName,
+                        IsElrinexMicMuted: isElrinexMicMuted,
+                        IsElrinexSpeakerMuted: isElrinexSpeakerMuted,
+                        IsElrinexEnabled: _audioPipelineService.IsSynthesisEnabled,
+                        ModelVersion: _modelService.ModelVersion,
+                        ModelSpecialization: _modelService.SpecializationDisplay,
+                        EngineVersion: _machineInfoService.EngineVersion,
+                        CallStartTimeUtc: callStartedAt);
 
                     _telemetryService.LogEvent(callStartedEvent);
                 }

@@ -8,6 +8,7 @@ using Elrinex.Desktop.Common.Models.Telemetry.Events;
 using Serilog;
 using System.Diagnostics;
 using System.IO;
+using ResourceExtractor = Elrinex.Packages.Desktop.Shared.ResourceExtractor;
 
 namespace Elrinex.Desktop.Common.Services.Impl
 {

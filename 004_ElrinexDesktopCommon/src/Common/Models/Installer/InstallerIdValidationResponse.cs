@@ -1,4 +1,5 @@
 using Elrinex.Desktop.Common.Helpers;
+using Elrinex.Desktop.Common.Models.Activation;
 using Elrinex.Desktop.Common.Services;
 using System.Text.Json.Serialization;
 

@@ -1,4 +1,5 @@
 using CoreAudioLib;
+using Elrinex.Desktop.Common.Helpers;
 
 namespace Elrinex.Desktop.Common.Services.Impl;
 

@@ -2,6 +2,7 @@ using Elrinex.Desktop.Common.Helpers;
 using Serilog;
 using System;
 using System.Collections.Generic;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Text;
@@ -21,7 +22,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase
         };
 
-        public  async Task<AuthenticatedApiResult<TOut>> GetAsync<TOut>(string route, bool authorize, RequestAuthenticationType type)
+        public  async Task<AuthenticatedApiResult<TOut>> GetAsync<TOut>(string route, bool authorize = false, RequestAuthenticationType type = RequestAuthenticationType.None)
         {
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Get, route);
             if (authorize)
@@ -37,10 +38,10 @@ namespace Elrinex.Desktop.Common.Services.Impl
         public abstract ILogger Logger { get; init; }
         public abstract IUserContextService Context { get; init; }
 
-        public async Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool authorize, RequestAuthenticationType type)
+        public async Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool isR2Auth, RequestAuthenticationType type)
         { 
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Get, route);
-            if (authorize)
+            if (isR2Auth)
             {
                 AddAuthorizationTokens(restApiRequestBuilder, type);
             }
@@ -49,7 +50,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
             return requestResult;
         }
 
-        public async Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize, RequestAuthenticationType type, Dictionary<string, string> queryParmeters = null)
+        public async Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize = false, RequestAuthenticationType type = RequestAuthenticationType.None, Dictionary<string, string> queryParmeters = null)
         {
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Post, route).WithBody(item);
             if (authorize)
@@ -69,23 +70,24 @@ namespace Elrinex.Desktop.Common.Services.Impl
             return requestResult;
         }
 
-        public async Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool authorize, RequestAuthenticationType type, Dictionary<string, string> queryParmeters = null)
+        public async Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool isR2Auth = true, RequestAuthenticationType authenticationType = RequestAuthenticationType.AccessToken, Dictionary<string, string> additionalHeaders = null, bool useGZipCompression = false)
         {
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Post, route).WithBody(item);
-            if (authorize)
+            if (isR2Auth)
             {
-                AddAuthorizationTokens(restApiRequestBuilder, type);
+                AddAuthorizationTokens(restApiRequestBuilder, authenticationType);
             }
 
-            if (queryParmeters != null)
+            var request = restApiRequestBuilder.Build();
+            if (additionalHeaders != null)
             {
-                foreach (var queryParameter in queryParmeters)
+                foreach (var header in additionalHeaders)
                 {
-                    restApiRequestBuilder.AddQuery(queryParameter.Key, queryParameter.Value);
+                    request.HeaderParameters[header.Key] = header.Value;
                 }
             }
 
-            var requestResult = await RequestAsyncWithoutResponseAuthorization(restApiRequestBuilder.Build());
+            var requestResult = await RequestAsyncWithoutResponseAuthorization(request, useGZipCompression);
             return requestResult;
         }
 
@@ -132,11 +134,16 @@ namespace Elrinex.Desktop.Common.Services.Impl
             }
         }
 
-        internal async Task<RestApiResult> RequestAsyncWithoutResponseAuthorization(RestApiRequest request)
+        internal async Task<RestApiResult> RequestAsyncWithoutResponseAuthorization(RestApiRequest request, bool useGZipCompression = false)
         {
             var requestMessage = CreateHttpRequestMessage(request);
             using (requestMessage)
             {
+                if (useGZipCompression && requestMessage.Content != null)
+                {
+                    requestMessage.Content = await CompressWithGZipAsync(requestMessage.Content);
+                }
+
                 var response = await SendAsync(requestMessage);
                 return response;
             }
@@ -223,6 +230,23 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 content = new StringContent(JsonSerializer.Serialize(body, ApiJsonSerializerOptions), Encoding.UTF8, "application/json");
             }
             return content;
+        }
+
+        internal static async Task<HttpContent> CompressWithGZipAsync(HttpContent content)
+        {
+            using (content)
+            {
+                using var compressed = new MemoryStream();
+                using (var gzip = new GZipStream(compressed, CompressionLevel.Optimal, leaveOpen: true))
+                {
+                    await content.CopyToAsync(gzip);
+                }
+
+                var compressedContent = new ByteArrayContent(compressed.ToArray());
+                compressedContent.Headers.ContentType = content.Headers.ContentType;
+                compressedContent.Headers.ContentEncoding.Add("gzip");
+                return compressedContent;
+            }
         }
     }
 }

@@ -2,9 +2,9 @@ using Elrinex.Desktop.Common.Exceptions;
 using Elrinex.Desktop.Common.Helpers;
 using Elrinex.Desktop.Common.Models.Authorization;
 using Serilog;
-using IdentityModel.Client;
-using IdentityModel.OidcClient;
-using IdentityModel.OidcClient.DPoP;
+using Duende.IdentityModel.Client;
+using Duende.IdentityModel.OidcClient;
+using Duende.IdentityModel.OidcClient.DPoP;
 using System.Diagnostics;
 
 namespace Elrinex.Desktop.Common.Services.Impl;

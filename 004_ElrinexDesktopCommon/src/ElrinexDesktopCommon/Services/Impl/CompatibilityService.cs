@@ -13,7 +13,6 @@ using Elrinex.Desktop.Common.Helpers;
 using Elrinex.Desktop.Common.Messages;
 using Elrinex.Desktop.Common.Models;
 using Elrinex.Desktop.Common.Models.Agent;
-using Elrinex.Desktop.Common.Models.Agent.RequestData;
 using Elrinex.Desktop.Common.Models.Audio;
 using Elrinex.Desktop.Common.Models.Compatibility;
 using Elrinex.Desktop.Common.Models.Compatibility.Checkers;

@@ -1,5 +1,4 @@
 using Elrinex.Desktop.Common.Services;
-using Elrinex.Desktop.Common.Util;
 using System.Text.Json.Serialization;
 
 namespace Elrinex.Desktop.Common.Models.Agent

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Elrinex.Desktop.Common.Models.Agent;
-using Elrinex.Desktop.Common.Models.Auth0;
 using Elrinex.Desktop.Common.Models.UserContext;
 using Serilog;
 
@@ -59,7 +58,7 @@ public class UserContextService : IUserContextService
         return refreshTokenExpiryTime != null && dateTimeNow <= refreshTokenExpiryTime;
     }
 
-    public void UpdateContext<T>(ContextType key, T value, bool isProductTypeMismatch = false /* on app launch only */)
+    public void UpdateContext<T>(ContextType key, T value, bool isProductTypeMismatch = false /* on app launch only */, bool persistContext = true)
     {
         lock (_lock)
         {
@@ -89,6 +88,8 @@ public class UserContextService : IUserContextService
                     throw new ArgumentException($"Type mismatch for `{key}`; expected {property.PropertyType}`, got `{typeof(T)}`", nameof(value));
                 }
                 property.SetValue(_context, value);
+                if (!persistContext)
+                    return;
 
                 WriteCurrentUserContextToCredentialManager(applicationIdentifier);
                 EnsureOldSchemeCredentialIsUpToDate(key, value);

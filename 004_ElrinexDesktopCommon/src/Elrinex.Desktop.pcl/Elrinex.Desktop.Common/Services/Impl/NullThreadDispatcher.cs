@@ -19,9 +19,10 @@ public class NullThreadDispatcher : IThreadDispatcher
     }
 
     /// <inheritdoc />
-    public void Post(Action task)
+    public Task Post(Action task)
     {
         task.Invoke();
+        return Task.CompletedTask;
     }
 
     /// <inheritdoc />
