@@ -30,7 +30,7 @@ public class AudioDeviceInfo
         get
         {
             // Any device that is not a playback (output) device is checked against the input list
-            if (DeviceType != DeviceType.Playback)
+            if (DeviceType != DeviceType.Speaker)
                 return !AppStringConstants.UnsupportedInputDevices.Any(device => Name.Contains(device, StringComparison.OrdinalIgnoreCase));
             return !AppStringConstants.UnsupportedOutputDevices.Any(device => Name.Contains(device, StringComparison.OrdinalIgnoreCase));
         }

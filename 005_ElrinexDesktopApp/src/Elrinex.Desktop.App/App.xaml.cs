@@ -66,10 +66,10 @@ namespace Elrinex.Desktop.App
         private static readonly Dictionary<InstallationProvisioningStage, string> _provisioningStageNotificationMessages = new()
         {
             { InstallationProvisioningStage.Pending, "Installation provisioning still in progress. Retrying on next app startup" },
-            { InstallationProvisioningStage.Completed, "Installation provisioning completed" },
-            { InstallationProvisioningStage.ValidateInstallationId, "Installer Id validation pending. Retrying on next app startup" },
-            { InstallationProvisioningStage.PublishApplicationInsightsEvents, "Publishing event to application insights pending. Retrying on next app startup" },
-            { InstallationProvisioningStage.PublishInstallationStatus, "Publishing installation status pending. Retrying on next app startup" },
+            { InstallationProvisioningStage.ProvisioningCompleted, "Installation provisioning completed" },
+            { InstallationProvisioningStage.InstallerIdValidationPending, "Installer Id validation pending. Retrying on next app startup" },
+            { InstallationProvisioningStage.PublishingEventToAppInsightsPending, "Publishing event to application insights pending. Retrying on next app startup" },
+            { InstallationProvisioningStage.PublishingInstallationStatusPending, "Publishing installation status pending. Retrying on next app startup" },
         };
 
         private static readonly IHost _host = Host
@@ -246,7 +246,7 @@ namespace Elrinex.Desktop.App
                 if (!string.IsNullOrEmpty(response.State) && !string.IsNullOrEmpty(response.Code))
                 {
                     _logger?.Error($"~CallbackInstance~{nameof(App)}.SendCallbackToMainProcess() Sending callback with state {response.State}");
-                    var clientCallback = new SingleSignOnCallbackHelper(_logger, _commonSettings?.ProductType ?? ProductType.Mac);
+                    var clientCallback = new SingleSignOnCallbackHelper(_logger, _commonSettings?.ProductType ?? ProductType.Unknown);
 
                     try
                     {
@@ -293,8 +293,8 @@ namespace Elrinex.Desktop.App
                         // new callback
                         var isAccentTools = args[0].StartsWith("sanasat://", StringComparison.OrdinalIgnoreCase);
                         var isNvc = args[0].StartsWith("sanasnc://", StringComparison.OrdinalIgnoreCase);
-                        if (isAccentTools && _commonSettings.ProductType == ProductType.AccentTools ||
-                            isNvc && _commonSettings.ProductType == ProductType.BubbleBlock)
+                        if (isAccentTools && _commonSettings.ProductType == ProductType.AT ||
+                            isNvc && _commonSettings.ProductType == ProductType.NC)
                         {
                             try
                             {
@@ -686,7 +686,7 @@ namespace Elrinex.Desktop.App
             try
             {
                 // NVC-168 NVC-175 This is shared code between BB and AT.  What we do here is listen for a shut down event so the app can quit on uninstall.
-                var productType = _commonSettings?.ProductType ?? ProductType.Mac;
+                var productType = _commonSettings?.ProductType ?? ProductType.Unknown;
                 using (var shutdownEvent =
                        new EventWaitHandle(false, EventResetMode.AutoReset, GracefulShutdownEventName+productType.ToString()))
                 {

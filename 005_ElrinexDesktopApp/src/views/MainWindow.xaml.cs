@@ -215,7 +215,7 @@ public partial class MainWindow : Window
 
     private void OnToogleAutoUpdateMessage(object? recipient, AutoUpdateToggleUiMessage message)
     {
-        if (message.State== AutoUpdateUiState.ForceUpdateScheduled&& _surveyWindow!=null)
+        if (message.State== AutoUpdateUiState.DownloadCompleteClientRestartForced&& _surveyWindow!=null)
         {
             _logger.Warning("MainWindow::OnToogleAutoUpdateMessage: closing NPS window because ForceUpdateScheduled");
             _surveyWindow?.Close();

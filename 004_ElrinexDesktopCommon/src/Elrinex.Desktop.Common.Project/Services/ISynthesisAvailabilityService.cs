@@ -35,24 +35,30 @@ namespace Elrinex.Desktop.Common.Services
     public enum SynthesisContext
     {
         [Description("Toggled by the user")]
-        User,
+        UserUi,
 
         [Description("Toggled based on the user's preference")]
-        UserPreference,
+        UserLogin,
 
         [Description("Toggled by Administrator")]
-        Admin,
+        AdminStatus,
 
         [Description("Toggled due to application state")]
-        Application,
+        Heartbeat,
 
         [Description("Toggled from cache")]
         Cache,
 
         [Description("User deactivated")]
-        Deactivation,
+        AgentDeactivate,
 
         [Description("")]
-        None
+        Undefined,
+
+        [Description("Toggle aborted by the user")]
+        UserUiAbort,
+
+        [Description("Synthesis not toggled")]
+        NoSynthesisToggled
     }
 }

@@ -9,6 +9,9 @@ namespace Elrinex.Desktop.Common.Services
         AT, //Audio Translate
         NC, //Neutral Converter
         Unknown, //Unknown
+        Both, //licensed for both products (backend)
+        Agent, //agent user role's product (Auth0)
+        AgentAvatar, //avatar user role's product (Auth0)
     }
     public interface IUserContextService
     {

@@ -29,7 +29,7 @@ public class CompatibilityStateToImageSourceConverter : IValueConverter
             case CompatibilityState.CriticalIncompatible:
                 key = "MainWindow_CriticalIncompatibleDrawingImage";
                 break;
-            case CompatibilityState.UnknownCompatibility:
+            case CompatibilityState.Unknown:
                 key = "MainWindow_UnknownCompatibilityDrawingImage";
                 break;
             case CompatibilityState.Compatible:

@@ -162,7 +162,7 @@ public partial class DebugPageViewModel : ObservableObject,
     {
         _uiDispatcher.BeginInvoke(() =>
         {
-            if (message.DeviceType == VolumeNotificationDeviceType.Capture)
+            if (message.DeviceType == VolumeNotificationDeviceType.SelectedInputDevice)
             {
                 IsSelectedInputDeviceMuted = message.IsMuted;
             }

@@ -139,13 +139,13 @@ public partial class HelpPageViewModel :
         {
             switch (message.DeviceType)
             {
-                case VolumeNotificationDeviceType.ElrinexMicrophone:
+                case VolumeNotificationDeviceType.ElrinexMic:
                     IsElrinexMicMuted = message.IsMuted;
                     break;
                 case VolumeNotificationDeviceType.ElrinexSpeaker:
                     IsElrinexSpeakerMuted = message.IsMuted;
                     break;
-                case VolumeNotificationDeviceType.InputMicrophone:
+                case VolumeNotificationDeviceType.SelectedInputDevice:
                     IsSelectedInputDeviceMuted = message.IsMuted;
                     break;
             }

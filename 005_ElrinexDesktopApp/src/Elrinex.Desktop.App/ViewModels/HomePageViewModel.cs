@@ -346,7 +346,7 @@ public partial class HomePageViewModel : ObservableObject,
                 if (!validModel)
                 {
                     _logger.Error("HomePageViewModel.SetSynthesisEnabledState() Synthesis is not available internally, reason: " + synthesisInternalState.GetDescription());
-                    if (requestedState && synthesisInternalState == SynthesisAvailability.NotAuthenticated)
+                    if (requestedState && synthesisInternalState == SynthesisAvailability.BlockedByUnauthorizedAgent)
                     {
                         Messenger.Send<AgentLoginExpiredMessage>(new(ExpiryReason.TokenUnavailable));
                         return;
@@ -422,7 +422,7 @@ public partial class HomePageViewModel : ObservableObject,
                         {
                             var disabledReason = DisabledReason.NotExist;
                             string elrinexDisableReason = string.Empty;
-                            if (synthesisInternalState == SynthesisAvailability.NoInputDevice)
+                            if (synthesisInternalState == SynthesisAvailability.BlockedNoInputDeviceAvailable)
                             {
                                 Messenger.Send(new NotificationMessage("Input device not found"));
                                 disabledReason = DisabledReason.InputDeviceNotFound;
@@ -480,7 +480,7 @@ public partial class HomePageViewModel : ObservableObject,
                 {
                     _logger.Error("HomePageViewModel.SetIncomingSynthesisState() IncomingSynthesis is not available internally, reason: " +
                                   synthesisInternalState.GetDescription());
-                    if (requestedState && synthesisInternalState == SynthesisAvailability.NotAuthenticated)
+                    if (requestedState && synthesisInternalState == SynthesisAvailability.BlockedByUnauthorizedAgent)
                     {
                         Messenger.Send<AgentLoginExpiredMessage>(new(ExpiryReason.TokenUnavailable));
                         return;
@@ -558,7 +558,7 @@ public partial class HomePageViewModel : ObservableObject,
                         {
                             var disabledReason = DisabledIncomingReason.NotExist;
                             string elrinexDisableReason = string.Empty;
-                            if (synthesisInternalState == SynthesisAvailability.NoOutputDevice)
+                            if (synthesisInternalState == SynthesisAvailability.BlockedNoOutputDeviceAvailable)
                             {
                                 if (IsIncomingSynthesisAbilityEnabled)
                                 {
@@ -739,7 +739,7 @@ public partial class HomePageViewModel : ObservableObject,
         _uiDispatcher.BeginInvoke(() =>
         {
             ConcurrentSessions = new ObservableCollection<AudioSessionEventsHandler>(message.Sessions
-                .Where(x => x.State == AudioSessionState.Active));
+                .Where(x => x.State == AudioSessionState.AudioSessionStateActive));
             ConfigureAudioSessionsForDisplay();
         });
     }
@@ -754,7 +754,7 @@ public partial class HomePageViewModel : ObservableObject,
 
     public void Receive(AudioSessionChangedMessage message)
     {
-        var isActive = message.State == AudioSessionState.Active;
+        var isActive = message.State == AudioSessionState.AudioSessionStateActive;
         _heartbeatService.SetCallTrackingInformation(isActive, message.SessionEventsHandler.ProcessName);
     }
 
@@ -817,7 +817,7 @@ public partial class HomePageViewModel : ObservableObject,
 
         var appConfig = _currentAgent.AppConfig;
         var synthEnable = _currentAgent.AgentPreferences.IsSynthesisEnabled;
-        var reqContext = SynthesisContext.UserUiAbort;
+        var reqContext = SynthesisContext.UserLogin;
         if (appConfig?.RequestedSynthState is { } requestedSynthState)
         {
             synthEnable = requestedSynthState;
@@ -832,7 +832,7 @@ public partial class HomePageViewModel : ObservableObject,
 
         IsIncomingSynthesisAbilityEnabled = appConfig?.IsIncomingSynthesisAbilityEnabled ?? false;
         var synthIncomingEnable = IsIncomingSynthesisAbilityEnabled && _currentAgent.AgentPreferences.IsIncomingSynthesisEnabled;
-        var reqIncomingContext = SynthesisContext.UserUiAbort;
+        var reqIncomingContext = SynthesisContext.UserLogin;
         if (appConfig?.RequestedIncomingSynthState is { } requestedIncomingSynthState)
         {
             if (IsIncomingSynthesisAbilityEnabled)
@@ -1083,15 +1083,15 @@ public partial class HomePageViewModel : ObservableObject,
             _logger.Information(
                 $"UpdateAgentPreferences(): action: {action}, value: {value}, success : {result?.ActionResult}");
             
-            if (result is { IsDisabled: true, StatusCode: AgentUpdateStatusCode.Forbidden })
+            if (result is { IsDisabled: true, StatusCode: ResponseCode.Forbidden })
             {
                 _logger.Warning($"UpdateAgentPreferences(): action: {action}, agent is forbidden, forcing sign-out...");
-                Messenger.Send<AgentLoginExpiredMessage>(new(ExpiryReason.AgentForbidden));
+                Messenger.Send<AgentLoginExpiredMessage>(new(ExpiryReason.UserDisabled));
             }
-            else if (result is { IsDisabled: true, StatusCode: AgentUpdateStatusCode.NotFound })
+            else if (result is { IsDisabled: true, StatusCode: ResponseCode.NotFound })
             {
                 _logger.Warning($"UpdateAgentPreferences(): action: {action}, agent is not found, forcing sign-out...");
-                Messenger.Send<AgentLoginExpiredMessage>(new(ExpiryReason.AgentNotFound));
+                Messenger.Send<AgentLoginExpiredMessage>(new(ExpiryReason.UserNotFound));
             }
             return true;
         }
@@ -1145,7 +1145,7 @@ public partial class HomePageViewModel : ObservableObject,
         IsAppHasBeenUpdatedTooltipVisible = message.AppHasBeenUpdated;
         switch (message.State)
         {
-            case AutoUpdateUiState.ManualTriggeredUpdate:
+            case AutoUpdateUiState.Unknown:
                 if (message.AppHasBeenUpdated)
                 {
                     HasBeenUpdatedText = message.IsRestartRequired ?
@@ -1154,16 +1154,16 @@ public partial class HomePageViewModel : ObservableObject,
                 }
                 IsAutoUpdateTooltipVisible = false;
                 break;
-            case AutoUpdateUiState.VersionAvailable:
+            case AutoUpdateUiState.DownloadCompletePendingClientRestart:
                 AutoUpdateNotifText = "New Version Available, Update Now!";
                 IsAutoUpdateTooltipVisible = true;
                 break;
-            case AutoUpdateUiState.UpdateScheduled:
+            case AutoUpdateUiState.Scheduled:
                 AutoUpdateNotifText =
                     $"Update Scheduled at {message.StartTime} to {message.EndTime}";
                 IsAutoUpdateTooltipVisible = true;
                 break;
-            case AutoUpdateUiState.ForceUpdateScheduled:
+            case AutoUpdateUiState.DownloadCompleteClientRestartForced:
                 AutoUpdateNotifText =
                     $"Elrinex application will force update at {message.StartTime}.";
                 IsAutoUpdateTooltipVisible = true;

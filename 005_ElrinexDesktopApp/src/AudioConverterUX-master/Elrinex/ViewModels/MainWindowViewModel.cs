@@ -599,7 +599,7 @@ namespace Elrinex.Desktop.App.ViewModels
         {
             switch (message.State)
             {
-                case AutoUpdateUiState.Ready:
+                case AutoUpdateUiState.DownloadCompletePendingClientRestart:
                     AutoUpdateNotifText = string.Empty;
                     AutoUpdateActionButtonVisible = true;
                     AutoUpdateForceUpdateVisible = false;
@@ -615,7 +615,7 @@ namespace Elrinex.Desktop.App.ViewModels
 
                     break;
 
-                case AutoUpdateUiState.DeferralExceeded:
+                case AutoUpdateUiState.DownloadCompleteClientRestartForced:
                     AutoUpdateNotifText = string.Empty;
                     AutoUpdateActionButtonVisible = true;
                     AutoUpdateForceUpdateVisible = true;

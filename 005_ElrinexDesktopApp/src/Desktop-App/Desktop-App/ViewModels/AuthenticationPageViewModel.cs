@@ -237,8 +237,8 @@ public partial class AuthenticationPageViewModel : ObservableObject,
             }
 
             // Case 2: message is SingleSignOnUser type and no activation mechanism is stored in the registry
-            if (activationMechanism == ActivationMechanism.SingleSignOnUser
-                && activationMechanismFromRegistry == ActivationMechanism.None)
+            if (activationMechanism == ActivationMechanism.UserKey
+                && activationMechanismFromRegistry == ActivationMechanism.Unknown)
             {
                 IsSingleSignOnAuthenticationTypeGridVisible = false;
                 IsSingleSignOnActivationButtonVisible = false;
@@ -251,16 +251,16 @@ public partial class AuthenticationPageViewModel : ObservableObject,
             }
 
             // Case 3: message is SingleSignOnUser type, the retry option follows the registry
-            if (activationMechanism == ActivationMechanism.SingleSignOnUser)
+            if (activationMechanism == ActivationMechanism.UserKey)
             {
                 IsSingleSignOnAuthenticationTypeGridVisible = false;
                 IsSingleSignOnActivationButtonVisible = false;
                 IsRetryAAOrSSOButtonVisible =
-                    activationMechanismFromRegistry == ActivationMechanism.None;
+                    activationMechanismFromRegistry == ActivationMechanism.Unknown;
                 IsRetryAAButtonVisible =
                     activationMechanismFromRegistry == ActivationMechanism.AutoUser;
                 IsRetrySingleSignOnActivationButtonVisible =
-                    activationMechanismFromRegistry == ActivationMechanism.SingleSignOn;
+                    activationMechanismFromRegistry == ActivationMechanism.OktaSSO;
 
                 IsRetryActivateLabelVisible =
                     IsRetryAAOrSSOButtonVisible ||
@@ -273,7 +273,7 @@ public partial class AuthenticationPageViewModel : ObservableObject,
             // Case 4: message is AutoUser type, retry with SSO when the registry holds SingleSignOn, otherwise retry AA
             if (activationMechanism == ActivationMechanism.AutoUser)
             {
-                bool isSingleSignOn = activationMechanismFromRegistry == ActivationMechanism.SingleSignOn;
+                bool isSingleSignOn = activationMechanismFromRegistry == ActivationMechanism.OktaSSO;
 
                 IsSingleSignOnAuthenticationTypeGridVisible = false;
                 IsSingleSignOnActivationButtonVisible = false;
@@ -286,7 +286,7 @@ public partial class AuthenticationPageViewModel : ObservableObject,
             }
 
             // Case 5: message is SingleSignOn type, show SingleSignOn options grid
-            if (activationMechanism == ActivationMechanism.SingleSignOn)
+            if (activationMechanism == ActivationMechanism.OktaSSO)
             {
                 IsSingleSignOnAuthenticationTypeGridVisible = true;
                 IsSingleSignOnActivationButtonVisible = true;
@@ -420,7 +420,7 @@ public partial class AuthenticationPageViewModel : ObservableObject,
         {
             await _agentActivationService.InitiateAutoUserActivation();
         }
-        else if (activationMechanism == ActivationMechanism.SingleSignOnUser)
+        else if (activationMechanism == ActivationMechanism.UserKey)
         {
             if (string.IsNullOrEmpty(WorkspaceKey) || string.IsNullOrEmpty(AgentUserId))
             {
@@ -477,7 +477,7 @@ public partial class AuthenticationPageViewModel : ObservableObject,
 
                 Messenger.Send(new UpdateAuthenticationPageUIStateMessage(
                     activationMechanism,
-                    /*isFallbackFromSingleSignOn*/activationMechanism == ActivationMechanism.SingleSignOn));
+                    /*isFallbackFromSingleSignOn*/activationMechanism == ActivationMechanism.OktaSSO));
             }
         }
     }

@@ -41,7 +41,7 @@ public class AppLaunchManagerService : IAppLaunchManagerService
         _isAutoLaunched = autoLaunch;
         _logger.Information($"{nameof(AppLaunchManagerService)}.{nameof(Initialize)}() AutoLaunch: {autoLaunch} InstallerLaunch:{isInstallerLaunch}");
 
-        if (string.IsNullOrEmpty(_appName) || _currentProduct == ProductType.Invalid || !autoLaunch)
+        if (string.IsNullOrEmpty(_appName) || _currentProduct == ProductType.Unknown || !autoLaunch)
         {
             _logger.Error($"{nameof(AppLaunchManagerService)}.{nameof(Initialize)}() User may proceed.");
             return shouldShutdown;
@@ -50,16 +50,16 @@ public class AppLaunchManagerService : IAppLaunchManagerService
         var otherProductPath = GetApplicationExecutablePath(GetOtherProduct(_currentProduct));
         bool otherProductExists = !string.IsNullOrEmpty(otherProductPath) && File.Exists(otherProductPath);
         
-        if (_commonSettings.AgentProductPreference == ProductType.Invalid)
+        if (_commonSettings.AgentProductPreference == ProductType.Unknown)
         {
             _logger.Information($"{nameof(AppLaunchManagerService)}.{nameof(Initialize)}() PreferredProduct is invalid.");
             
             //at app launch, the app will check if AT exists (file location) present on the system
-            if (_currentProduct == ProductType.NoiseCancellation)
+            if (_currentProduct == ProductType.NC)
             {
                 if (otherProductExists)
                 {
-                    var ncPath = GetApplicationExecutablePath(ProductType.AccentTranslation);
+                    var ncPath = GetApplicationExecutablePath(ProductType.AT);
                     if (!string.IsNullOrEmpty(ncPath) && File.Exists(ncPath))
                     {
                         _logger.Information($"{nameof(AppLaunchManagerService)}.{nameof(Initialize)}() NC app will shutdown " +
@@ -139,12 +139,12 @@ public class AppLaunchManagerService : IAppLaunchManagerService
     {
         switch (currentProduct)
         {
-            case ProductType.AccentTranslation:
-                return ProductType.NoiseCancellation;
-            case ProductType.NoiseCancellation:
-                return ProductType.AccentTranslation;
+            case ProductType.AT:
+                return ProductType.NC;
+            case ProductType.NC:
+                return ProductType.AT;
             default:
-                return ProductType.Invalid;
+                return ProductType.Unknown;
         }
     }
     
@@ -152,9 +152,9 @@ public class AppLaunchManagerService : IAppLaunchManagerService
     {
         switch (productType)
         {
-            case ProductType.AccentTranslation:
+            case ProductType.AT:
                 return "Elrinex Accent Translator";
-            case ProductType.NoiseCancellation:
+            case ProductType.NC:
                 return "Elrinex Noise Cancellation";
             default:
                 return string.Empty;
@@ -165,9 +165,9 @@ public class AppLaunchManagerService : IAppLaunchManagerService
     {
         switch (productType)
         {
-            case ProductType.AccentTranslation:
+            case ProductType.AT:
                 return "Elrinex.AccentTranslator.exe";
-            case ProductType.NoiseCancellation:
+            case ProductType.NC:
                 return "Elrinex.NoiseCancellation.exe";
             default:
                 return string.Empty;
@@ -210,7 +210,7 @@ public class AppLaunchManagerService : IAppLaunchManagerService
         try
         {
             string appExecutablePath = string.Empty; 
-            if (productType == ProductType.Invalid)
+            if (productType == ProductType.Unknown)
             {
                 return appExecutablePath;
             }

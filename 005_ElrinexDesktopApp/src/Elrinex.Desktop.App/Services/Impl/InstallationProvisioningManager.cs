@@ -49,8 +49,8 @@ public class InstallationProvisioningManager : IInstallationProvisioningManager
             {
                 provisioningStage = await _provisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync();
 
-                if (provisioningStage == Common.Models.Installer.InstallationProvisioningStage.CompletedWithSuccess ||
-                    provisioningStage == Common.Models.Installer.InstallationProvisioningStage.NothingToComplete)
+                if (provisioningStage == Common.Models.Installer.InstallationProvisioningStage.ProvisioningCompleted ||
+                    provisioningStage == Common.Models.Installer.InstallationProvisioningStage.ProvisioningAlreadyDone)
                 {
                     break;
                 }
@@ -66,13 +66,13 @@ public class InstallationProvisioningManager : IInstallationProvisioningManager
             }
         }
          
-        if (provisioningStage != Common.Models.Installer.InstallationProvisioningStage.CompletedWithSuccess &&
-            provisioningStage != Common.Models.Installer.InstallationProvisioningStage.NothingToComplete)
+        if (provisioningStage != Common.Models.Installer.InstallationProvisioningStage.ProvisioningCompleted &&
+            provisioningStage != Common.Models.Installer.InstallationProvisioningStage.ProvisioningAlreadyDone)
         {
             _logger.Warning($"{nameof(InstallationProvisioningManager)}.{nameof(CheckAndCompleteInstallationProvisioning)}() Post installation checks failed. Stage: {provisioningStage}");
         }
 
-        if (provisioningStage == Common.Models.Installer.InstallationProvisioningStage.CompletedWithSuccess)
+        if (provisioningStage == Common.Models.Installer.InstallationProvisioningStage.ProvisioningCompleted)
         {
             _agentActivationService.NotifyInstallationProvisioningCompleted();
         }

@@ -203,7 +203,7 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
                 _canExecute = true;
             });
 
-            if (_audioSessionState is AudioSessionState.Active)
+            if (_audioSessionState is AudioSessionState.AudioSessionStateActive)
             {
                 _logger.Debug(
                     $"{nameof(NpsSurveyManagerService)}.{nameof(ProcessSurveyConfigAsync)}: Audio session is Active, survey cannot be shown.");
@@ -323,7 +323,7 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
 
             var apiVersion = ApiVersionHelper.GetApiVersion(nameof(SubmitSurveyAsync));
             var addResult = await _apiClient.PostAsyncWithoutResponseAuth<NpsSurveySubmitRequest, RestApiResult>(
-                $"/agent/submit/{agentId}?api-version={apiVersion}", responseRequest, true, RequestAuthenticationType.Access);
+                $"/agent/submit/{agentId}?api-version={apiVersion}", responseRequest, true, RequestAuthenticationType.AccessToken);
 
             if (!addResult.IsSuccess)
             {
@@ -356,7 +356,7 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
 
             var apiVersion = ApiVersionHelper.GetApiVersion(nameof(SkipSurveyAsync));
             var addResult = await _apiClient.PostAsyncWithoutResponseAuth<NpsSkipSurveyRequest, RestApiResult>(
-                $"/agent/skip?api-version={apiVersion}", request, true, RequestAuthenticationType.Access);
+                $"/agent/skip?api-version={apiVersion}", request, true, RequestAuthenticationType.AccessToken);
 
             if (!addResult.IsSuccess)
             {

@@ -39,7 +39,7 @@ public partial class AutoUpdateToastViewModel : ObservableObject
         IsForceUpdateVisible = false;
         switch (message.State)
         {
-            case AutoUpdateUiState.Updated:
+            case AutoUpdateUiState.Unknown:
                 if (message.AppHasBeenUpdated)
                 {
                     UiStateTextGray = string.Empty;
@@ -49,16 +49,16 @@ public partial class AutoUpdateToastViewModel : ObservableObject
                 }
 
                 break;
-            case AutoUpdateUiState.OptionalUpdateAvailable:
+            case AutoUpdateUiState.DownloadCompletePendingUpdateWindow:
                 UiStateTextGray = string.Empty;
                 UiStateTextWhite = "New version available, you can trigger update at " + message.StartTime + " to " + message.EndTime;
                 break;
-            case AutoUpdateUiState.WaitingForCallToEnd:
+            case AutoUpdateUiState.DownloadCompletePendingClientRestart:
                 UiStateTextGray = "Newer version of Elrinex is available, you are required to update at the earliest for improved audio performance.";
                 UiStateTextWhite = "Please ensure you are not part of an active call.";
                 IsUpdateNowButtonVisible = true;
                 break;
-            case AutoUpdateUiState.ForceUpdateAfter:
+            case AutoUpdateUiState.DownloadCompleteClientRestartForced:
                 UiStateTextGray = string.Empty;
                 UiStateTextWhite = $"force update at {message.StartTime}";
                 IsForceUpdateVisible = true;

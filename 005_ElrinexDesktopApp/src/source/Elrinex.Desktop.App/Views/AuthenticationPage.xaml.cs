@@ -83,10 +83,10 @@ public partial class AuthenticationPage
     {
         if (e.Key == Key.Enter)
         {
-            if (DataContext is AuthenticationPageViewModel viewModel && viewModel.ActivateKeyCommand.CanExecute(ActivationMechanism.None))
+            if (DataContext is AuthenticationPageViewModel viewModel && viewModel.ActivateKeyCommand.CanExecute(ActivationMechanism.UserKey))
             {
                 ForceUpdateTheBindings();
-                viewModel.ActivateKeyCommand.Execute(ActivationMechanism.None);
+                viewModel.ActivateKeyCommand.Execute(ActivationMechanism.UserKey);
             }
         }
     }
@@ -95,10 +95,10 @@ public partial class AuthenticationPage
     {
         if (e.Key == Key.Enter)
         {
-            if (DataContext is AuthenticationPageViewModel viewModel && viewModel.ActivateKeyCommand.CanExecute(ActivationMechanism.None))
+            if (DataContext is AuthenticationPageViewModel viewModel && viewModel.ActivateKeyCommand.CanExecute(ActivationMechanism.UserKey))
             {
                 ForceUpdateTheBindings();
-                viewModel.ActivateKeyCommand.Execute(ActivationMechanism.None);
+                viewModel.ActivateKeyCommand.Execute(ActivationMechanism.UserKey);
             }
         }
     }

@@ -182,7 +182,7 @@ public class UserContextService : IUserContextService
                 // SAN-6102: Agent now has no choice, we MUST clear old scheme since it doesn't understand this new storage
                 _commonSettings.ProductType == _commonSettings.AgentProductPreference ||
                 // SAN-6102: SSO context is ALWAYS written to new storage
-                _context.ActivationMechanism == ActivationMechanism.SSO)
+                _context.ActivationMechanism == ActivationMechanism.OktaSSO)
             {
                 var schemeCredentials = GetPreviousSchemeCredentialsFromVault();
                 foreach (var credential in schemeCredentials)

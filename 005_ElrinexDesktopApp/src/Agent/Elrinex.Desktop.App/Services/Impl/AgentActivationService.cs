@@ -264,7 +264,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
         {
             _logger.Information("AgentActivationService.InitiateAutoUserActivation()");
 
-            if (_windowsUserProfileService.WinUserProfileType == UserProfileType.Local)
+            if (_windowsUserProfileService.WinUserProfileType == UserProfileType.LocalOrWorkgroup)
             {
                 DispatchToUI(()=>_messenger.Send<NotificationMessage>(new NotificationMessage("not supported for this user")));
                 ChangeState(ActivationState.WaitingOnUserInput);
@@ -1024,7 +1024,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
         {
             case ActivationMechanism.AutoUser:
                 CurrentActivationMechanism = ActivationMechanism.AutoUser;
-                if (_windowsUserProfileService.WinUserProfileType == UserProfileType.Local)
+                if (_windowsUserProfileService.WinUserProfileType == UserProfileType.LocalOrWorkgroup)
                 {
                     DispatchToUI(()=>_messenger.Send<NotificationMessage>(new NotificationMessage("Not supported for this user")));
                 }

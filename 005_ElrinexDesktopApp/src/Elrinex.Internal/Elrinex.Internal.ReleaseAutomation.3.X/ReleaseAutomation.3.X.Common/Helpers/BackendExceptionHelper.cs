@@ -5,7 +5,7 @@ namespace Elrinex.Desktop.App.Helpers;
 public static class BackendExceptionHelper
 {
     public static bool IsBackendDown(ResponseCode r) =>
-        r == ResponseCode.ApiUnreachable;
+        r == ResponseCode.BackendDown;
 
     public static bool IsBackendError(ResponseCode r) =>
         r is ResponseCode.BadRequest or ResponseCode.InvalidArguments

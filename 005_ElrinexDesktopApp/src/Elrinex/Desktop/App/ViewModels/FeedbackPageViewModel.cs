@@ -246,7 +246,7 @@ public partial class FeedbackPageViewModel :
       1 => Enum.GetValues(typeof(NegativeFeedbackType)).Cast<Enum>().Where(e => !e.Equals(NegativeFeedbackType.NativeLanguageSpeaker)),
       _ => Enumerable.Empty<Enum>(),
     };
-    if (value == 1 && this._commonSettings.ProductType == ProductType.Copilot)
+    if (value == 1 && this._commonSettings.ProductType == ProductType.AT)
     {
       feedbackTypes = feedbackTypes.Append(NegativeFeedbackType.NativeLanguageSpeaker);
     }

@@ -1,0 +1,12 @@
+using System.ComponentModel;
+
+namespace Elrinex.Desktop.Common.Models.Feedback;
+
+/// <summary>
+/// Reasons offered for positive feedback.
+/// </summary>
+public enum PositiveFeedbackType
+{
+    [Description("Other")]
+    Other
+}

@@ -1,0 +1,11 @@
+namespace Elrinex.Desktop.Common.Models.Feedback;
+
+/// <summary>
+/// CPU vendor of the machine.
+/// </summary>
+public enum ProcessorBrand
+{
+    Unknown,
+    Intel,
+    AMD
+}

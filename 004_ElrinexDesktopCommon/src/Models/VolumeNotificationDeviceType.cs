@@ -1,0 +1,11 @@
+namespace Elrinex.Desktop.Common.Models;
+
+/// <summary>
+/// The endpoint a <see cref="Messages.VolumeNotificationMessage"/> reports on.
+/// </summary>
+public enum VolumeNotificationDeviceType
+{
+    ElrinexMic,
+    ElrinexSpeaker,
+    SelectedInputDevice
+}
