@@ -1,0 +1,12 @@
+// Stand-in for CoreAudioLib.AudioEndpointVolumeEventArgs (an IAudioEndpointVolumeCallback::OnNotify notification).
+namespace CoreAudioLib;
+
+public class AudioEndpointVolumeEventArgs : EventArgs
+{
+    public AudioEndpointVolumeEventArgs(AudioVolumeNotificationData notificationData)
+    {
+        NotificationData = notificationData;
+    }
+
+    public AudioVolumeNotificationData NotificationData { get; }
+}

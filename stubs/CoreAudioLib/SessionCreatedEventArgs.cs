@@ -1,0 +1,6 @@
+// Stand-in for CoreAudioLib.SessionCreatedEventArgs (IAudioSessionNotification::OnSessionCreated).
+namespace CoreAudioLib;
+
+public class SessionCreatedEventArgs : EventArgs
+{
+}
