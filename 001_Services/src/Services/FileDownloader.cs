@@ -3,6 +3,7 @@ using Elrinex.Desktop.Common.Helpers;
 using Serilog;
 using System.ComponentModel;
 using System.Net;
+using DownloadProgressChangedEventArgs = Downloader.DownloadProgressChangedEventArgs;
 
 namespace Elrinex.Desktop.Service.Services.Impl;
 

@@ -1,5 +1,4 @@
 using Microsoft.Win32.TaskScheduler;
-using Elrinex.Desktop.Common.Enum;
 using Elrinex.Desktop.Common.Services;
 using Elrinex.Desktop.Common.Services.Impl;
 

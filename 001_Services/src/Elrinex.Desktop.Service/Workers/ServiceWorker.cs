@@ -3,7 +3,6 @@ using Elrinex.Desktop.Common.Models.Telemetry.ServiceEvents;
 using Elrinex.Desktop.Common.Services;
 using Elrinex.Desktop.Service.Services;
 using Serilog;
-using static Elrinex.Desktop.Common.Models.Enums;
 
 namespace Elrinex.Desktop.Service.Workers;
 
@@ -58,7 +57,14 @@ public class ServiceWorker : BackgroundService
         while (!stoppingToken.IsCancellationRequested)
         {
             _logger.Information($"Worker running at: {DateTimeOffset.Now}");
-            await Task.Delay(30000, stoppingToken);
+            try
+            {
+                await Task.Delay(30000, stoppingToken);
+            }
+            catch (OperationCanceledException)
+            {
+                break; // the service is stopping: fall through to the exit event
+            }
             int clients = _clientMessenger.GetNumConnectedClients();
 
             await _clientMessenger.SendMessageToClientAsync($"Message from server at {DateTimeOffset.Now}").ConfigureAwait(false);

@@ -268,7 +268,7 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
 
             _logger.Warning("AutoUpdateManager::DoStartDownloadAsync Clearing and creating installerPath: " +
                             installerPath + " ");
-            if (Directory.Exists(installerPath))
+            if (Directory.Exists(_serviceSettings.DownloadsPath))
             {
                 Directory.Delete(_serviceSettings.DownloadsPath, true);
             }
