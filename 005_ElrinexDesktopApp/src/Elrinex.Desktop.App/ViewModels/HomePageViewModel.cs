@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CoreAudioLib.Enums;
 using Microsoft.Win32;
-using Elrinex.Desktop.App.Extensions;
 using Elrinex.Desktop.App.Messages;
 using Elrinex.Desktop.App.Services;
 using Elrinex.Desktop.App.Views;
@@ -206,6 +205,7 @@ public partial class HomePageViewModel : ObservableObject,
     {
         _logger.Information(
             $"SetInputDevice(): {device?.DisplayName}. Save Device: {saveDevice}. Calling AudioPipelineService.Restart()");
+        var isDeviceChanged = SelectedInputDevice != device;
 
         _uiDispatcher.BeginInvoke(() =>
         {
@@ -227,7 +227,7 @@ public partial class HomePageViewModel : ObservableObject,
                 RunCompatibilityCheck();
             }
 
-            if (device != null && SelectedInputDevice != device)
+            if (device != null && isDeviceChanged)
             {
                 _telemetryService.LogEvent(new InputDeviceSelectedEvent(device?.DisplayName ?? string.Empty, isAutoSelected));
             }
@@ -249,7 +249,7 @@ public partial class HomePageViewModel : ObservableObject,
                     _audioDeviceService.SetOutputDeviceFromViewModel(device, saveDevice);
                     _audioPipelineService.Restart();
 
-                    if (device != null && SelectedOutputDevice != device)
+                    if (device != null)
                     {
                         _telemetryService.LogEvent(new OutputDeviceSelectedEvent(device?.DisplayName ?? string.Empty, isAutoSelected));
                     }

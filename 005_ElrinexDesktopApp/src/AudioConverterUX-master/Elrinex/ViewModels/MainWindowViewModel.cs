@@ -25,7 +25,6 @@ using Elrinex.Desktop.Common.Models.Telemetry.Events;
 using Elrinex.Desktop.Common.Services;
 using Serilog;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Diagrams.Core;
 
 namespace Elrinex.Desktop.App.ViewModels
 {
@@ -507,7 +506,7 @@ namespace Elrinex.Desktop.App.ViewModels
             _threadDispatcher.Post(async () =>
             {
                 _compatibilityService.CurrentAgent = CurrentAgent;
-                await _compatibilityService.Run(isNew: true);
+                await _compatibilityService.Run(isAutomatedCheck: true);
             });
         }
 
@@ -833,7 +832,7 @@ namespace Elrinex.Desktop.App.ViewModels
         [RelayCommand]
         private void ToggleSynthesis(bool enable)
         {
-            Messenger.Send(new ToggleSynthesisMessage(enable: enable));
+            Messenger.Send(new ToggleSynthesisMessage(IsSynthesisEnabled: enable));
             if (!enable)
             {
                 Messenger.Send(new PageNavigationMessage(PageNavigationTarget.Home));
@@ -862,7 +861,7 @@ namespace Elrinex.Desktop.App.ViewModels
 
                     IsCompatibilityGridBusyIndicatorVisible = true;
                     _isCompatibilityCheckRunning = true;
-                    _compatibilityService.Run(isNew: false);
+                    _compatibilityService.Run(isAutomatedCheck: false);
                     await Task.Delay(300);
                     _uiDispatcher.BeginInvoke(() => Messenger.Send(new NotificationMessage("Compatibility check complete")));
                 }

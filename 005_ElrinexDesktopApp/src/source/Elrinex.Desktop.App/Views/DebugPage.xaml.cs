@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 
-using Elrinex.Desktop.App.Common;
 using Elrinex.Desktop.App.ViewModels;
 
 namespace Elrinex.Desktop.App.Views;

@@ -677,7 +677,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
             DispatchToUI(() => _messenger.Send<NotificationMessage>(new NotificationMessage(ex.Message)));
             _telemetryService.LogExceptionEvent<ProductTypeMismatchException>(
                 new ProductTypeMismatchException("Invalid user activation key"),
-                ex, toastNotificationMessage: true, "OnEnterContinueOnActivatedMachineFoundState");
+                ex, isUnhandled: false, "OnEnterContinueOnActivatedMachineFoundState");
             ChangeState(ActivationState.ProductTypeMismatchException);
         }
         catch (AgentAuthorizationException ex)
@@ -1173,7 +1173,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
             DispatchToUI(() => _messenger.Send<NotificationMessage>(new NotificationMessage(ex.Message)));
             _telemetryService.LogExceptionEvent<ProductTypeMismatchException>(
                 new ProductTypeMismatchException("Invalid user activation key"),
-                ex, toastNotificationMessage: true, "OnEnterContinueActivateWithCachedContextState");
+                ex, isUnhandled: false, "OnEnterContinueActivateWithCachedContextState");
             ChangeState(ActivationState.ProductTypeMismatchException);
         }
         catch (AgentAuthorizationException ex)
@@ -1442,7 +1442,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
             notificationMessage = ex.Message;
             _telemetryService.LogExceptionEvent<ProductTypeMismatchException>(
                 new ProductTypeMismatchException("Invalid user activation key"),
-                ex, toastNotificationMessage: true, "OnEnterCheckIfActivatedOnOtherMachineState");
+                ex, isUnhandled: false, "OnEnterCheckIfActivatedOnOtherMachineState");
             ChangeState(ActivationState.ProductTypeMismatchException);
         }
         catch (Exception ex)

@@ -204,19 +204,19 @@ public partial class FeedbackPageViewModel :
       {
         this._logger.Error("FeedbackPageViewModel.SubmitFeedback() Error preparing feedback: " + e.Message);
         Messenger.Send(new NotificationMessage("Feedback creation failed"));
-        this._telemetryService?.LogExceptionEvent(new FeedbackExceptionEvent (), e, isRecoverable: true, "SubmitFeedback");
+        this._telemetryService?.LogExceptionEvent(new FeedbackExceptionEvent (), e, isUnhandled: false, "SubmitFeedback");
       }
       catch (HttpRequestException e)
       {
         this._logger.Error("FeedbackPageViewModel.SubmitFeedback() Error http error: " + e.Message);
         Messenger.Send(new NotificationMessage("Please check your network connection"));
-        this._telemetryService?.LogExceptionEvent(new FeedbackExceptionEvent (), e, isRecoverable: true, "SubmitFeedback");
+        this._telemetryService?.LogExceptionEvent(new FeedbackExceptionEvent (), e, isUnhandled: false, "SubmitFeedback");
       }
       catch (Exception e)
       {
         this._logger.Error("FeedbackPageViewModel.SubmitFeedback() Error submitting: " + e.Message);
         Messenger.Send(new NotificationMessage("Feedback submission failed"));
-        this._telemetryService?.LogExceptionEvent(new FeedbackExceptionEvent (), e, isRecoverable: true, "SubmitFeedback");
+        this._telemetryService?.LogExceptionEvent(new FeedbackExceptionEvent (), e, isUnhandled: false, "SubmitFeedback");
       }
       finally
       {

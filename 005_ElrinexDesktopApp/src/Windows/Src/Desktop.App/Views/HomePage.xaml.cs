@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Primitives;
 
 namespace Elrinex.Desktop.App.Views
 {
@@ -70,7 +69,7 @@ namespace Elrinex.Desktop.App.Views
                 {
                     if (!string.Equals(select.DeviceId, _viewModel.SelectedInputDevice?.DeviceId, System.StringComparison.OrdinalIgnoreCase))
                     {
-                        _viewModel.SetInputDevice(select, changeDevice: true, ignoreIfEqual: false);
+                        _viewModel.SetInputDevice(select, saveDevice: true, isAutoSelected: false);
                     }
                 }
 
@@ -91,9 +90,9 @@ namespace Elrinex.Desktop.App.Views
                 //Device Changed
                 if (!string.IsNullOrEmpty(select.DeviceId))
                 {
-                    if (!string.Equals(select.DeviceId, _viewModel.SelectedInputDevice?.DeviceId, System.StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(select.DeviceId, _viewModel.SelectedOutputDevice?.DeviceId, System.StringComparison.OrdinalIgnoreCase))
                     {
-                        _viewModel.SetOutputDevice(select, changeDevice: true, ignoreIfEqual: false);
+                        _viewModel.SetOutputDevice(select, saveDevice: true, isAutoSelected: false);
                     }
                 }
 
