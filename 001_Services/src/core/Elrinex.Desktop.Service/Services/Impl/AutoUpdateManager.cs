@@ -298,6 +298,7 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
             }
 
             _downloadInterruptTokenSource?.Dispose();
+            _downloadInterruptTokenSource = null; // a later reset or new download must not cancel a disposed source
         }
     }
 
