@@ -114,7 +114,7 @@ namespace Elrinex.Desktop.App
             services.AddSingleton<ITelemetryFeedbackService, TelemetryFeedbackService>();
             services.AddSingleton<IAppTimingService, AppTimingService>();
             services.AddSingleton<IProcessFactory, ProcessFactory>();
-            services.AddSingleton<ITelemetrySession, AppInsightsTelemetrySession>();
+            services.AddSingleton(serviceProvider => serviceProvider.GetRequiredService<ITelemetryService>().StartSession("Application Start", null));
             services.AddSingleton<ITelemetrySettings, TelemetrySettings>();
             services.AddSingleton<IDispatcher, ApplicationDispatcher>();
             services.AddSingleton<IThreadDispatcher, ThreadDispatcher>();
@@ -448,7 +448,6 @@ namespace Elrinex.Desktop.App
             }
 
             AppDomain.CurrentDomain.UnhandledException += OnCurrentDomainUnhandledException;
-            DispatcherUnhandledException += OnDispatcherUnhandledException;
 
             RegistryHelper.CleanupWindowsLocalUserAutoRunKey();
             appTimingService.LogMarker("App.Xaml::OnStartup() :: Cleanup local registry autorun-key Marker ::");
@@ -470,7 +469,7 @@ namespace Elrinex.Desktop.App
                     instanceCultureInfo,
                     instanceUiCultureInfo);
 
-                _appRunTelemetrySession = _telemetryService.StartSession("Application Start", null);
+                _appRunTelemetrySession = GetService<ITelemetrySession>();
                 appTimingService.LogMarker("App.Xaml::OnStartup() :: MainWindow telemetry session started Marker ::");
 
                 _telemetryService.LogEvent(mainWindowStartEvent);

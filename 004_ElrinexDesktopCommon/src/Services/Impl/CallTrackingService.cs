@@ -92,7 +92,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
 
     private void Sessions_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-
+        _messenger.Send(new AudioSessionCollectionChangedEvent(_sessions.Count, _sessions));
     }
     
     public void Initialize()

@@ -250,15 +250,21 @@ public partial class DebugPageViewModel : ObservableObject,
 
     partial void OnIsElrinexSpeakerDefaultChanged(bool value)
     {
-        _logger.Warning("Elrinex Speaker is the default render device");
+        if (value)
+        {
+            _logger.Warning("Elrinex Speaker is the default render device");
 
-        _telemetryService.LogEvent(new ElrinexSpeakerIsDefaultRenderDeviceEvent());
+            _telemetryService.LogEvent(new ElrinexSpeakerIsDefaultRenderDeviceEvent());
+        }
     }
 
     partial void OnIsElrinexMicrophoneDefaultChanged(bool value)
     {
-        _logger.Warning("Elrinex Microphone is the default capture device");
-        _telemetryService.LogEvent(new ElrinexMicrophoneIsDefaultCaptureDeviceEvent());
+        if (value)
+        {
+            _logger.Warning("Elrinex Microphone is the default capture device");
+            _telemetryService.LogEvent(new ElrinexMicrophoneIsDefaultCaptureDeviceEvent());
+        }
         UpdateAppIcon();
     }
 

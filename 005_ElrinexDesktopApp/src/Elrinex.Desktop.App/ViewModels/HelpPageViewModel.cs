@@ -174,6 +174,7 @@ public partial class HelpPageViewModel :
                 _uiDispatcher.BeginInvoke(() =>
                 {
                     Messenger.Send(new NotificationMessage("Compatibility check complete"));
+                    Messenger.Send(new DisplayCompatibilityPageMessage());
                 });
             }
             catch (Exception ex)

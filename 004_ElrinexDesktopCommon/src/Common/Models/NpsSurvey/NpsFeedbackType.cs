@@ -8,5 +8,8 @@ public enum NpsFeedbackType
     None,
     Predefined,
     Text,
-    Link
+    Link,
+    LowRating,
+    Neutral,
+    HighRating
 }

@@ -73,7 +73,7 @@ public class InstallationProvisioningClient : DisposableObj
             }
             else if (InstallerIdValidationStatus.Invalid == installerIdValidationStatus)
             {
-                stageInfo.ActivationMechanism = "UAK";
+                stageInfo.ActivationMechanism = ActivationMechanism.UserKey.ToString();
                 stageInfo.Stage = InstallationProvisioningStage.ProvisioningCompleted;
                 _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Sending telemetry event: {AppInsightsEventDataNames.InstallerIdValidationFailed}. Next stage: {stageInfo.Stage}");
                 await _rpcConnectionManager.CommitInstallationProvisioningStageInfo(provisioningStageInfoRegPath, InstallationProvisioningStageInfo.ToJson(stageInfo));

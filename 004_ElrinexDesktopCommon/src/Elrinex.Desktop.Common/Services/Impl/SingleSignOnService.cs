@@ -111,6 +111,8 @@ public class SingleSignOnService : ISingleSignOnService
 			throw new SingleSignOnFailedException(loginResult.Error, false, false);
 		}
 
+		_isLoggedIn = true;
+
 		// create the user info
 		var userInfo = Auth0UserInfo.FromLoginResult(loginResult, _commonSettings.Auth0NamespaceUrl);
 

@@ -413,7 +413,7 @@ namespace Elrinex.Desktop.App.ViewModels
                     = CurrentCompatibilityState != CompatibilityState.Compatible
                       && CurrentAgent != null;
 
-                CompatibilityHeaderDisplay = CurrentCompatibilityState == CompatibilityState.Incompatible
+                CompatibilityHeaderDisplay = CurrentCompatibilityState == CompatibilityState.CriticalIncompatible
                                                  ? "Critical Issue"
                                                  : "Issue";
             });
@@ -423,7 +423,7 @@ namespace Elrinex.Desktop.App.ViewModels
         {
             return report.CompatibilityCategory.ToString()
                          .Contains("headset", StringComparison.InvariantCultureIgnoreCase) &&
-                   report.CompatibilityState == CompatibilityState.Incompatible;
+                   report.CompatibilityState == CompatibilityState.CriticalIncompatible;
         }
 
         private void HandleInputDeviceToolTip(Dictionary<CompatibilityState, Collection<ICompatibilityReport>?> reports)

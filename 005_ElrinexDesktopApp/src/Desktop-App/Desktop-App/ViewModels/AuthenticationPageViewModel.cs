@@ -24,6 +24,7 @@ namespace Elrinex.Desktop.App.ViewModels;
 [ObservableRecipient]
 public partial class AuthenticationPageViewModel : ObservableObject,
     IRecipient<AgentDeactivateMessage>,
+    IRecipient<AgentLoginMessage>,
     IRecipient<AuthenticationPageBusyIndicatorStateMessage>,
     IRecipient<ClearActivateFieldsMessage>,
     IRecipient<ShowExistingUserWarningMessage>,

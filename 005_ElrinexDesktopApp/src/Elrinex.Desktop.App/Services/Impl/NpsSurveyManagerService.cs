@@ -410,6 +410,9 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
                     NpsFeedbackType.Text => NpsFeedbackTypeDto.Text,
                     NpsFeedbackType.Link => NpsFeedbackTypeDto.Link,
                     NpsFeedbackType.None => NpsFeedbackTypeDto.None,
+                    NpsFeedbackType.LowRating => NpsFeedbackTypeDto.LowRating,
+                    NpsFeedbackType.Neutral => NpsFeedbackTypeDto.Neutral,
+                    NpsFeedbackType.HighRating => NpsFeedbackTypeDto.HighRating,
                     _ => NpsFeedbackTypeDto.Predefined
                 },
                 DisplayOrder = t.DisplayOrder,

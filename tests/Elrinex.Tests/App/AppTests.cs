@@ -1,0 +1,171 @@
+using CommunityToolkit.Mvvm.Messaging;
+using Elrinex.Desktop.App.Messages;
+using Elrinex.Desktop.App.Services;
+using Elrinex.Desktop.App.Services.Impl;
+using Elrinex.Desktop.App.ViewModels;
+using Elrinex.Desktop.Common.Messages;
+using Elrinex.Desktop.Common.Models.Agent;
+using Elrinex.Desktop.Common.Models.NpsSurvey;
+using Elrinex.Desktop.Common.Models.Telemetry.Events;
+using Elrinex.Desktop.Common.Services;
+using Elrinex.Desktop.Common.Services.Impl;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace Elrinex.Tests.App;
+
+public class AppTests
+{
+    private sealed class LogSink(Action<string> onMessage) : ILogEventSink
+    {
+        public void Emit(LogEvent logEvent) => onMessage(logEvent.RenderMessage());
+    }
+
+    private static NpsSurveyConfig SurveyConfig(bool isSubmitted = false, int timesSkipped = 0) => new()
+    {
+        IsSkippable = true, LatestSurveyId = 7, IsSubmitted = isSubmitted, TimesSkipped = timesSkipped,
+        StartDateInUtc = DateTimeOffset.UtcNow.AddDays(-1), EndDateInUtc = DateTimeOffset.UtcNow.AddDays(1)
+    };
+
+    /// <summary>Runs the survey manager against a local backend until it decides whether to show the survey.</summary>
+    private static async Task<(NpsSurveyDetailsDto? Shown, bool Cancelled, LocalHttpServer Server)> ProcessSurveyAsync(NpsSurveyConfig config)
+    {
+        var survey = $$"""
+            {"surveyId":7,"title":"NPS","startDate":"{{DateTimeOffset.UtcNow.AddDays(-1):O}}","endDate":"{{DateTimeOffset.UtcNow.AddDays(1):O}}",
+             "maxAppearancePerDay":1,"minAppearanceGapInHours":0,"maxSkipsAllowed":3,
+             "questions":[{"contentId":11,"contentText":"Would you recommend us?","contentType":"Predefined","feedbackReasons":[
+               {"contentId":21,"contentText":"Choppy audio","contentType":"LowRating","displayOrder":1},
+               {"contentId":22,"contentText":"Could be easier","contentType":"Neutral","displayOrder":2},
+               {"contentId":23,"contentText":"Clear calls","contentType":"HighRating","displayOrder":3}]}]}
+            """;
+        var server = new LocalHttpServer((request, _) => request.Url!.AbsolutePath == "/api/Survey/7" ? (200, survey) : (404, "{}"));
+        var (settings, settingsStub) = Stub<ICommonSettings>.Create();
+        settingsStub.On["get_ApiUrl"] = _ => server.BaseUrl;
+        var decided = new TaskCompletionSource();
+        var logger = new LoggerConfiguration().MinimumLevel.Verbose()
+            .WriteTo.Sink(new LogSink(m => { if (m.Contains("CanShowSurvey: ") && !m.Contains("Survey can be shown")) decided.TrySetResult(); }))
+            .CreateLogger();
+        var messenger = new StrongReferenceMessenger();
+        NpsSurveyDetailsDto? shown = null;
+        var cancelled = false;
+        messenger.Register<NpsSurveyDetailsUiMessage>(new object(), (_, m) => { shown = m.NpsSurveyDetailsDto; decided.TrySetResult(); });
+        messenger.Register<NpsSurveyDetailsUiCancelMessage>(new object(), (_, _) => { cancelled = true; decided.TrySetResult(); });
+        var manager = new NpsSurveyManagerService(new DateTimeService(), messenger, new NullDispatcher(), null, logger,
+            null, settings, null, new RestApiClient(null, settings, logger));
+
+        manager.Receive(new AppConfigChangedMessage(new AppConfig { NpsSurveyConfig = config }));
+        await decided.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return (shown, cancelled, server);
+    }
+
+    [Fact]
+    public async Task NpsSurvey_is_fetched_and_shown_with_its_reasons_grouped_by_rating()
+    {
+        var (shown, _, server) = await ProcessSurveyAsync(SurveyConfig());
+        using var _ = server;
+
+        Assert.NotNull(shown);
+        Assert.Equal((7, "NPS", true, 11, "Would you recommend us?"),
+            (shown.SurveyId, shown.Title, shown.IsSkippable, shown.Question.QuestionId, shown.Question.QuestionText));
+        // The survey window filters reasons by these kinds (ratings up to 3, 4, and 5).
+        Assert.Equal(new[] { (21, NpsFeedbackTypeDto.LowRating), (22, NpsFeedbackTypeDto.Neutral), (23, NpsFeedbackTypeDto.HighRating) },
+            shown.Question.FeedbackReasons.Select(r => (r.FeedbackReasonId, r.ContentType)));
+    }
+
+    [Theory]
+    [InlineData(true, 0, 0)] // submitted: the shown survey is withdrawn and nothing is fetched
+    [InlineData(false, 3, 1)] // skipped as often as allowed: fetched, never shown
+    public async Task NpsSurvey_is_not_shown_once_submitted_or_skipped_too_often(bool isSubmitted, int timesSkipped, int requests)
+    {
+        var (shown, cancelled, server) = await ProcessSurveyAsync(SurveyConfig(isSubmitted, timesSkipped));
+        using var _ = server;
+
+        Assert.Null(shown);
+        Assert.Equal(isSubmitted, cancelled);
+        Assert.Equal(requests, server.Requests.Count);
+    }
+
+    private static (AgentActivationService Service, Stub<IOfflineActivationTimerService> Timer, Stub<ICompatibilityService> Compatibility) ActivationService()
+    {
+        var (timer, timerStub) = Stub<IOfflineActivationTimerService>.Create();
+        var (compatibility, compatibilityStub) = Stub<ICompatibilityService>.Create();
+        var service = new AgentActivationService(null, Logger.None, new NullThreadDispatcher(), null, new StrongReferenceMessenger(),
+            null, null, null, null, null, null, timer, null, null, new NullDispatcher(), null, compatibility, null);
+        return (service, timerStub, compatibilityStub);
+    }
+
+    [Theory]
+    [InlineData(false, ActivationState.OfflineActivated, 1)] // first offline activation starts the online-retry timer
+    [InlineData(true, ActivationState.ErrorOnOnlineActivation, 0)] // an offline session whose online retry fails stays offline, timer kept
+    public void Activation_offline_keeps_one_retry_timer(bool wasOfflineActivated, ActivationState entered, int timersStarted)
+    {
+        var (service, timer, compatibility) = ActivationService();
+        service.IsAgentOfflineActivated = wasOfflineActivated;
+
+        service.ChangeState(entered);
+
+        Assert.Equal(ActivationState.OfflineActivated, service.CurrentState);
+        Assert.True(service.IsAgentActivated);
+        Assert.Equal(timersStarted, timer.Calls.Count(c => c.Name == "StartTimer"));
+        Assert.Contains(compatibility.Calls, c => c.Name == "set_OfflineActivated" && (bool)c.Args[0]!);
+    }
+
+    [Fact]
+    public void Activation_request_is_ignored_while_online_activated()
+    {
+        var (service, _, _) = ActivationService();
+        service.CurrentState = ActivationState.OnlineActivated;
+
+        service.ChangeState(ActivationState.InitiateOfflineActivation);
+
+        Assert.Equal(ActivationState.OnlineActivated, service.CurrentState);
+    }
+
+    [Fact]
+    public void AppLaunch_by_hand_proceeds_even_when_the_other_product_is_preferred()
+    {
+        var (settings, settingsStub) = Stub<ICommonSettings>.Create();
+        settingsStub.On["get_ProductName"] = _ => "Elrinex Noise Cancellation";
+        settingsStub.On["get_ProductType"] = _ => ProductType.NC;
+        settingsStub.On["get_AgentProductPreference"] = _ => ProductType.AT;
+        var (dispatcher, dispatcherStub) = Stub<IDispatcher>.Create();
+
+        var shouldShutdown = new AppLaunchManagerService(settings, null, dispatcher, Logger.None).Initialize(autoLaunch: false, isInstallerLaunch: false);
+
+        Assert.False(shouldShutdown);
+        Assert.Empty(dispatcherStub.Calls);
+    }
+
+    [Fact]
+    public void DebugPage_warns_of_the_Elrinex_default_device_only_while_it_is_default()
+    {
+        var (telemetry, telemetryStub) = Stub<ITelemetryService>.Create();
+        var viewModel = new DebugPageViewModel(new NullThreadDispatcher(), new NullDispatcher(), Logger.None, new StrongReferenceMessenger(),
+            Stub<ICommonSettings>.Create().Object, null, telemetry, Stub<IAudioDiscoveryService>.Create().Object);
+
+        viewModel.IsElrinexSpeakerDefault = viewModel.IsElrinexMicrophoneDefault = true;
+        viewModel.IsElrinexSpeakerDefault = viewModel.IsElrinexMicrophoneDefault = false;
+
+        Assert.Equal(new[] { typeof(ElrinexMicrophoneIsDefaultCaptureDeviceEvent), typeof(ElrinexSpeakerIsDefaultRenderDeviceEvent) },
+            telemetryStub.Calls.Where(c => c.Name == "LogEvent").Select(c => c.Args[0]!.GetType()));
+    }
+
+    [Fact]
+    public async Task Messages_reach_the_pages_that_handle_them()
+    {
+        var messenger = new StrongReferenceMessenger();
+        var authentication = new AuthenticationPageViewModel(null, Logger.None, messenger, null, new NullDispatcher(),
+            null, null, null, null, null, null, null, null, null, null);
+        var help = new HelpPageViewModel(Logger.None, new NullThreadDispatcher(), new NullDispatcher(), null, null, null,
+            Stub<ICompatibilityService>.Create().Object, messenger);
+        var compatibilityPageShown = new TaskCompletionSource();
+        messenger.Register<DisplayCompatibilityPageMessage>(new object(), (_, _) => compatibilityPageShown.TrySetResult());
+
+        messenger.Send(new AgentLoginMessage(new AgentInfo(), "id", "workspace", false, "user", "domain", string.Empty, false));
+        await help.CheckCompatibility();
+
+        Assert.True(authentication.IsAgentAuthenticated);
+        await compatibilityPageShown.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+}
