@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Elrinex.Desktop.App.ViewModels
 {
-    public class NavigationItemViewModel : ObservableObject
+    public partial class NavigationItemViewModel : ObservableObject
     {
         public NavigationItemViewModel(string displayName, string automationName, string iconKey, ObservableObject viewModel, bool isVisible, double lineDividerHeight)
         {
@@ -18,7 +18,7 @@ namespace Elrinex.Desktop.App.ViewModels
         public string AutomationName { get; set; }
         public string IconKey { get; set; }
         public ObservableObject ViewModel { get; set; }
-        public bool IsVisible { get; set; }
+        [ObservableProperty] private bool _isVisible;
         public double LineDividerHeight { get; set; }
     }
 }

@@ -155,7 +155,7 @@ namespace Elrinex.Desktop.App.ViewModels
 
         private readonly List<string> _invisibleFooterItems =
         [
-            "Activate User Key",
+            AppStringConstants.AppName,
             "Deactivate Key",
             "Debug"
         ];
@@ -200,7 +200,7 @@ namespace Elrinex.Desktop.App.ViewModels
             _whiteBrush = (Brush)new BrushConverter().ConvertFromString("#29FFFFFF");
             _taskbarIndicatorRedImage =
                 BitmapFrame.Create(new
-                    Uri("pack://application:,,,/Elrinex;component/Resources/TaskbarIndicatorRed.png"));
+                    Uri("pack://application:,,,/Elrinex.Desktop.App;component/Resources/TaskbarIndicatorRed.png"));
 
             TaskbarStatusImage = null;
             TaskbarToolTip = string.Empty;
@@ -309,7 +309,7 @@ namespace Elrinex.Desktop.App.ViewModels
 
                 if (!_firstLaunch
                     && !IsAgentLoggedIn
-                    && !value.DisplayName.Equals("Login", StringComparison.OrdinalIgnoreCase))
+                    && value != _authenticationViewModel)
                 {
                     Messenger.Send(new NotificationMessage("You need to log in to do that"));
                     return;
@@ -978,8 +978,8 @@ namespace Elrinex.Desktop.App.ViewModels
                         }
                         else
                         {
-                            NavigationItems.Last().IsVisible = true;
-                            Messenger.Send(new PageNavigationMessage(PageNavigationTarget.Login));
+                            _authenticationViewModel.IsVisible = true;
+                            SelectedNavigationItem = _authenticationViewModel;
                         }
                     }
 

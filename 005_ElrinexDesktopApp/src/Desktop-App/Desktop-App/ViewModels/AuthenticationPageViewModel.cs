@@ -607,7 +607,7 @@ public partial class AuthenticationPageViewModel : ObservableObject,
     /// OnIsActivatePageVisiblePropertyChanged event signaling for ViewModel to View.
     /// </summary>
     /// <param name="value"></param>
-    private void OnIsActivatePageVisiblePropertyChanged(bool value)
+    partial void OnIsActivatePageVisibleChanged(bool value)
     {
         FocusWorkspaceIdTextBox?.Invoke();
     }
