@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -35,7 +36,9 @@ public sealed class LocalHttpServer : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
 
-            using var reader = new StreamReader(context.Request.InputStream);
+            // a gzip body (Content-Encoding: gzip) is recorded decompressed
+            using var reader = new StreamReader(context.Request.Headers["Content-Encoding"] == "gzip"
+                ? new GZipStream(context.Request.InputStream, CompressionMode.Decompress) : context.Request.InputStream);
             var body = await reader.ReadToEndAsync();
             lock (Requests)
                 Requests.Add((context.Request.HttpMethod, context.Request.Url!.PathAndQuery, body, (WebHeaderCollection)context.Request.Headers));
