@@ -51,7 +51,7 @@ public class CompatibilityTests
         public bool Fails;
     }
 
-    private static IMachineInfoService Machine(Pc pc) => Double<IMachineInfoService>.Of(new()
+    private static IMachineInfoService Machine(Pc pc) => Stub<IMachineInfoService>.Of(new()
     {
         ["GetAvailableMemory"] = _ => pc.Fails ? throw new InvalidOperationException("WMI") : pc.MemoryGb * 1024 * 1024, // kB, as WMI gives it
         ["QueryAudioDrivers"] = _ => pc.Fails ? throw new InvalidOperationException("WMI") : new[] { new Dictionary<string, string> { ["Name"] = pc.Driver } },
@@ -63,13 +63,13 @@ public class CompatibilityTests
         ["GetCpuClockSpeed"] = _ => 2000u
     });
 
-    private static IAudioDeviceService Devices(Pc pc) => Double<IAudioDeviceService>.Of(new()
+    private static IAudioDeviceService Devices(Pc pc) => Stub<IAudioDeviceService>.Of(new()
     {
         ["get_SelectedInputDevice"] = _ => pc.Fails ? throw new InvalidOperationException("Core Audio")
             : pc.Headset == null ? null : new AudioDeviceInfo { Name = pc.Headset, IsDefault = true }
     });
 
-    private static IAudioDiscoveryService Discovery(bool elrinexIsDefault, bool fails = false) => Double<IAudioDiscoveryService>.Of(new()
+    private static IAudioDiscoveryService Discovery(bool elrinexIsDefault, bool fails = false) => Stub<IAudioDiscoveryService>.Of(new()
     {
         ["IsElrinexMicrophoneDefaultInputDevice"] = args => fails ? throw new InvalidOperationException("Core Audio")
             : (args[0], args[1]) = (elrinexIsDefault, elrinexIsDefault), // default for communication, for multimedia
@@ -253,13 +253,13 @@ public class CompatibilityTests
         {
             Backend = new LocalHttpServer((request, _) => request.HttpMethod != "GET" ? (200, "{}")
                 : checklistFails ? (503, "") : (200, JsonSerializer.Serialize(Checklist())));
-            var settings = Double<ICommonSettings>.Of(new() { ["get_ApiUrl"] = _ => Backend.BaseUrl });
-            var context = Double<IUserContextService>.Of(new()
+            var settings = Stub<ICommonSettings>.Of(new() { ["get_ApiUrl"] = _ => Backend.BaseUrl });
+            var context = Stub<IUserContextService>.Of(new()
             {
                 ["get_Context"] = _ => new UserContext { AgentTokenConfig = new AgentTokenConfig { AccessToken = "access" } },
                 ["IsAccessTokenValid"] = _ => true
             });
-            var telemetry = Double<ITelemetryService>.Of(new() { ["LogEvent"] = args => { lock (Events) Events.Add((ICPEvent)args[0]!); return null; } });
+            var telemetry = Stub<ITelemetryService>.Of(new() { ["LogEvent"] = args => { lock (Events) Events.Add((ICPEvent)args[0]!); return null; } });
             var messenger = new StrongReferenceMessenger();
             messenger.Register<CompatibilityCheckMessage>(this, (_, message) => Messages.Add(message));
             var api = new RestApiClient(context, settings, Log);

@@ -10,11 +10,11 @@ public class RestApiClientTests
     public record Item(int Id, string ItemName);
 
     internal static RestApiClient ClientOf(LocalHttpServer server) => new(
-        Double<IUserContextService>.Of(new()
+        Stub<IUserContextService>.Of(new()
         {
             ["get_Context"] = _ => new UserContext { AgentTokenConfig = new AgentTokenConfig { AccessToken = "access", RefreshToken = "refresh" } }
         }),
-        Double<ICommonSettings>.Of(new() { ["get_ApiUrl"] = _ => server.BaseUrl }),
+        Stub<ICommonSettings>.Of(new() { ["get_ApiUrl"] = _ => server.BaseUrl }),
         Serilog.Core.Logger.None);
 
     [Fact]

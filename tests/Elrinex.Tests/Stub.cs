@@ -1,6 +1,6 @@
 using System.Reflection;
 
-namespace Elrinex.Tests.App;
+namespace Elrinex.Tests;
 
 /// <summary>Test double of an interface: records each call and answers with the handler set for a member
 /// name (property getters are "get_Name"), else with the return type's default (a completed task for tasks).</summary>
@@ -13,6 +13,13 @@ public class Stub<T> : DispatchProxy where T : class
     {
         var proxy = DispatchProxy.Create<T, Stub<T>>();
         return (proxy, (Stub<T>)(object)proxy);
+    }
+
+    public static T Of(Dictionary<string, Func<object?[], object?>> members)
+    {
+        var (proxy, stub) = Create();
+        foreach (var (name, answer) in members) stub.On[name] = answer;
+        return proxy;
     }
 
     protected override object? Invoke(MethodInfo? method, object?[]? args)
