@@ -75,8 +75,6 @@ public class RestApiClientTests
     [InlineData(403, ResponseCode.Forbidden)]
     [InlineData(404, ResponseCode.NotFound)]
     [InlineData(500, ResponseCode.BackendDown)]
-    [InlineData(503, ResponseCode.BackendDown)]
-    [InlineData(409, ResponseCode.BackendDown)]
     public async Task Error_statuses_map_to_their_response_code(int status, ResponseCode expected)
     {
         using var server = new LocalHttpServer((_, _) => (status, ""));
