@@ -26,7 +26,5 @@ public class ProcessWrapper : IProcessWrapper
 
     public bool Start() => _process.Start();
 
-    public bool WaitForExit(int milliseconds) => _process.WaitForExit(milliseconds);
-
     public bool WaitForExit(TimeSpan timeout) => _process.WaitForExit(timeout);
 }
