@@ -1,5 +1,4 @@
 using Elrinex.Desktop.Common.Exceptions;
-using Elrinex.Desktop.Common.Models.Compatibility.Helper;
 using Elrinex.Desktop.Common.Models.Compatibility.Reports;
 using Serilog;
 namespace Elrinex.Desktop.Common.Models.Compatibility.Checkers;
@@ -28,37 +27,11 @@ public class ClockSpeedChecker : ICompatibilityChecker
         };
         try
         {
-            var manufacturers = checklist.CpuBenchmarks?.Select(b => b.Compatible.Manufacturer).Distinct().ToList();
-            if (manufacturers != null)
+            // the benchmark is matched as for the CPU's cores
+            var matchingBenchmark = CpuCoresChecker.FindMatchingBenchmark(checklist, currentCpu, _logger);
+            if (matchingBenchmark != null && matchingBenchmark.Compatible.MinCpuClockSpeedInMHz <= currentCpu.ClockSpeed)
             {
-                var matchingManufacturers = StringMatcher.GetOrderedMatches(currentCpu.Manufacturer, manufacturers);
-
-                if (matchingManufacturers.Any())
-                {
-                    var bestManufacturer = matchingManufacturers.First().Original;
-
-                    var matchingBenchmark = checklist.CpuBenchmarks?
-                        .Select(b => new
-                        {
-                            Benchmark = b,
-                            ClassificationMatches = StringMatcher.GetOrderedMatches(currentCpu.FullName, b.Compatible.CpuClassifications)
-                        })
-                        .Where(b =>
-                            string.Equals(b.Benchmark.Compatible.Manufacturer, bestManufacturer, StringComparison.OrdinalIgnoreCase) &&
-                            b.ClassificationMatches.Any()
-                        )
-                        .OrderByDescending(b => b.ClassificationMatches.First().Score)
-                        .FirstOrDefault();
-
-                    if (matchingBenchmark != null && matchingBenchmark.Benchmark.Compatible.MinCpuClockSpeedInMHz <= currentCpu.ClockSpeed)
-                    {
-                        report.CompatibilityState = CompatibilityState.Compatible;
-                    }
-                }
-                else
-                {
-                    _logger.Information("No compatible manufacturer found for the current CPU name.");
-                }
+                report.CompatibilityState = CompatibilityState.Compatible;
             }
         }
         catch (Exception e)

@@ -1,4 +1,5 @@
 using Elrinex.Desktop.Common.Exceptions;
+using Elrinex.Desktop.Common.Models.Compatibility.Benchmarks;
 using Elrinex.Desktop.Common.Models.Compatibility.Helper;
 using Elrinex.Desktop.Common.Models.Compatibility.Reports;
 using Serilog;
@@ -28,37 +29,10 @@ public class CpuCoresChecker : ICompatibilityChecker
         };
         try
         {
-            var manufacturers = checklist.CpuBenchmarks?.Select(b => b.Compatible.Manufacturer).Distinct().ToList();
-            if (manufacturers != null)
+            var matchingBenchmark = FindMatchingBenchmark(checklist, currentCpu, _logger);
+            if (matchingBenchmark != null && matchingBenchmark.Compatible.MinimumPhysicalCores <= currentCpu.PhysicalCores)
             {
-                var matchingManufacturers = StringMatcher.GetOrderedMatches(currentCpu.Manufacturer, manufacturers);
-
-                if (matchingManufacturers.Any())
-                {
-                    var bestManufacturer = matchingManufacturers.First().Original;
-
-                    var matchingBenchmark = checklist.CpuBenchmarks?
-                        .Select(b => new
-                        {
-                            Benchmark = b,
-                            ClassificationMatches = StringMatcher.GetOrderedMatches(currentCpu.FullName, b.Compatible.CpuClassifications)
-                        })
-                        .Where(b =>
-                            string.Equals(b.Benchmark.Compatible.Manufacturer, bestManufacturer, StringComparison.OrdinalIgnoreCase) &&
-                            b.ClassificationMatches.Any()
-                        )
-                        .OrderByDescending(b => b.ClassificationMatches.First().Score)
-                        .FirstOrDefault();
-
-                    if (matchingBenchmark != null && matchingBenchmark.Benchmark.Compatible.MinimumPhysicalCores <= currentCpu.PhysicalCores)
-                    {
-                        report.CompatibilityState = CompatibilityState.Compatible;
-                    }
-                }
-                else
-                {
-                    _logger.Information("No compatible manufacturer found for the current CPU name.");
-                }
+                report.CompatibilityState = CompatibilityState.Compatible;
             }
         }
         catch (Exception e)
@@ -68,5 +42,38 @@ public class CpuCoresChecker : ICompatibilityChecker
         }
 
         return report;
+    }
+    /// <summary>
+    /// The benchmark of the CPU's manufacturer whose classification best matches the CPU's name, or null.
+    /// </summary>
+    internal static CpuBenchmark? FindMatchingBenchmark(CompatibilityChecklist checklist, CompatibilityCpuInfo currentCpu, ILogger logger)
+    {
+        var manufacturers = checklist.CpuBenchmarks?.Select(b => b.Compatible.Manufacturer).Distinct().ToList();
+        if (manufacturers == null)
+        {
+            return null;
+        }
+
+        var matchingManufacturers = StringMatcher.GetOrderedMatches(currentCpu.Manufacturer, manufacturers);
+        if (!matchingManufacturers.Any())
+        {
+            logger.Information("No compatible manufacturer found for the current CPU name.");
+            return null;
+        }
+
+        var bestManufacturer = matchingManufacturers.First().Original;
+
+        return checklist.CpuBenchmarks?
+            .Select(b => new
+            {
+                Benchmark = b,
+                ClassificationMatches = StringMatcher.GetOrderedMatches(currentCpu.FullName, b.Compatible.CpuClassifications)
+            })
+            .Where(b =>
+                string.Equals(b.Benchmark.Compatible.Manufacturer, bestManufacturer, StringComparison.OrdinalIgnoreCase) &&
+                b.ClassificationMatches.Any()
+            )
+            .OrderByDescending(b => b.ClassificationMatches.First().Score)
+            .FirstOrDefault()?.Benchmark;
     }
 }
