@@ -96,7 +96,8 @@ public class ThreadingTests
         await Task.Delay(300);
 
         var run = Assert.Single(runs);
-        Assert.True(run >= lastCall + delay, $"ran at {run}, last call at {lastCall}");
+        // a timer may fire a millisecond or so early; a run timed from the first call would come 80 ms earlier still
+        Assert.True(run >= lastCall + delay - TimeSpan.FromMilliseconds(20), $"ran at {run}, last call at {lastCall}");
     }
 
     private static async Task WaitUntil(Func<bool> condition)
