@@ -12,5 +12,14 @@ public enum NegativeFeedbackType
     Other,
 
     [Description("I am a native language speaker")]
-    NativeLanguageSpeaker
+    NativeLanguageSpeaker,
+
+    [Description("Background noise is not removed")]
+    BackgroundNoiseNotRemoved,
+
+    [Description("My voice sounds distorted")]
+    VoiceSoundsDistorted,
+
+    [Description("My voice is delayed")]
+    VoiceDelayed
 }

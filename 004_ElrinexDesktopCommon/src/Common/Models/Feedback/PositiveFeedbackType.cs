@@ -8,5 +8,14 @@ namespace Elrinex.Desktop.Common.Models.Feedback;
 public enum PositiveFeedbackType
 {
     [Description("Other")]
-    Other
+    Other,
+
+    [Description("Background noise is removed")]
+    BackgroundNoiseRemoved,
+
+    [Description("My voice sounds clear")]
+    VoiceSoundsClear,
+
+    [Description("Easy to use")]
+    EasyToUse
 }
