@@ -80,7 +80,10 @@ public class UpdateRunner
 
     private async Task StopServiceAsync(string installerPath)
     {
-        await WindowsServiceHelper.StopService(UpdateSettings.ServiceName, _logger);
+        await WindowsServiceHelper.StopService(
+            installerPath.Contains("AccentTranslator", StringComparison.InvariantCultureIgnoreCase)
+            ? "Elrinex.AccentTranslatorService" : "Elrinex.NoiseCancellationService", 
+            _logger);
     }
 
     private static string GetInstallerLog()

@@ -7,7 +7,6 @@ public class UpdateSettings : IUpdateSettings
     public static readonly string ToastNotifierAppId = "Elrinex update monitor";
     public static readonly double ToastNotificationExpirationTimeMin = 2;
     public static readonly string ProductType = "NC";
-    public static readonly string ServiceName = "ElrinexDesktopService"; // the name the service registers (Elrinex.Desktop.Service Program.cs)
 
     public static readonly string RegElrinexSubkey = @"SOFTWARE\Elrinex.ai\Elrinex Noise Cancellation";
     public static readonly string RegAppExecPathValueName = "AppExecPath";

@@ -184,7 +184,7 @@ public class PerformUpdateCommand : Command
 
     private async Task StarServiceAsync(string installerPath)
     {
-        await WindowsServiceHelper.StartService(UpdateSettings.ServiceName, _logger);
+        await WindowsServiceHelper.StartService(installerPath.Contains("AccentTranslator", StringComparison.InvariantCultureIgnoreCase) ? "Elrinex.AccentTranslatorService" : "Elrinex.NoiseCancellationService", _logger);
     }
 
     /// <summary>

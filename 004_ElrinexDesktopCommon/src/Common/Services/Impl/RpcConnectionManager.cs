@@ -124,7 +124,15 @@ namespace Elrinex.Desktop.Common.Services.Impl
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                await SendToServerAsync("keepalive");
+                try
+                {
+                    await SendToServerAsync("keepalive");
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warning("RpcConnectionManager::InternalKeepClientConnectedAsync keep-alive failed. Will retry. ex: " + ex.Message);
+                }
+
                 await Task.Delay(_reconnectTimeSpan, cancellationToken).ConfigureAwait(false);
             }
         }
