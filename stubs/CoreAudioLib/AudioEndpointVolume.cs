@@ -73,14 +73,6 @@ public class AudioEndpointVolume : IDisposable
         }
     }
 
-    public void UnregisterControlChangeNotify(AudioEndpointVolumeCallback callback)
-    {
-        lock (_sync)
-        {
-            _callbacks.Remove(callback);
-        }
-    }
-
     public void Dispose()
     {
         lock (_sync)

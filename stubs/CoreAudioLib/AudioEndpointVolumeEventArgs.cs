@@ -5,8 +5,5 @@ public class AudioEndpointVolumeEventArgs : EventArgs
 {
     public AudioEndpointVolumeEventArgs(AudioVolumeNotificationData notificationData)
     {
-        NotificationData = notificationData;
     }
-
-    public AudioVolumeNotificationData NotificationData { get; }
 }

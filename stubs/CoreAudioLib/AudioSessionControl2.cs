@@ -5,7 +5,7 @@ using CoreAudioLib.Enums;
 
 namespace CoreAudioLib;
 
-public class AudioSessionControl2 : IDisposable
+public class AudioSessionControl2
 {
     internal AudioSessionControl2(int processId, bool isSystemSoundSession, string displayName,
         string sessionInstanceIdentifier, AudioSessionState state)
@@ -31,12 +31,4 @@ public class AudioSessionControl2 : IDisposable
     public string SessionInstanceIdentifier { get; }
 
     public AudioSessionState State { get; }
-
-    public void Dispose()
-    {
-        // Unregistering the session events drops every subscriber.
-        StateChanged = null;
-        SessionDisconnected = null;
-        GC.SuppressFinalize(this);
-    }
 }

@@ -4,8 +4,6 @@ namespace CoreAudioLib;
 
 public class AudioSessionManager2 : IDisposable
 {
-    private AudioSessionNotification? _sessionNotification;
-
     private AudioSessionManager2()
     {
     }
@@ -16,15 +14,13 @@ public class AudioSessionManager2 : IDisposable
 
     public AudioSessionEnumerator GetSessionEnumerator() => new([]);
 
-    /// <summary>Registers the client through which new sessions are reported as <see cref="SessionCreated"/>.</summary>
+    /// <summary>Core Audio reports new sessions through the client as <see cref="SessionCreated"/>; the stand-in has none to report.</summary>
     public void RegisterSessionNotification(AudioSessionNotification sessionNotification)
     {
-        _sessionNotification = sessionNotification;
     }
 
     public void Dispose()
     {
-        _sessionNotification = null;
         SessionCreated = null;
         GC.SuppressFinalize(this);
     }

@@ -28,11 +28,6 @@ public class PipeClientWithCallback<TRequesting, THandling> : IDisposable
         _messenger = new PipeMessenger(_pipeStream, _serializer, typeof(THandling), () => _handlerFactory());
     }
 
-    public Task InvokeAsync(Expression<Func<TRequesting, Task>> expression, CancellationToken cancellationToken = default)
-    {
-        return GetMessenger().InvokeAsync(expression, null, cancellationToken);
-    }
-
     public async Task<TResult> InvokeAsync<TResult>(Expression<Func<TRequesting, Task<TResult>>> expression, CancellationToken cancellationToken = default)
     {
         return (TResult)(await GetMessenger().InvokeAsync(expression, typeof(TResult), cancellationToken).ConfigureAwait(false))!;

@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.telerik.com/2008/xaml/presentation", "Telerik.Windows.Controls")]
-[assembly: XmlnsPrefix("http://schemas.telerik.com/2008/xaml/presentation", "telerik")]
 
 namespace Telerik.Windows.Controls;
 

@@ -9,8 +9,5 @@ public class CorruptedModelException : Exception
 {
     public CorruptedModelException(VoiceInfo voice) : base($"Model file `{voice.FileName}` of voice `{voice.ModelKey}` is corrupted")
     {
-        Voice = voice;
     }
-
-    public VoiceInfo Voice { get; }
 }

@@ -7,11 +7,5 @@ public class ElrinexProtocolNotFoundException : Exception
 {
     public ElrinexProtocolNotFoundException(string message, string protocol) : base(message)
     {
-        Protocol = protocol;
     }
-
-    /// <summary>
-    /// The missing callback scheme.
-    /// </summary>
-    public string Protocol { get; }
 }

@@ -9,9 +9,6 @@ public class LoadModelException : Exception
     /// <param name="source">The component that loaded it.</param>
     public LoadModelException(string path, string source) : base($"Failed to load model `{path}`")
     {
-        Path = path;
         Source = source;
     }
-
-    public string Path { get; }
 }

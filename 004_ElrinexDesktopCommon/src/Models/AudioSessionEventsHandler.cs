@@ -85,13 +85,13 @@ public class AudioSessionEventsHandler
             State = state;
         }
 
-        _logger.Information($"AudioSessionEventsHandler {ProcessName} ({SessionId}) state changed to {state}");
+        _logger.Information($"AudioSessionEventsHandler.OnStateChanged() {ProcessName} ({SessionId}) state changed to {state}");
         AudioSessionChanged?.Invoke(this, state);
     }
 
     private void OnSessionDisconnected(object? sender, AudioSessionDisconnectReason disconnectReason)
     {
-        _logger.Information($"AudioSessionEventsHandler {ProcessName} ({SessionId}) disconnected: {disconnectReason}");
+        _logger.Information($"AudioSessionEventsHandler.OnSessionDisconnected() {ProcessName} ({SessionId}) disconnected: {disconnectReason}");
         AudioSessionDisconnected?.Invoke(this, disconnectReason);
     }
 }

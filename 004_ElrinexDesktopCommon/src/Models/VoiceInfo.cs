@@ -15,8 +15,6 @@ public class VoiceInfo
 
     public string Version { get; set; } = string.Empty;
 
-    public string VersionString => $"(ver {Version})";
-
     public bool IsDefault { get; set; }
 
     public uint InputSampleRate { get; set; }

@@ -8,8 +8,8 @@ namespace Elrinex.Desktop.Common.Services
     public interface IAudioDeviceService
     {
         bool IsElrinexMinimized { get; set; }
-        AudioDeviceInfo SelectedInputDevice { get; set; }
-        AudioDeviceInfo SelectedOutputDevice { get; set; }
+        AudioDeviceInfo SelectedInputDevice { get; }
+        AudioDeviceInfo SelectedOutputDevice { get; }
 
         void ConfigureElrinexSpeakerForVolNotification();
         void StartInputLevelTimer();
@@ -22,7 +22,5 @@ namespace Elrinex.Desktop.Common.Services
         bool IsElrinexMicrophoneMuted();
         bool IsElrinexSpeakerMuted();
         bool IsSelectedInputDeviceMuted();
-        void RefreshInputDevices();
-        void RefreshOutputDevices();
     }
 }

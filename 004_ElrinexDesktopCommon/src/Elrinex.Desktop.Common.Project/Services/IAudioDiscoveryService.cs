@@ -16,8 +16,6 @@ namespace Elrinex.Desktop.Common.Services
         MMDevice GetMMDeviceByDeviceId(DataFlow dataFlow, string deviceId);
         IEnumerable<AudioDeviceInfo> GetAudioDevices(DataFlow dataFlow, bool excludeVadDevice);
         IEnumerable<MMDevice> GetUsbInputDevices();
-        AudioDeviceInfo? GetElrinexOutputDevice();
-        AudioDeviceInfo? GetElrinexInputDevice();
         AudioDeviceInfo? GetDefaultInputDevice(Role role);
         AudioDeviceInfo? GetDefaultOutputDevice();
         void IsElrinexSpeakerDefaultOutputDevice(out bool isDefaultCommunication, out bool isDefaultMultiMedia);

@@ -5,14 +5,13 @@ namespace Elrinex.Desktop.Common.Services
     /// </summary>
     public interface IAudioPipelineService
     {
-        bool IsAudioPipelineRunning { get; set; }
+        bool IsAudioPipelineRunning { get; }
         bool IsLatencyMonitoringEnabled { get; set; }
         bool IsSynthesisEnabled { get; set; }
         bool IsIncomingSynthesisAbilityEnabled { get; set; }
         bool IsIncomingSynthesisEnabled { get; set; }
 
         void Restart();
-        void Start();
         void Stop();
     }
 }

@@ -26,10 +26,6 @@ namespace Elrinex.Desktop.Common.Services
         AudioDeviceInfo OutputDevicePrimary { get; set; }
         AudioDeviceInfo OutputDeviceSecondary { get; set; }
 
-        bool IsSynthesisAuthorized { get; set; }
-        bool IsFeedbackSubmissionAuthorized { get; set; }
-        bool IsAutoUpdateEnabled { get; }
-
         VoiceProcessingSpecializationDisplay SpecializationToFilenameDisplay(VoiceProcessingSpecialization specialization);
 
         bool DebugMode { get; set; }

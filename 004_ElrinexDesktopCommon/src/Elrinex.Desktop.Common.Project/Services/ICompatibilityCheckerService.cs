@@ -6,8 +6,6 @@ namespace Elrinex.Desktop.Common.Services
 {
     public interface ICompatibilityCheckerService
     {
-        ICollection<Type> AvailableCheckers { get; }
-
         ICollection<ICompatibilityReport> PerformCompatibilityCheck(CompatibilityChecklist checklist, CompatibilityCpuInfo currentCpu, IEnumerable<Type> selectedCheckers = null);
 
         ICompatibilityReport PerformSingularCompatibilityCheck(CompatibilityChecklist checklist, Type checkerType, string value);

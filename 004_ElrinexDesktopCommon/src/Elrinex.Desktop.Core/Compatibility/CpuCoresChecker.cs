@@ -43,6 +43,7 @@ public class CpuCoresChecker : ICompatibilityChecker
 
         return report;
     }
+
     /// <summary>
     /// The benchmark of the CPU's manufacturer whose classification best matches the CPU's name, or null.
     /// </summary>

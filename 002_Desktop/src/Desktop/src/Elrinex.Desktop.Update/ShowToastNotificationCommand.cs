@@ -29,7 +29,10 @@ public class ShowToastNotificationCommand : Command
         var t = new System.Threading.Thread(() =>
         {
             var toastWindow = new ToastWindow();
-            if (!string.IsNullOrEmpty(text)) toastWindow.ToastWindow__Message.Text = text;
+            if (!string.IsNullOrEmpty(text))
+            {
+                toastWindow.ToastWindow__Message.Text = text;
+            }
             toastWindow.Closed += (s, e) =>
                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Background);
             toastWindow.Show();

@@ -5,11 +5,18 @@ using System.Text.Json.Serialization;
 namespace Elrinex.Desktop.Common.Helpers
 {
     /// <summary>
-    /// Reads a backend enum value by name, case-insensitively; a missing, empty or unknown name is <paramref name="fallback"/>.
+    /// Reads a backend enum value by name, case-insensitively; a missing, empty or unknown name is the fallback it is given.
     /// Writes the name.
     /// </summary>
-    public abstract class EnumNameConverter<TEnum>(TEnum fallback) : JsonConverter<TEnum> where TEnum : struct, Enum
+    public abstract class EnumNameConverter<TEnum> : JsonConverter<TEnum> where TEnum : struct, Enum
     {
+        private readonly TEnum _fallback;
+
+        protected EnumNameConverter(TEnum fallback)
+        {
+            _fallback = fallback;
+        }
+
         public override TEnum Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
             if (reader.TokenType == JsonTokenType.String)
@@ -21,7 +28,7 @@ namespace Elrinex.Desktop.Common.Helpers
                 }
             }
 
-            return fallback;
+            return _fallback;
         }
 
         public override void Write(Utf8JsonWriter writer, TEnum value, JsonSerializerOptions options)

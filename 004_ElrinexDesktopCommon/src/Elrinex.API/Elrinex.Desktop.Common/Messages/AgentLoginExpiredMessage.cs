@@ -13,11 +13,11 @@ public enum ExpiryReason
     Unknown,
     Password,
     Subscription,
-    Disabled, // agent disabled (heartbeat)
-    SessionExpired, // backend asks for re-authentication (heartbeat)
-    TimeOut, // backend unreachable for too long (heartbeat)
-    TokenUnavailable, // synthesis requested without an authorized agent
-    UserDisabled, // backend answered Forbidden for a disabled agent
-    UserNotFound, // backend answered NotFound for a disabled agent
+    Disabled,
+    SessionExpired,
+    TimeOut,
+    TokenUnavailable,
+    UserDisabled,
+    UserNotFound,
     LoggedInOnOtherMachine
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using Elrinex.Desktop.Common.Models.Compatibility;
 using Elrinex.Desktop.Common.Models.Compatibility.Checkers;
@@ -10,9 +9,6 @@ namespace Elrinex.Desktop.Common.Services.Impl;
 public class CompatibilityCheckerService: ICompatibilityCheckerService
 {
     private readonly Dictionary<Type, Func<ICompatibilityChecker>> _testFactories;
-    private readonly Collection<Type> _availableCheckers;
-
-    public ICollection<Type> AvailableCheckers => _availableCheckers;
     
     public CompatibilityCheckerService(
         Func<HeadsetChecker> headsetTestFactory,
@@ -39,14 +35,12 @@ public class CompatibilityCheckerService: ICompatibilityCheckerService
             { typeof(AudioProcessingAppChecker), audioProcessingAppTestFactory },
             { typeof(AudioSessionsAppChecker), audioSessionAppTestFactory }
         };
-        _availableCheckers = new Collection<Type>(_testFactories.Keys.ToList());
     }
 
     // The app hands over one instance of each checker (App.xaml.cs); each instance then stands as its own factory.
     public CompatibilityCheckerService(IEnumerable<ICompatibilityChecker> checkers)
     {
         _testFactories = checkers.ToDictionary(c => c.GetType(), c => (Func<ICompatibilityChecker>)(() => c));
-        _availableCheckers = new Collection<Type>(_testFactories.Keys.ToList());
     }
 
     public ICollection<ICompatibilityReport> PerformCompatibilityCheck(
