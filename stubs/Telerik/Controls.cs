@@ -72,6 +72,8 @@ public class RadDropDownButton : RadButton
     {
         _popup = new Popup { PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false };
         _popup.Closed += (_, _) => IsOpen = false;
+        // the drop-down content takes the button's DataContext, as in Telerik where it sits in the button's logical tree
+        _popup.SetBinding(DataContextProperty, new System.Windows.Data.Binding(nameof(DataContext)) { Source = this });
     }
 
     public object? DropDownContent
@@ -116,15 +118,44 @@ public class RadNavigationView : ItemsControl
     }
 }
 
-public class RadWindow : Window
+// Telerik's RadWindow is not a WPF Window: it keeps its settings and shows them in a WPF window made for each
+// ShowDialog, whose owner (the given one, else the application's main window) is applied only then.
+public class RadWindow
 {
-    public object? Header
-    {
-        get => Title;
-        set => Title = value?.ToString();
-    }
+    public object? Header { get; set; }
 
     public bool CanMove { get; set; } = true;
+
+    public double Height { get; set; } = double.NaN;
+
+    public double Width { get; set; } = double.NaN;
+
+    public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
+
+    public ResizeMode ResizeMode { get; set; } = ResizeMode.CanResize;
+
+    public WindowStartupLocation WindowStartupLocation { get; set; }
+
+    public Window? Owner { get; set; }
+
+    public object? Content { get; set; }
+
+    public void ShowDialog()
+    {
+        var owner = Owner ?? Application.Current.MainWindow;
+        var window = new Window
+        {
+            Title = Header?.ToString(),
+            Height = Height,
+            Width = Width,
+            HorizontalAlignment = HorizontalAlignment,
+            ResizeMode = ResizeMode,
+            WindowStartupLocation = WindowStartupLocation,
+            Owner = owner,
+            Content = Content
+        };
+        window.ShowDialog();
+    }
 
     public static void Alert(DialogParameters parameters)
     {

@@ -150,7 +150,8 @@ public partial class MainWindow : Window
     {
         if (((ScrollViewer)sender).FindName("MainWindow__PaneToggleCloseButton") is Telerik.Windows.Controls.RadToggleButton toggleButton)
         {
-            toggleButton.IsChecked = false;
+            // closed once the press is handled, so a collapsed list doesn't stop the clicked item selecting its page
+            Dispatcher.InvokeAsync(() => toggleButton.IsChecked = false);
         }
     }
 
@@ -254,6 +255,6 @@ public partial class MainWindow : Window
 
     private void PART_ListBox_StackPanel_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
-        MainWindow__NavigationView.IsPaneOpen = false;
+        Dispatcher.InvokeAsync(() => MainWindow__NavigationView.IsPaneOpen = false);
     }
 }

@@ -318,7 +318,7 @@ namespace Elrinex.Desktop.App.ViewModels
                 if (SetProperty(ref _selectedNavigationItem, value))
                 {
                     _performanceCounterService.IsHelpPageVisible =
-                    value.DisplayName.Equals("Help", StringComparison.OrdinalIgnoreCase);
+                    value.DisplayName.Equals("Help", StringComparison.OrdinalIgnoreCase) || value.DisplayName.Equals("Debug", StringComparison.OrdinalIgnoreCase);
 
                     if (value.DisplayName.Equals("Feedback", StringComparison.OrdinalIgnoreCase))
                     {
@@ -542,6 +542,7 @@ namespace Elrinex.Desktop.App.ViewModels
                 || message.SynthesisContext == SynthesisContext.NoSynthesisToggled)
             {
                 _isSynthesisStateInitialized = true;
+                OnPropertyChanged(nameof(IsSynthesisEnabled)); // the footer toggle shows the kept state again (e.g. after a cancel)
                 return;
             }
 
