@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CommunityToolkit.Mvvm.Messaging;
 using Elrinex.Desktop.App.Messages;
 using Elrinex.Desktop.App.Services;
@@ -5,10 +6,12 @@ using Elrinex.Desktop.App.Services.Impl;
 using Elrinex.Desktop.App.ViewModels;
 using Elrinex.Desktop.Common.Messages;
 using Elrinex.Desktop.Common.Models.Agent;
+using Elrinex.Desktop.Common.Models.Feedback;
 using Elrinex.Desktop.Common.Models.NpsSurvey;
 using Elrinex.Desktop.Common.Models.Telemetry.Events;
 using Elrinex.Desktop.Common.Services;
 using Elrinex.Desktop.Common.Services.Impl;
+using Elrinex.Tests.Common;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -29,7 +32,7 @@ public class AppTests
     };
 
     /// <summary>Runs the survey manager against a local backend until it decides whether to show the survey.</summary>
-    private static async Task<(NpsSurveyDetailsDto? Shown, bool Cancelled, LocalHttpServer Server)> ProcessSurveyAsync(NpsSurveyConfig config)
+    private static async Task<(NpsSurveyDetailsDto? Shown, bool Cancelled, LocalHttpServer Server, NpsSurveyManagerService Manager)> ProcessSurveyAsync(NpsSurveyConfig config)
     {
         var survey = $$"""
             {"surveyId":7,"title":"NPS","startDate":"{{DateTimeOffset.UtcNow.AddDays(-1):O}}","endDate":"{{DateTimeOffset.UtcNow.AddDays(1):O}}",
@@ -39,9 +42,9 @@ public class AppTests
                {"contentId":22,"contentText":"Could be easier","contentType":"Neutral","displayOrder":2},
                {"contentId":23,"contentText":"Clear calls","contentType":"HighRating","displayOrder":3}]}]}
             """;
-        var server = new LocalHttpServer((request, _) => request.Url!.AbsolutePath == "/api/Survey/7" ? (200, survey) : (404, "{}"));
-        var (settings, settingsStub) = Stub<ICommonSettings>.Create();
-        settingsStub.On["get_ApiUrl"] = _ => server.BaseUrl;
+        var server = new LocalHttpServer((request, _) => request.Url!.AbsolutePath == "/api/Survey/7" ? (200, survey)
+            : request.Url.AbsolutePath.StartsWith("/agent/") ? (200, "") : (404, "{}"));
+        var backend = new AgentApiTests.Backend(server);
         var decided = new TaskCompletionSource();
         var logger = new LoggerConfiguration().MinimumLevel.Verbose()
             .WriteTo.Sink(new LogSink(m => { if (m.Contains("CanShowSurvey: ") && !m.Contains("Survey can be shown")) decided.TrySetResult(); }))
@@ -51,18 +54,18 @@ public class AppTests
         var cancelled = false;
         messenger.Register<NpsSurveyDetailsUiMessage>(new object(), (_, m) => { shown = m.NpsSurveyDetailsDto; decided.TrySetResult(); });
         messenger.Register<NpsSurveyDetailsUiCancelMessage>(new object(), (_, _) => { cancelled = true; decided.TrySetResult(); });
-        var manager = new NpsSurveyManagerService(new DateTimeService(), messenger, new NullDispatcher(), null, logger,
-            null, settings, null, new RestApiClient(null, settings, logger));
+        var manager = new NpsSurveyManagerService(new DateTimeService(), messenger, new NullDispatcher(), backend.ContextService, logger,
+            Stub<IMachineInfoService>.Of(new() { ["get_AppVersion"] = _ => "1.2.3" }), Stub<ICommonSettings>.Create().Object, backend.Agent, backend.Api);
 
         manager.Receive(new AppConfigChangedMessage(new AppConfig { NpsSurveyConfig = config }));
         await decided.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        return (shown, cancelled, server);
+        return (shown, cancelled, server, manager);
     }
 
     [Fact]
     public async Task NpsSurvey_is_fetched_and_shown_with_its_reasons_grouped_by_rating()
     {
-        var (shown, _, server) = await ProcessSurveyAsync(SurveyConfig());
+        var (shown, _, server, _) = await ProcessSurveyAsync(SurveyConfig());
         using var _ = server;
 
         Assert.NotNull(shown);
@@ -78,12 +81,35 @@ public class AppTests
     [InlineData(false, 3, 1)] // skipped as often as allowed: fetched, never shown
     public async Task NpsSurvey_is_not_shown_once_submitted_or_skipped_too_often(bool isSubmitted, int timesSkipped, int requests)
     {
-        var (shown, cancelled, server) = await ProcessSurveyAsync(SurveyConfig(isSubmitted, timesSkipped));
+        var (shown, cancelled, server, _) = await ProcessSurveyAsync(SurveyConfig(isSubmitted, timesSkipped));
         using var _ = server;
 
         Assert.Null(shown);
         Assert.Equal(isSubmitted, cancelled);
         Assert.Equal(requests, server.Requests.Count);
+    }
+
+    [Fact]
+    public async Task NpsSurvey_answer_and_skip_reach_their_endpoints_with_their_bodies()
+    {
+        var (_, _, server, manager) = await ProcessSurveyAsync(SurveyConfig());
+        using var _ = server;
+
+        Assert.True(await manager.SubmitSurveyAsync(new NpsSurveySubmitDto
+        {
+            SurveyId = 7, Questions = { new NpsSurveySubmitQuestionDto { SurveyContentId = 11, Response = "9", FeedbackReasons = { 23 } } }
+        }));
+        Assert.True(await manager.SkipSurveyAsync());
+
+        Assert.Equal(["/agent/submit/5?api-version=1.0", "/agent/skip?api-version=1.0"], server.Requests.Skip(1).Select(r => r.Path));
+        Assert.All(server.Requests.Skip(1), r => Assert.Equal("Bearer access", r.Headers["Authorization"]));
+        var answer = JsonDocument.Parse(server.Requests[1].Body).RootElement;
+        var question = answer.GetProperty("questions")[0];
+        Assert.Equal((7, 11, "9", 23, "1.2.3", "agent@example"), (answer.GetProperty("surveyId").GetInt32(), question.GetProperty("contentId").GetInt32(),
+            question.GetProperty("answerValue").GetString(), question.GetProperty("contents")[0].GetProperty("contentId").GetInt32(),
+            answer.GetProperty("metadata").GetProperty("appVersion").GetString(), answer.GetProperty("metadata").GetProperty("userId").GetString()));
+        var skip = JsonDocument.Parse(server.Requests[2].Body).RootElement;
+        Assert.Equal((7, 5, "agent@example"), (skip.GetProperty("surveyId").GetInt32(), skip.GetProperty("agentId").GetInt32(), skip.GetProperty("loginId").GetString()));
     }
 
     private static (AgentActivationService Service, Stub<IOfflineActivationTimerService> Timer, Stub<ICompatibilityService> Compatibility) ActivationService()
@@ -122,19 +148,40 @@ public class AppTests
         Assert.Equal(ActivationState.OnlineActivated, service.CurrentState);
     }
 
+    // The auto-launched choice looks for the other product's executable in HKLM (RegSettings, no seam), so only a launch
+    // by hand, which proceeds before that lookup and before the product preference is weighed, runs here.
     [Fact]
-    public void AppLaunch_by_hand_proceeds_even_when_the_other_product_is_preferred()
+    public void AppLaunch_by_hand_proceeds_without_weighing_the_product_preference()
     {
         var (settings, settingsStub) = Stub<ICommonSettings>.Create();
         settingsStub.On["get_ProductName"] = _ => "Elrinex Noise Cancellation";
         settingsStub.On["get_ProductType"] = _ => ProductType.NC;
-        settingsStub.On["get_AgentProductPreference"] = _ => ProductType.AT;
         var (dispatcher, dispatcherStub) = Stub<IDispatcher>.Create();
 
         var shouldShutdown = new AppLaunchManagerService(settings, null, dispatcher, Logger.None).Initialize(autoLaunch: false, isInstallerLaunch: false);
 
         Assert.False(shouldShutdown);
         Assert.Empty(dispatcherStub.Calls);
+        Assert.DoesNotContain(settingsStub.Calls, c => c.Name == "get_AgentProductPreference");
+    }
+
+    [Theory]
+    [InlineData(true, (short)0, PositiveFeedbackType.BackgroundNoiseRemoved, true)]
+    [InlineData(true, (short)0, PositiveFeedbackType.Other, false)]
+    [InlineData(true, (short)1, NegativeFeedbackType.Other, false)]
+    [InlineData(true, (short)-1, PositiveFeedbackType.EasyToUse, false)] // no sentiment chosen
+    [InlineData(false, (short)1, NegativeFeedbackType.VoiceDelayed, false)]
+    public void Feedback_is_submitted_only_by_an_activated_user_with_a_sentiment_and_a_reason_beside_Other(
+        bool activated, short sentiment, Enum reason, bool canSubmit)
+    {
+        var activation = Stub<IAgentActivationService>.Of(new() { ["get_IsAgentActivated"] = _ => activated });
+        var viewModel = new FeedbackPageViewModel(Logger.None, new StrongReferenceMessenger(), null!, Stub<ICommonSettings>.Create().Object, null,
+            activation, null!, new NullDispatcher(), new NullThreadDispatcher());
+
+        viewModel.SelectedSentiment = sentiment;
+        viewModel.SelectedFeedbackItem = new FeedbackItem(reason);
+
+        Assert.Equal(canSubmit, viewModel.SubmitFeedbackCommand.CanExecute(null));
     }
 
     [Fact]

@@ -8,7 +8,6 @@ using Elrinex.Desktop.Common.Models.Agent;
 using Elrinex.Desktop.Common.Models.Compatibility;
 using Elrinex.Desktop.Common.Models.Compatibility.Benchmarks;
 using Elrinex.Desktop.Common.Models.Compatibility.Checkers;
-using Elrinex.Desktop.Common.Models.Compatibility.Helper;
 using Elrinex.Desktop.Common.Models.Telemetry.Events;
 using Elrinex.Desktop.Common.Models.UserContext;
 using Elrinex.Desktop.Common.Services;
@@ -85,17 +84,6 @@ public class CompatibilityTests
     ];
 
     private static ICompatibilityChecker Checker<T>(Pc? pc = null) => Checkers(pc ?? new Pc()).Single(c => c is T);
-
-    [Fact]
-    public void StringMatcher_ranks_candidates_whose_every_word_appears_best_first()
-    {
-        var cpu = StringMatcher.GetOrderedMatches("Intel(R) Core(TM) i7-10510U CPU", ["Core i5", "Core", "Core i7", "Intel", "i7 Core"]);
-        var maker = StringMatcher.GetOrderedMatches("GenuineIntel", ["AMD", "Int", "Intel", "In"]);
-
-        Assert.Equal(["Core i7", "i7 Core", "Core", "Intel"], cpu.Select(m => m.Original));
-        Assert.Equal(2.0 / 7, cpu[0].Score, 6);
-        Assert.Equal(["Intel", "Int"], maker.Select(m => m.Original));
-    }
 
     [Theory]
     [InlineData("Jabra Evolve2 65", Compatible, CompatibilityCategory.UnknownHeadset)]

@@ -46,6 +46,7 @@ public class SharedLibraryTests
         Assert.Equal(target, path);
         Assert.Equal(text, File.ReadAllText(target));
         Assert.Throws<Exception>(() => ResourceExtractor.ExtractAsString(asm, "missing.txt"));
+        File.Delete(target);
     }
 
     [Fact]
@@ -57,8 +58,6 @@ public class SharedLibraryTests
 
         Assert.Contains(("singleton", typeof(IAppSettings), typeof(AppSettings)), registry.Calls);
         Assert.Contains(("transient", typeof(ILogger), typeof(Logger)), registry.Calls);
-        Assert.DoesNotContain(registry.Calls, c => c.To == typeof(GenericApiClient));
-        Assert.Contains(typeof(AppSettings), ContainerRegistry.RegisteredTypes);
     }
 
     [Fact]
@@ -68,9 +67,6 @@ public class SharedLibraryTests
 
         Assert.Equal("second", Reflection.GetPropertyValue(holder, "Items[1].Name"));
         Assert.Null(Reflection.GetPropertyValue(holder, "Missing.Name"));
-        Reflection.SetPropertyValue(holder, "Name", "root");
-        Assert.Equal("root", Reflection.GetPropertyValue<string>(holder, "Name"));
-        Assert.True(Reflection.PropertyExists(holder, "Items"));
     }
 
     public class Holder

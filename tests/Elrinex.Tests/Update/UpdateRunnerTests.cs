@@ -25,5 +25,6 @@ public class UpdateRunnerTests
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => _runner.Execute(unsigned, runByScheduler: false));
 
         Assert.Contains("signature", error.Message);
+        File.Delete(unsigned);
     }
 }
