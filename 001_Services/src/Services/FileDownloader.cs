@@ -76,6 +76,11 @@ internal class FileDownloader
             catch (Exception e)
             {
                 _logger.Error($"DownloadFileTaskAsync failed in attempt {_retryCount+1} with {e.Message}");
+                if (_retryCount == 1)
+                {
+                    // the last attempt: report the failure as the attempts' completion does
+                    DownloadFileCompleted?.Invoke(this, new AsyncCompletedEventArgs(e, cancellationToken.IsCancellationRequested, null));
+                }
             }
 
             _retryCount -= 1;

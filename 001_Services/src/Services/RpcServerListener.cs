@@ -22,6 +22,7 @@ public class RpcServerListener: IRpcServerListener
 
     public async Task<IRpcServerConnection> AcceptConnection(CancellationToken cancellationToken)
     {
+        PipeServerWithCallback<IRpcCallbackApi, IRpcApi>? server = null;
         try
         {
             _logger.Information($"RpcServerListener.AcceptConnection() PipeName:\\\\.\\pipe\\ElrinexDesktopService-NC");
@@ -45,7 +46,7 @@ public class RpcServerListener: IRpcServerListener
                 pipeSecurity);
 
             var serverConnection = _rpcServerConnectionFactory.Create();
-            var server = new PipeServerWithCallback<IRpcCallbackApi, IRpcApi>(new NetJsonPipeSerializer(), serverStream,
+            server = new PipeServerWithCallback<IRpcCallbackApi, IRpcApi>(new NetJsonPipeSerializer(), serverStream,
                 () => serverConnection);
             await server.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
             serverConnection.SetPipeServer(server);
@@ -55,6 +56,7 @@ public class RpcServerListener: IRpcServerListener
         catch (Exception e)
         {
             _logger.Error(e, "Failure setting up RPC: " + e.Message);
+            server?.Dispose(); // no client took this pipe: close it and its stream
             throw;
         }
     }

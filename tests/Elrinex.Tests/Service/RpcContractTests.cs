@@ -88,15 +88,21 @@ public class RpcContractTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_download_from_outside_the_update_domain_is_refused()
+    public async Task A_download_from_outside_the_update_domain_is_refused_and_a_failed_one_does_not_stay_downloading()
     {
         using var server = new LocalHttpServer((_, _) => (200, "installer"));
 
         await _client.StartDownloadAsync(new DownloadParams { Version = "2.0.0", DownloadUrl = server.BaseUrl + "Elrinex.msi", WithinScheduledPeriod = true });
 
-        // an accepted download would be Downloading into a fresh downloads folder by now
+        // an accepted download would have made a fresh downloads folder by now
         Assert.Equal(ServiceState.None, await _client.GetServiceStateAsync());
         Assert.False(Directory.Exists(Path.Combine(_dataDir, "downloads")));
+
+        var failed = NextAppMessage<UpdateDownloadCompleteMessage>();
+        await _client.StartDownloadAsync(new DownloadParams { Version = "2.0.0", DownloadUrl = "https://updates.elrinex.example/Elrinex.msi", WithinScheduledPeriod = true });
+
+        Assert.NotEmpty((await failed).ErrorMessage);
+        Assert.Equal(ServiceState.None, await _client.GetServiceStateAsync());
     }
 
     [Fact]

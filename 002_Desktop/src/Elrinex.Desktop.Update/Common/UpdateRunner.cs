@@ -48,7 +48,7 @@ public class UpdateRunner
             throw new InvalidDataException($"Invalid File Extension for installerPath: {installerPath}");
         }
 
-        StopServiceAsync(installerPath);
+        StopServiceAsync(installerPath).Wait(); // the installer must not start before the service has stopped
 
         var updateProcess = _processRunner.CreateProcess(processName, arguments);
             

@@ -164,7 +164,7 @@ public class PerformUpdateCommand : Command
 
     private int StartAppAfterInstallerFailed()
     {
-        var key = Registry.LocalMachine.OpenSubKey(UpdateSettings.RegElrinexSubkey);
+        using var key = Registry.LocalMachine.OpenSubKey(UpdateSettings.RegElrinexSubkey);
 
         string? installPath = (string?)key?.GetValue(UpdateSettings.RegAppExecPathValueName);
 

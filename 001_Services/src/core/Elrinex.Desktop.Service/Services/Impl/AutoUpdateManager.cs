@@ -242,6 +242,8 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
 
     private async void DoStartDownloadAsync(DownloadParams p)
     {
+        FileDownloader downloader = null;
+        CancellationTokenSource downloadInterruptTokenSource = null;
         try
         {
             SetNewServiceState(ServiceState.Downloading);
@@ -257,14 +259,14 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
             _telemetryService.LogEvent(new ServiceInstallerDownloadStartEvent(p.Version,
                 p.DownloadUrl));
 
-            _downloadInterruptTokenSource = new CancellationTokenSource();
+            _downloadInterruptTokenSource = downloadInterruptTokenSource = new CancellationTokenSource();
             _cancelDownloadToken = _downloadInterruptTokenSource.Token;
 
-            _downloader = new FileDownloader(p.MaxBytesPerSec, _logger);
-            _downloader.DownloadStarted += OnDownloadStarted;
-            _downloader.ChunkDownloadProgressChanged += OnChunkDownloadProgressChanged;
-            _downloader.DownloadProgressChanged += OnDownloadProgressChanged;
-            _downloader.DownloadFileCompleted += OnDownloadFileCompleted;
+            _downloader = downloader = new FileDownloader(p.MaxBytesPerSec, _logger);
+            downloader.DownloadStarted += OnDownloadStarted;
+            downloader.ChunkDownloadProgressChanged += OnChunkDownloadProgressChanged;
+            downloader.DownloadProgressChanged += OnDownloadProgressChanged;
+            downloader.DownloadFileCompleted += OnDownloadFileCompleted;
 
             _logger.Warning("AutoUpdateManager::DoStartDownloadAsync Clearing and creating installerPath: " +
                             installerPath + " ");
@@ -277,28 +279,31 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
 
             _logger.Warning(
                 $"AutoUpdateManager::DoStartDownloadAsync Beginning download Uri: {p.DownloadUrl} installerPath: {installerPath} ");
-            await _downloader.DownloadFileTaskAsync(p.DownloadUrl, installerPath, _cancelDownloadToken)
+            await downloader.DownloadFileTaskAsync(p.DownloadUrl, installerPath, _cancelDownloadToken)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
         {
             _logger.Error("AutoUpdateManager::DoStartDownloadAsync failed with " + ex.Message);
+            SetNewServiceState(ServiceState.None);
             await _clientMessenger.NotifyUpdateDownloadCompleteAsync(false, "Failed due to unknown reason",
                 InstallerDownloadTime).ConfigureAwait(false);
         }
         finally
         {
-            if (_downloader != null)
+            // release only this download's own downloader and source; a newer download may hold the fields by now
+            if (downloader != null)
             {
-                _downloader.DownloadStarted -= OnDownloadStarted;
-                _downloader.ChunkDownloadProgressChanged -= OnChunkDownloadProgressChanged;
-                _downloader.DownloadProgressChanged -= OnDownloadProgressChanged;
-                _downloader.DownloadFileCompleted -= OnDownloadFileCompleted;
-                _downloader = null;
+                downloader.DownloadStarted -= OnDownloadStarted;
+                downloader.ChunkDownloadProgressChanged -= OnChunkDownloadProgressChanged;
+                downloader.DownloadProgressChanged -= OnDownloadProgressChanged;
+                downloader.DownloadFileCompleted -= OnDownloadFileCompleted;
+                Interlocked.CompareExchange(ref _downloader, null, downloader);
             }
 
-            _downloadInterruptTokenSource?.Dispose();
-            _downloadInterruptTokenSource = null; // a later reset or new download must not cancel a disposed source
+            // a later reset or new download must not cancel a disposed source
+            Interlocked.CompareExchange(ref _downloadInterruptTokenSource, null, downloadInterruptTokenSource);
+            downloadInterruptTokenSource?.Dispose();
         }
     }
 
@@ -438,6 +443,10 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
     private void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
     {
         _logger.Information("AutoUpdateManager::OnDownloadFileCompleted() file download completed.");
+        if (sender != _downloader)
+        {
+            return; // the end of a download that a newer one replaced
+        }
 
         _prevDownloadProgress = 0;
         HandleDownloadCompleted(e.Cancelled, e.Error?.Message ?? string.Empty);
@@ -485,7 +494,7 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
         {
             var installerPath = GetInstallerPathFromUri(p.DownloadUrl);
             if (File.Exists(installerPath) && InstallerValidator.IsSignatureValid(installerPath, _logger,
-                    CodeSignerOrganization))
+                    CodeSignerOrganization) && InstallerValidator.IsHashValid(installerPath, p.Sha256Hash, _logger))
             {
                 SetNewServiceState(ServiceState.Downloaded);
                 SetInstallerPath(installerPath);
@@ -573,10 +582,12 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
 
     public bool ExistSchedulerTask()
     {
-        var taskService = new TaskService();
+        using var taskService = new TaskService();
 
-        var existingTask = taskService.RootFolder.GetTasks()
+        var tasks = taskService.RootFolder.GetTasks().ToList();
+        var existingTask = tasks
             .Where(a => a.Name.ToLower() == _serviceSettings.SchedulerTaskName.ToLower()).FirstOrDefault();
+        tasks.ForEach(a => a.Dispose());
 
         return existingTask != null;
     }
@@ -635,6 +646,7 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
         {
             _logger.Information(
                 "AutoUpdateManager Cancel downloading installer as available fresh one/requested other one");
+            _downloader = null; // the cancelled download's end must not reset the one that replaces it
             _downloadInterruptTokenSource?.Cancel();
         }
         else if (ServiceState == ServiceState.Downloaded)
@@ -650,6 +662,7 @@ public class AutoUpdateManager : IAutoUpdateManager, IDisposable
         if (string.IsNullOrEmpty(activationMechanism))
         {
             _logger.Error("AutoUpdateManager::StoreActivationMechanism error, null or empty activationMechanism");
+            return;
         }
 
         try

@@ -13,7 +13,7 @@ internal class Scheduler
         {
             logger.Information("Scheduler.CreateTask");
 
-            TaskService scheduler = new TaskService();
+            using TaskService scheduler = new TaskService();
 
             // Create a new task definition and assign properties
             TaskDefinition task = scheduler.NewTask();
@@ -43,7 +43,7 @@ internal class Scheduler
     // This check currently not used
     public static bool ExistTask()
     {
-        TaskService scheduler = new TaskService();
+        using TaskService scheduler = new TaskService();
         var exist = scheduler.RootFolder.GetTasks().Where(a => a.Name.ToLower() == UpdateSettings.SchedulerTaskName.ToLower()).FirstOrDefault();
         return exist is not null;
     }
@@ -51,8 +51,8 @@ internal class Scheduler
     public static void DeleteTask(ILogger logger)
     {
         logger.Information("Scheduler.DeleteTask");
-        TaskService scheduler = new TaskService();
-        scheduler.RootFolder.DeleteTask(UpdateSettings.SchedulerTaskName);
+        using TaskService scheduler = new TaskService();
+        scheduler.RootFolder.DeleteTask(UpdateSettings.SchedulerTaskName, exceptionOnNotExists: false);
     }
 
 }
