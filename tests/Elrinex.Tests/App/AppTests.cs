@@ -5,10 +5,12 @@ using Elrinex.Desktop.App.Services;
 using Elrinex.Desktop.App.Services.Impl;
 using Elrinex.Desktop.App.ViewModels;
 using Elrinex.Desktop.Common.Messages;
+using Elrinex.Desktop.Common.Models;
 using Elrinex.Desktop.Common.Models.Agent;
 using Elrinex.Desktop.Common.Models.Feedback;
 using Elrinex.Desktop.Common.Models.NpsSurvey;
 using Elrinex.Desktop.Common.Models.Telemetry.Events;
+using Elrinex.Desktop.Common.Models.UserContext;
 using Elrinex.Desktop.Common.Services;
 using Elrinex.Desktop.Common.Services.Impl;
 using Elrinex.Tests.Common;
@@ -171,17 +173,27 @@ public class AppTests
     [InlineData(true, (short)1, NegativeFeedbackType.Other, false)]
     [InlineData(true, (short)-1, PositiveFeedbackType.EasyToUse, false)] // no sentiment chosen
     [InlineData(false, (short)1, NegativeFeedbackType.VoiceDelayed, false)]
-    public void Feedback_is_submitted_only_by_an_activated_user_with_a_sentiment_and_a_reason_beside_Other(
+    public async Task Feedback_is_submitted_only_by_an_activated_user_with_a_sentiment_and_a_reason_beside_Other(
         bool activated, short sentiment, Enum reason, bool canSubmit)
     {
         var activation = Stub<IAgentActivationService>.Of(new() { ["get_IsAgentActivated"] = _ => activated });
-        var viewModel = new FeedbackPageViewModel(Logger.None, new StrongReferenceMessenger(), null!, Stub<ICommonSettings>.Create().Object, null,
-            activation, null!, new NullDispatcher(), new NullThreadDispatcher());
+        var submitted = new TaskCompletionSource<(int, string)>();
+        var feedback = Stub<IFeedbackService>.Of(new()
+        {
+            ["CreateFeedbackAsync"] = _ => Task.FromResult(new FeedbackDetail()),
+            ["SubmitFeedbackAsync"] = args => { submitted.TrySetResult(((int)args[0]!, ((FeedbackRequest)args[1]!).LoginId)); return Task.FromResult(new RestApiResult()); }
+        });
+        var context = Stub<IUserContextService>.Of(new() { ["get_Context"] = _ => new UserContext { Agent = new AgentInfo { WorkspaceId = 3, LoginId = "agent@example" } } });
+        var viewModel = new FeedbackPageViewModel(Logger.None, new StrongReferenceMessenger(), feedback, Stub<ICommonSettings>.Create().Object, null,
+            activation, context, new NullDispatcher(), new NullThreadDispatcher());
 
         viewModel.SelectedSentiment = sentiment;
         viewModel.SelectedFeedbackItem = new FeedbackItem(reason);
 
         Assert.Equal(canSubmit, viewModel.SubmitFeedbackCommand.CanExecute(null));
+        if (!canSubmit) return;
+        viewModel.SubmitFeedbackCommand.Execute(null); // activated before the page was made: no login message reached it
+        Assert.Equal((3, "agent@example"), await submitted.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]

@@ -298,7 +298,7 @@ public partial class HomePageViewModel : ObservableObject,
         }
 
         SelectedElrinexDisabledReason = ElrinexDisabledReasons.First();
-        Messenger.Send(new SynthesisToggleChangedMessage(true, IsSynthesisToggleAbilityEnabled, SynthesisContext.UserUiAbort));
+        Messenger.Send(new SynthesisToggleChangedMessage(IsSynthesisEnabled, IsSynthesisToggleAbilityEnabled, SynthesisContext.UserUiAbort));
     }
 
     private void ConfigureAudioSessionsForDisplay()
@@ -573,7 +573,8 @@ public partial class HomePageViewModel : ObservableObject,
                             else if (synthContext == SynthesisContext.UserUi)
                             {
                                 disabledReason = DisabledIncomingReason.UiToggleOff;
-                                elrinexDisableReason = CanExecuteConfirmElrinexDisable()
+                                elrinexDisableReason = !string.Equals(selectedElrinexDisabledReason,
+                                    ElrinexDisabledReasons.First(), StringComparison.OrdinalIgnoreCase)
                                     ? selectedElrinexDisabledReason
                                     : string.Empty;
                             }
@@ -788,7 +789,7 @@ public partial class HomePageViewModel : ObservableObject,
         
         _threadDispatcher.Post(() => _telemetryService.LogEvent(new AgentLoginEvent(
             message.ElrinexUniqueId,
-            _currentAgent.LoginId,
+            message.Agent.LoginId,
             _machineInfoService.MachineName,
             _machineInfoService.OsVersion,
             _machineInfoService.ProcessorBrand.ToString(),
@@ -937,7 +938,7 @@ public partial class HomePageViewModel : ObservableObject,
 
             if (_currentAgent != null && IsAuthenticated)
             {
-                var synthEnable = _currentAgent.AgentPreferences.IsIncomingSynthesisEnabled && _currentAgent.AppConfig!.IsIncomingSynthesisAbilityEnabled;
+                var synthEnable = _currentAgent.AgentPreferences.IsIncomingSynthesisEnabled && _currentAgent.AppConfig?.IsIncomingSynthesisAbilityEnabled == true;
                 var reqContext = SynthesisContext.Heartbeat;
 
                 if (_currentAgent.AppConfig?.RequestedIncomingSynthState is { } requestedIncomingSynthState)

@@ -173,7 +173,7 @@ public partial class UpdatePageViewModel : ObservableObject, IRecipient<AgentLog
                 _logger.Debug($"UpdatePageViewModel::HandleAppConfigChange enabled:{_processingConfig.IsEnabled} newCfg:{_processingConfig.LatestVersion}/{_processingConfig.LastModifiedTime} prevVer:{_prevConfig.LatestVersion}/{_prevConfig.LastModifiedTime}");
 
                 bool configEnabled1 = _processingConfig.IsEnabled && !string.IsNullOrEmpty(_processingConfig.LatestVersion);
-                bool latestVerNotEqualLocalVer = new Version(_processingConfig.LatestVersion) != new Version(_machineInfoService.AppVersion);
+                bool latestVerNotEqualLocalVer = configEnabled1 && new Version(_processingConfig.LatestVersion) != new Version(_machineInfoService.AppVersion);
                 bool latestVerIsNew = _processingConfig.LatestVersion != _prevConfig.LatestVersion;
                 bool scheduleIsNew = _processingConfig.LastModifiedTime != _prevConfig.LastModifiedTime;
 
@@ -241,6 +241,7 @@ public partial class UpdatePageViewModel : ObservableObject, IRecipient<AgentLog
         if (loginId.Length == 0)
         {
             _logger.Error("UpdatePageViewModel::SubmitVersionDetailsRequest can't submit as loginId is empty");
+            _processingConfig = null;
             return;
         }
 
@@ -261,6 +262,7 @@ public partial class UpdatePageViewModel : ObservableObject, IRecipient<AgentLog
             catch (Exception e)
             {
                 _logger.Error("UpdatePageViewModel::SubmitVersionDetailsRequest error: " + e.Message + ", skipping");
+                _uiDispatcher.BeginInvoke(() => HandleVersionDetailsResponse(null));
             }
         });
     }

@@ -538,6 +538,7 @@ namespace Elrinex.Desktop.App.ViewModels
 
         public void Receive(SynthesisToggleChangedMessage message)
         {
+            IsSynthesisToggleAbilityEnabled = message.IsToggleAbilityEnabled;
             if (IsSynthesisEnabled == message.IsSynthesisEnabled
                 || message.SynthesisContext == SynthesisContext.NoSynthesisToggled)
             {
@@ -546,7 +547,6 @@ namespace Elrinex.Desktop.App.ViewModels
                 return;
             }
 
-            IsSynthesisToggleAbilityEnabled = message.IsToggleAbilityEnabled;
             IsSynthesisEnabled = message.IsSynthesisEnabled;
 
             if (!_isSynthesisStateInitialized)
@@ -862,13 +862,13 @@ namespace Elrinex.Desktop.App.ViewModels
 
                     IsCompatibilityGridBusyIndicatorVisible = true;
                     _isCompatibilityCheckRunning = true;
-                    _compatibilityService.Run(isAutomatedCheck: false);
+                    await _compatibilityService.Run(isAutomatedCheck: false);
                     await Task.Delay(300);
                     _uiDispatcher.BeginInvoke(() => Messenger.Send(new NotificationMessage("Compatibility check complete")));
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(nameof(CompatibilityPageViewModel) + $".{nameof(RunCompatibilityTest)}()", ex.Message);
+                    _logger.Error(ex, nameof(CompatibilityPageViewModel) + $".{nameof(RunCompatibilityTest)}()");
                 }
                 finally
                 {

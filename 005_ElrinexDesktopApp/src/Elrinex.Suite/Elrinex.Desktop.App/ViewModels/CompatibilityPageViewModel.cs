@@ -85,7 +85,7 @@ public partial class CompatibilityPageViewModel : ObservableObject, IRecipient<C
             }
             catch (Exception ex)
             {
-                _logger.Error($"{nameof(CompatibilityPageViewModel)}.{nameof(CompatibilityCheckMessage)}()", ex.Message);
+                _logger.Error(ex, $"{nameof(CompatibilityPageViewModel)}.{nameof(CompatibilityCheckMessage)}()");
             }
             finally
             {

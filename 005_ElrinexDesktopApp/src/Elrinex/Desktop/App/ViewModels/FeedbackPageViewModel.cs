@@ -174,9 +174,10 @@ public partial class FeedbackPageViewModel :
         var feedbackDetail = await this._feedbackService.CreateFeedbackAsync(SelectedFeedbackItem.FeedbackDisplay, this.SelectedSentiment)
                                ?? throw new FeedbackPreparationFailedException("null");
 
-        var response = await this._feedbackService.SubmitFeedbackAsync(this._currentAgent!.WorkspaceId, new FeedbackRequest
+        var agent = this._currentAgent ?? this._credentialCache.Context.Agent;
+        var response = await this._feedbackService.SubmitFeedbackAsync(agent!.WorkspaceId, new FeedbackRequest
         {
-          LoginId = this._currentAgent.LoginId,
+          LoginId = agent.LoginId,
           FeedbackDetail = feedbackDetail,
         });
 
