@@ -589,7 +589,7 @@ namespace Elrinex.Desktop.App
             }
         }
         
-        private async void OnExit(object sender, ExitEventArgs e)
+        private void OnExit(object sender, ExitEventArgs e)
         {
             _logger?.Information("App.Xaml::OnExit()");
             ReleaseAppInstanceMutex();
@@ -631,7 +631,7 @@ namespace Elrinex.Desktop.App
 
             try
             {
-                await _host.StopAsync();
+                _host.StopAsync().GetAwaiter().GetResult();
                 _threadDispatcher?.Dispose();
                 _dialogMutex?.ReleaseMutex();
                 _host.Dispose();

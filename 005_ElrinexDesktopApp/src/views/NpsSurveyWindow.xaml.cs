@@ -45,8 +45,8 @@ namespace Elrinex.Desktop.App.Views
             double windowWidth = this.ActualWidth;
             double windowHeight = this.ActualHeight;
 
-            this.Left = (screenWidth - windowWidth) / 2;
-            this.Top = screenHeight - windowHeight - 40;
+            this.Left = SystemParameters.WorkArea.Left + (screenWidth - windowWidth) / 2;
+            this.Top = SystemParameters.WorkArea.Top + screenHeight - windowHeight - 40;
         }
     }
 }

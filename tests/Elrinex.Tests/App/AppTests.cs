@@ -25,24 +25,26 @@ public class AppTests
         public void Emit(LogEvent logEvent) => onMessage(logEvent.RenderMessage());
     }
 
-    private static NpsSurveyConfig SurveyConfig(bool isSubmitted = false, int timesSkipped = 0) => new()
+    private static NpsSurveyConfig SurveyConfig(bool isSubmitted = false, int timesSkipped = 0, int surveyId = 7) => new()
     {
-        IsSkippable = true, LatestSurveyId = 7, IsSubmitted = isSubmitted, TimesSkipped = timesSkipped,
+        IsSkippable = true, LatestSurveyId = surveyId, IsSubmitted = isSubmitted, TimesSkipped = timesSkipped,
         StartDateInUtc = DateTimeOffset.UtcNow.AddDays(-1), EndDateInUtc = DateTimeOffset.UtcNow.AddDays(1)
     };
 
-    /// <summary>Runs the survey manager against a local backend until it decides whether to show the survey.</summary>
-    private static async Task<(NpsSurveyDetailsDto? Shown, bool Cancelled, LocalHttpServer Server, NpsSurveyManagerService Manager)> ProcessSurveyAsync(NpsSurveyConfig config)
+    /// <summary>Runs the survey manager against a local backend until it decides whether to show each survey in turn;
+    /// a shown one stays open (pending) while the next arrives.</summary>
+    private static async Task<(NpsSurveyDetailsDto? Shown, bool Cancelled, LocalHttpServer Server, NpsSurveyManagerService Manager)> ProcessSurveyAsync(
+        params NpsSurveyConfig[] configs)
     {
-        var survey = $$"""
-            {"surveyId":7,"title":"NPS","startDate":"{{DateTimeOffset.UtcNow.AddDays(-1):O}}","endDate":"{{DateTimeOffset.UtcNow.AddDays(1):O}}",
+        string Survey(string id) => $$"""
+            {"surveyId":{{id}},"title":"NPS","startDate":"{{DateTimeOffset.UtcNow.AddDays(-1):O}}","endDate":"{{DateTimeOffset.UtcNow.AddDays(1):O}}",
              "maxAppearancePerDay":1,"minAppearanceGapInHours":0,"maxSkipsAllowed":3,
              "questions":[{"contentId":11,"contentText":"Would you recommend us?","contentType":"Predefined","feedbackReasons":[
                {"contentId":21,"contentText":"Choppy audio","contentType":"LowRating","displayOrder":1},
                {"contentId":22,"contentText":"Could be easier","contentType":"Neutral","displayOrder":2},
                {"contentId":23,"contentText":"Clear calls","contentType":"HighRating","displayOrder":3}]}]}
             """;
-        var server = new LocalHttpServer((request, _) => request.Url!.AbsolutePath == "/api/Survey/7" ? (200, survey)
+        var server = new LocalHttpServer((request, _) => request.Url!.AbsolutePath.StartsWith("/api/Survey/") ? (200, Survey(request.Url.Segments[^1]))
             : request.Url.AbsolutePath.StartsWith("/agent/") ? (200, "") : (404, "{}"));
         var backend = new AgentApiTests.Backend(server);
         var decided = new TaskCompletionSource();
@@ -57,8 +59,19 @@ public class AppTests
         var manager = new NpsSurveyManagerService(new DateTimeService(), messenger, new NullDispatcher(), backend.ContextService, logger,
             Stub<IMachineInfoService>.Of(new() { ["get_AppVersion"] = _ => "1.2.3" }), Stub<ICommonSettings>.Create().Object, backend.Agent, backend.Api);
 
-        manager.Receive(new AppConfigChangedMessage(new AppConfig { NpsSurveyConfig = config }));
-        await decided.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        foreach (var config in configs)
+        {
+            if (shown is not null)
+            {
+                manager.IsActiveSurveyPending = true;
+                await Task.Delay(TimeSpan.FromSeconds(11)); // configs are taken at most every 10 s
+            }
+
+            decided = new TaskCompletionSource();
+            manager.Receive(new AppConfigChangedMessage(new AppConfig { NpsSurveyConfig = config }));
+            await decided.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
         return (shown, cancelled, server, manager);
     }
 
@@ -92,7 +105,8 @@ public class AppTests
     [Fact]
     public async Task NpsSurvey_answer_and_skip_reach_their_endpoints_with_their_bodies()
     {
-        var (_, _, server, manager) = await ProcessSurveyAsync(SurveyConfig());
+        // survey 8 arrives while 7 is open and is weighed on its own (here the daily limit keeps it back): 7 stays the one skipped
+        var (_, _, server, manager) = await ProcessSurveyAsync(SurveyConfig(), SurveyConfig(surveyId: 8));
         using var _ = server;
 
         Assert.True(await manager.SubmitSurveyAsync(new NpsSurveySubmitDto
@@ -101,14 +115,14 @@ public class AppTests
         }));
         Assert.True(await manager.SkipSurveyAsync());
 
-        Assert.Equal(["/agent/submit/5?api-version=1.0", "/agent/skip?api-version=1.0"], server.Requests.Skip(1).Select(r => r.Path));
-        Assert.All(server.Requests.Skip(1), r => Assert.Equal("Bearer access", r.Headers["Authorization"]));
-        var answer = JsonDocument.Parse(server.Requests[1].Body).RootElement;
+        Assert.Equal(["/api/Survey/8?api-version=1.0", "/agent/submit/5?api-version=1.0", "/agent/skip?api-version=1.0"], server.Requests.Skip(1).Select(r => r.Path));
+        Assert.All(server.Requests.Skip(2), r => Assert.Equal("Bearer access", r.Headers["Authorization"]));
+        var answer = JsonDocument.Parse(server.Requests[2].Body).RootElement;
         var question = answer.GetProperty("questions")[0];
         Assert.Equal((7, 11, "9", 23, "1.2.3", "agent@example"), (answer.GetProperty("surveyId").GetInt32(), question.GetProperty("contentId").GetInt32(),
             question.GetProperty("answerValue").GetString(), question.GetProperty("contents")[0].GetProperty("contentId").GetInt32(),
             answer.GetProperty("metadata").GetProperty("appVersion").GetString(), answer.GetProperty("metadata").GetProperty("userId").GetString()));
-        var skip = JsonDocument.Parse(server.Requests[2].Body).RootElement;
+        var skip = JsonDocument.Parse(server.Requests[3].Body).RootElement;
         Assert.Equal((7, 5, "agent@example"), (skip.GetProperty("surveyId").GetInt32(), skip.GetProperty("agentId").GetInt32(), skip.GetProperty("loginId").GetString()));
     }
 

@@ -34,7 +34,7 @@ namespace Elrinex.Desktop.App.Converters
                 return _genders.Single(item => item.DisplayName.Equals(genderParam, StringComparison.OrdinalIgnoreCase));
             }
 
-            return AgentGender.Unknown;
+            return Binding.DoNothing;
         }
     }
 }

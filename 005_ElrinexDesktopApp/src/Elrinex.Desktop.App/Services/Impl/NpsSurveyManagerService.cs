@@ -135,8 +135,6 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
             return false;
         }
 
-        _npsSurveyDetails = surveyDetails;
-
         if (surveyDetails.IsSkippable && surveyDetails.TimesSkipped >= surveyDetails.MaxSkipsAllowed)
         {
             _logger.Debug(
@@ -155,9 +153,9 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
         }
 
         if (_timeShown.Count(t =>
-                t.Day == _dateTimeService.UtcNowOffset.LocalDateTime.Day &&
-                t.Month == _dateTimeService.UtcNowOffset.LocalDateTime.Month &&
-                t.Year == _dateTimeService.UtcNowOffset.LocalDateTime.Year) >= surveyDetails.MaxAppearancePerDay)
+                t.LocalDateTime.Day == _dateTimeService.UtcNowOffset.LocalDateTime.Day &&
+                t.LocalDateTime.Month == _dateTimeService.UtcNowOffset.LocalDateTime.Month &&
+                t.LocalDateTime.Year == _dateTimeService.UtcNowOffset.LocalDateTime.Year) >= surveyDetails.MaxAppearancePerDay)
         {
             _logger.Debug(
                 $"{nameof(NpsSurveyManagerService)}.{nameof(CanShowSurvey)}: Survey cannot be shown: It has already benn shown {surveyDetails.MaxAppearancePerDay} times today.");
@@ -173,6 +171,7 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
             return false;
         }
 
+        _npsSurveyDetails = surveyDetails;
         _timeShown.Add(_dateTimeService.UtcNowOffset);
 
         _logger.Debug(
@@ -233,8 +232,7 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
 
             if (surveyResponse is not null)
             {
-                _npsSurveyDetails = MapToNpsSurveyDetails(config, surveyResponse);
-                ProcessSurveyDetails(_npsSurveyDetails);
+                ProcessSurveyDetails(MapToNpsSurveyDetails(config, surveyResponse));
                 return;
             }
 

@@ -200,12 +200,14 @@ public class AgentActivationService : IAgentActivationService, IDisposable
             }
             finally
             {
+                var workspaceKey = _workspaceKey;
+                var loginId = _currentAgent?.LoginId ?? string.Empty;
                 _ = Task.Run(async () =>
                 {
                     try
                     {
-                        _telemetryService.LogEvent<AgentLogoutEvent>(new AgentLogoutEvent(_workspaceKey,
-                            _currentAgent?.LoginId ?? string.Empty, logoutReason));
+                        _telemetryService.LogEvent<AgentLogoutEvent>(new AgentLogoutEvent(workspaceKey,
+                            loginId, logoutReason));
 
                         if (CurrentActivationMechanism == ActivationMechanism.OktaSSO)
                         {
@@ -1027,6 +1029,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
                 if (_windowsUserProfileService.WinUserProfileType == UserProfileType.LocalOrWorkgroup)
                 {
                     DispatchToUI(()=>_messenger.Send<NotificationMessage>(new NotificationMessage("Not supported for this user")));
+                    ChangeState(ActivationState.WaitingOnUserInput);
                 }
                 else
                 {
@@ -1157,6 +1160,10 @@ public class AgentActivationService : IAgentActivationService, IDisposable
                         _telemetryService.SetPostAuthenticatedProperties(_userContext.Context.ElrinexUniqueId,
                             workspaceKey,
                             _currentAgent.AgentId, _userContext.Context.Agent.TeamId.GetValueOrDefault());
+                }
+                else
+                {
+                    ChangeState(ActivationState.ErrorOnOnlineActivation);
                 }
             }
             else
@@ -1506,6 +1513,10 @@ public class AgentActivationService : IAgentActivationService, IDisposable
                         var reason = LogoutReason.KeyedOut.ToString();
                         SetFlagsForOfflineDeactivation(reason);
                         ForceDeactivate(true, LogoutReason.KeyedOut.ToString());
+                    }
+                    else
+                    {
+                        ChangeState(ActivationState.WaitingOnUserInput);
                     }
                 }
                 else if (CurrentActivationMechanism != ActivationMechanism.AutoUser && response.IsLoggedIn &&

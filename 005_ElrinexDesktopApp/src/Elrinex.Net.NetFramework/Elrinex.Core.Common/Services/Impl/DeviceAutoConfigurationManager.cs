@@ -188,6 +188,8 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
             if (disposing)
             {
+                _notificationClientWrapper.DefaultDeviceChanged -= OnDefaultDeviceChanged;
+                Messenger.UnregisterAll(this);
                 _defaultDevicesChangedDebouncer?.Dispose();
                 _disposed = true;
             }
