@@ -2,6 +2,7 @@ using System.Data;
 using System.Reflection;
 using Elrinex.Packages.Desktop.Shared;
 using Elrinex.Packages.Desktop.Shared.Interfaces;
+using Elrinex.Packages.Desktop.Shared.IoC;
 using Elrinex.Packages.Desktop.Shared.Services;
 using Elrinex.Packages.Desktop.Shared.Services.AppSettings;
 using Elrinex.Packages.Desktop.Shared.Services.IoC;
@@ -58,7 +59,19 @@ public class SharedLibraryTests
 
         Assert.Contains(("singleton", typeof(IAppSettings), typeof(AppSettings)), registry.Calls);
         Assert.Contains(("transient", typeof(ILogger), typeof(Logger)), registry.Calls);
+        Assert.Contains(("singleton", typeof(IUnconfiguredService), typeof(UnconfiguredService)), registry.Calls);
+        Assert.DoesNotContain(registry.Calls, c => c.To == typeof(IgnoredService));
     }
+
+    public interface IUnconfiguredService;
+
+    [ContainerRegistration(Lifetime = ObjectLifetime.Singleton)]
+    public class UnconfiguredService : IUnconfiguredService;
+
+    public interface IIgnoredService;
+
+    [ContainerRegistration(Configuration = "Default", Ignore = true)]
+    public class IgnoredService : IIgnoredService;
 
     [Fact]
     public void Reflection_follows_property_paths_and_indexers()

@@ -78,7 +78,7 @@ public class AppSettings : AppSettingsCore, IAppSettings
                 return default;
             }
 
-            var parsed = DateTime.TryParse(str, out var result);
+            var parsed = DateTime.TryParse(str, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var result);
             if (!parsed)
             {
                 return default;
@@ -86,7 +86,7 @@ public class AppSettings : AppSettingsCore, IAppSettings
 
             return result;
         }
-        set => SetUserSettingValue(value?.ToString());
+        set => SetUserSettingValue(value?.ToString("o", CultureInfo.InvariantCulture));
     }
 
     /// <summary>
@@ -147,17 +147,22 @@ public class AppSettings : AppSettingsCore, IAppSettings
     {
         get
         {
+            if (!string.IsNullOrEmpty(_logsDir))
+            {
+                return _logsDir;
+            }
+
             var logsDir = global::System.Environment.GetEnvironmentVariable("LOGS_DIR_PATH");
             if (!string.IsNullOrEmpty(logsDir))
             {
                 return logsDir;
             }
 
-            _logsDir = Environment.ToString().ToLowerInvariant() == "dev"
+            logsDir = Environment.ToString().ToLowerInvariant() == "dev"
                 ? @"%LOCALAPPDATA%\Sanas.ai\local\Logs\"
                 : @"%LOCALAPPDATA%\Sanas.ai\Logs\";
 
-            logsDir = global::System.Environment.ExpandEnvironmentVariables(_logsDir);
+            logsDir = global::System.Environment.ExpandEnvironmentVariables(logsDir);
             global::System.Environment.SetEnvironmentVariable("LOGS_DIR_PATH", logsDir, EnvironmentVariableTarget.Process);
             return logsDir;
         }

@@ -66,7 +66,7 @@ public static class TypeHelper
                     throw;
 
                 types = ex.Types
-                          .TakeWhile(t => t != null)!
+                          .Where(t => t != null)!
                           .Select(t => t!.GetTypeInfo());
             }
 

@@ -30,7 +30,8 @@ public static class ContainerRegistry
                 {
                     attr.InterfaceType ??= type.GetInterface($"I{type.Name}");
 
-                    if (attr.Configuration != Configuration) continue;
+                    if (attr.Ignore) continue;
+                    if (!string.IsNullOrEmpty(attr.Configuration) && attr.Configuration != Configuration) continue;
                     RegisterType(containerRegistry, type, attr);
                     continue;
                 }
