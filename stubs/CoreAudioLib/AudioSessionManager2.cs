@@ -19,6 +19,10 @@ public class AudioSessionManager2 : IDisposable
     {
     }
 
+    public void UnregisterSessionNotification(AudioSessionNotification sessionNotification)
+    {
+    }
+
     public void Dispose()
     {
         SessionCreated = null;

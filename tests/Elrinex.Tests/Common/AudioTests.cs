@@ -18,7 +18,11 @@ public class AudioTests
     {
         var (engine, engineStub) = Stub<IConverterEngine>.Create();
         if (loadError != null) engineStub.On["LoadModel"] = _ => throw new InvalidOperationException(loadError);
-        var devices = Stub<IAudioDeviceService>.Of(new() { ["get_SelectedInputDevice"] = _ => new AudioDeviceInfo { DeviceId = "mic", Name = "Headset" } });
+        var devices = Stub<IAudioDeviceService>.Of(new()
+        {
+            ["get_SelectedInputDevice"] = _ => new AudioDeviceInfo { DeviceId = "mic", Name = "Headset" },
+            ["get_SelectedOutputDevice"] = _ => new AudioDeviceInfo { DeviceId = "speaker", Name = "Speakers" }
+        });
         var errors = new List<string>();
         var messenger = new StrongReferenceMessenger();
         messenger.Register<AudioPipelineErrorMessage>(errors, (_, m) => errors.Add(m.Message));
@@ -32,16 +36,19 @@ public class AudioTests
     }
 
     [Theory]
-    [InlineData(false, false)] // the licence rule: no synthesis for a user who is not activated
-    [InlineData(true, true)]
-    public void Pipeline_starts_with_synthesis_only_for_an_activated_user(bool activated, bool synthesis)
+    [InlineData(false, false, false)] // the licence rule: no synthesis for a user who is not activated
+    [InlineData(true, true, true)]
+    public void Pipeline_starts_with_synthesis_only_for_an_activated_user(bool activated, bool synthesis, bool incoming)
     {
         var (pipeline, engine, errors) = Pipeline(activated);
         pipeline.IsSynthesisEnabled = true;
+        pipeline.IsIncomingSynthesisEnabled = incoming; // incoming synthesis as the user set it
+        pipeline.IsIncomingSynthesisAbilityEnabled = true;
 
         pipeline.Restart();
 
         Assert.Equal(synthesis, engine.Calls.Last(c => c.Name == "EnableSynthesis").Args[0]);
+        Assert.Equal(incoming, engine.Calls.Last(c => c.Name == "EnableIncomingStreamSynthesis").Args[0]);
         Assert.Equal("Start", engine.Calls[^1].Name);
         Assert.Empty(errors);
     }
@@ -58,6 +65,7 @@ public class AudioTests
         Assert.Equal(attempts, engine.Calls.Count(c => c.Name == "LoadModel"));
         Assert.Single(errors);
         Assert.DoesNotContain(engine.Calls, c => c.Name == "Start");
+        Assert.False(pipeline.IsAudioPipelineRunning); // a later start tries again
     }
 
     private static AudioDeviceInfo Device(string name) => new() { DeviceId = name, Name = name };

@@ -400,7 +400,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
             _logger.Information($"PlugDeviceWithRetry(): plugin: {plugin}, attemptCount: {attemptCount}, operationTimeout: {operationTimeout}, operation: {operation.Method.Name}");
 
-            while (attemptNumber <= attemptCount)
+            while (attemptNumber < attemptCount)
             {
                 try
                 {

@@ -157,13 +157,16 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                     {
                         _logger.Information(
                             $"CallTrackingService.RefreshAudioSessionsList() Session process is not running -> PID: {pid}. Cleaning up.");
-                        var session_to_dispose = _sessions.FirstOrDefault(x => x.ProcessId == pid);
-                        if (session_to_dispose != null)
+                        _uiDispatcher.BeginInvoke(() =>
                         {
-                            _sessions.Remove(session_to_dispose);
-                            session_to_dispose.AudioSessionChanged -= OnAudioSessionChanged;
-                            session_to_dispose.AudioSessionDisconnected -= OnAudioSessionDisconnected;
-                        }
+                            var session_to_dispose = _sessions.FirstOrDefault(x => x.ProcessId == pid);
+                            if (session_to_dispose != null)
+                            {
+                                _sessions.Remove(session_to_dispose);
+                                session_to_dispose.AudioSessionChanged -= OnAudioSessionChanged;
+                                session_to_dispose.AudioSessionDisconnected -= OnAudioSessionDisconnected;
+                            }
+                        });
 
                         continue;
                     }
@@ -373,6 +376,18 @@ public class CallTrackingService : ICallTrackingService, IDisposable
 
         if (disposing)
         {
+            if (_audioSessionManager != null)
+            {
+                _audioSessionManager.SessionCreated -= OnSessionCreated;
+                _audioSessionManager.UnregisterSessionNotification(_audioSessionNotificaton!);
+            }
+
+            foreach (var session in _sessions)
+            {
+                session.AudioSessionChanged -= OnAudioSessionChanged;
+                session.AudioSessionDisconnected -= OnAudioSessionDisconnected;
+            }
+
             _audioDiscoveryService.Dispose();
             _device?.Dispose();
             _audioSessionManager?.Dispose();

@@ -308,6 +308,9 @@ namespace Elrinex.Desktop.Common.Services.Impl
                     {
                         return;
                     }
+
+                    _startAudioPipelineAttemptsLeft = MaxAudioPipelineStartAttempts; // reset audio pipeline restart attempts
+                    return; // the pipeline did not start
                 }
 
                 _startAudioPipelineAttemptsLeft = MaxAudioPipelineStartAttempts; // reset audio pipeline restart attempts
@@ -408,7 +411,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
             if (canStartIncomingPipeline)
             {
                 _converterEngine.UseOutputDevice(outputDeviceId);
-                _converterEngine.EnableIncomingStreamSynthesis(true);
+                _converterEngine.EnableIncomingStreamSynthesis(IsIncomingSynthesisEnabled);
             }
 
             // Latency must be configured at audiopipeline start time

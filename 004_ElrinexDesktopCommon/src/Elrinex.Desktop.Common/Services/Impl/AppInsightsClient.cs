@@ -34,6 +34,8 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
         private DateTime _nextRolloverTime;
 
+        private readonly object _lock = new();
+
         public AppInsightsProcessor(ITelemetryProcessor nextProcess) 
         {
             NextProcess = nextProcess;
@@ -46,15 +48,20 @@ namespace Elrinex.Desktop.Common.Services.Impl
             string serializedItem = JsonSerializer.Serialize(item);
             long itemSize = System.Text.Encoding.UTF8.GetByteCount(serializedItem);
 
-            if (item.Timestamp >= _nextRolloverTime)
+            bool isWithinCapacity;
+            lock (_lock)
             {
-                TotalSize = 0;
-                _nextRolloverTime = item.Timestamp.Date.AddDays(1);
+                if (item.Timestamp >= _nextRolloverTime)
+                {
+                    TotalSize = 0;
+                    _nextRolloverTime = item.Timestamp.Date.AddDays(1);
+                }
+
+                TotalSize += itemSize;
+                isWithinCapacity = TotalSize <= AppInsightsMaxTransmissionStorageCapacity;
             }
 
-            TotalSize += itemSize;
-
-            if (TotalSize <= AppInsightsMaxTransmissionStorageCapacity)
+            if (isWithinCapacity)
                 NextProcess?.Process(item);
         }
 

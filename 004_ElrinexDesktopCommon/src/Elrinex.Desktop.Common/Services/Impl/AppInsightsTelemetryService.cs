@@ -286,6 +286,9 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 case Models.Telemetry.TelemetryType.Dependency:
                     telemetryEvent = new DependencyTelemetry { Name = typeof(T).Name };
                     break;
+                case Models.Telemetry.TelemetryType.Operation:
+                    telemetryEvent = new RequestTelemetry { Name = typeof(T).Name };
+                    break;
             }
             var payloadType = eventPayload.GetType();
             

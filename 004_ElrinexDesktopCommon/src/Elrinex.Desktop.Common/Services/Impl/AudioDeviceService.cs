@@ -426,6 +426,10 @@ public class AudioDeviceService : IAudioDeviceService
             List<AudioDeviceInfo>? validUsbDevices = supportedUsbAudioDevices
                 .Where(d => usbDevices.Any(u => string.Equals(u.DeviceId, d.DeviceId, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
+            foreach (var usbDevice in usbDevices)
+            {
+                usbDevice.Dispose();
+            }
 
             info = validUsbDevices.FirstOrDefault(x =>
                 string.Equals(x.DeviceId, pref0?.DeviceId, StringComparison.OrdinalIgnoreCase));

@@ -60,7 +60,7 @@ internal class ElrinexVadActivator : IDisposable
         _elrinexDeviceStateChangedEvent.Reset();
         _logger.Information($"ElrinexVadActivator.PlugMicrophone(): Trying to plug Elrinex MIC, plugin: {plugin}, max timeout: {timeoutMs}");
         bool isSuccess = plugin ? JackInVirtualMic() : UnJackVirtualMic();
-        isSuccess = _elrinexDeviceStateChangedEvent.WaitOne(timeoutMs);
+        isSuccess = isSuccess && _elrinexDeviceStateChangedEvent.WaitOne(timeoutMs);
         if (!isSuccess)
         {
             _logger.Information("ElrinexVadActivator.PlugMicrophone(): Operation timeout");
@@ -91,7 +91,7 @@ internal class ElrinexVadActivator : IDisposable
         _elrinexDeviceStateChangedEvent.Reset();
         _logger.Information($"ElrinexVadActivator.PlugSpeaker(): Trying to plug Elrinex Speaker, plugin: {plugin}, max timeout: {timeoutMs}");
         bool isSuccess = plugin ? JackInVirtualSpeaker() : UnJackVirtualSpeaker();
-        isSuccess = _elrinexDeviceStateChangedEvent.WaitOne(timeoutMs);
+        isSuccess = isSuccess && _elrinexDeviceStateChangedEvent.WaitOne(timeoutMs);
         if (!isSuccess)
         {
             _logger.Information("ElrinexVadActivator.PlugSpeaker(): Operation timeout");
@@ -119,8 +119,11 @@ internal class ElrinexVadActivator : IDisposable
 
     private void OnDeviceStateChanged(object? sender, DeviceStateChangedEventArgs e)
     {
-        var device = GetMMDeviceByDeviceId(DataFlow.All, e.DeviceId);
-        if (device != null && (e.DeviceState == DeviceState.Active || e.DeviceState == DeviceState.Unplugged))
+        // the device is looked up in any state: an unplugged one is no longer active
+        using var devices = _enumerator.Value.EnumAudioEndpoints(DataFlow.All, DeviceState.All);
+        var device = devices.FirstOrDefault(x => string.Equals(x.DeviceId, e.DeviceId, StringComparison.OrdinalIgnoreCase));
+        if (device != null && device.FriendlyName.Contains(VadName, StringComparison.OrdinalIgnoreCase) &&
+            (e.DeviceState == DeviceState.Active || e.DeviceState == DeviceState.Unplugged))
         {
             _logger.Information($"ElrinexVadActivator.OnDeviceStateChanged(): Device {device.FriendlyName} state changed. New state: {e.DeviceState}");
             _elrinexDeviceStateChangedEvent.Set();

@@ -124,7 +124,7 @@ public sealed class PerformanceCounterService : IPerformanceCounterService, IDis
     private static void EnqueueVal(List<double> queue, double val)
     {
         queue.Add(val);
-        if (queue.Count >= QueueLength)
+        if (queue.Count > QueueLength)
         {
             queue.RemoveAt(0);
         }
@@ -294,6 +294,7 @@ public sealed class PerformanceCounterService : IPerformanceCounterService, IDis
 
                 _telemetryService.LogEvent(eventTelemetry);
                 _frameDropCounts.Clear();
+                _frameDropCountsIncomingFlow.Clear();
             }
         }
     }
@@ -319,7 +320,7 @@ public sealed class PerformanceCounterService : IPerformanceCounterService, IDis
 
                 if (IsPerformanceCounterValid(_cpuProcess))
                 {
-                    currentProcessCpuPercentage = Math.Min(100, Math.Round(_cpuProcess!.NextValue(), 2)) / 2;
+                    currentProcessCpuPercentage = Math.Min(100, Math.Round(_cpuProcess!.NextValue() / Environment.ProcessorCount, 2));
                 }
 
                 if (IsPerformanceCounterValid(_cpuSystem))
@@ -337,6 +338,7 @@ public sealed class PerformanceCounterService : IPerformanceCounterService, IDis
 
                 if (_process is not null)
                 {
+                    _process.Refresh();
                     currentProcessRamMb = Math.Round(_process.PrivateMemorySize64 / 1024.0 / 1024, 2);
                 }
                 else

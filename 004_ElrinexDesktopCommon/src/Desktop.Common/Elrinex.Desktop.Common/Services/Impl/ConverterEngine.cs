@@ -215,7 +215,8 @@ public class ConverterEngine : IConverterEngine
 
     private static void SetProcessPriority(ProcessPriorityClass priority)
     {
-        Process.GetCurrentProcess().PriorityClass = priority;
+        using var process = Process.GetCurrentProcess();
+        process.PriorityClass = priority;
     }
 
     internal static class NativeMethods
