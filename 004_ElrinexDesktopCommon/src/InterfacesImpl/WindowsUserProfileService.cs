@@ -110,7 +110,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                     }
                     else if (!string.IsNullOrEmpty(joinInfo.TenantId))
                     {
-                        WindowsIdentity wi = WindowsIdentity.GetCurrent();
+                        using WindowsIdentity wi = WindowsIdentity.GetCurrent();
                         string username = wi.Name;
                         string[] parts = username.Split('\\');
                         string usernameDomain = parts[0];
@@ -126,8 +126,6 @@ namespace Elrinex.Desktop.Common.Services.Impl
                         _logger.Information("WindowsUserProfileService.IsUserAADJoinedCheck(). User is not AAD joined.");
                         return false;
                     }
-
-                    int free = NativeMethods.NetFreeAadJoinInformation(ptrJoinInfo);
 
                     if (!string.IsNullOrEmpty(tenantName))
                     {
@@ -151,6 +149,13 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 _logger.Error("WindowsUserProfileService.IsUserAADJoinedCheck() Failed. Message: " + ex.Message + ". Callstack: " + ex.StackTrace);
                 return false;
             }
+            finally
+            {
+                if (ptrJoinInfo != IntPtr.Zero)
+                {
+                    NativeMethods.NetFreeAadJoinInformation(ptrJoinInfo);
+                }
+            }
         }
 
         private bool IsUserADJoinedCheck(out string domainName)
@@ -168,7 +173,8 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
             try
             {
-                domainName = Domain.GetCurrentDomain().Name;
+                using var domain = Domain.GetCurrentDomain();
+                domainName = domain.Name;
 
                 if (!string.IsNullOrEmpty(domainName))
                 {

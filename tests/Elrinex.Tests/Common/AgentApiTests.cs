@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Reflection;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Messaging;
@@ -134,13 +135,18 @@ public class AgentApiTests
     {
         using var server = new LocalHttpServer((_, _) => (200, ""));
         var backend = new Backend(server);
-        var feedback = new FeedbackService(null!, backend.Agent, backend.ContextService, backend.Api, Logger.None);
+        var logs = Directory.CreateTempSubdirectory("elrinex-logs-");
+        File.WriteAllText(Path.Combine(logs.FullName, "app.log"), "started");
+        var files = new FeedbackFileService(Stub<ICommonSettings>.Of(new() { ["get_LogsDir"] = _ => logs.FullName }), Logger.None,
+            Stub<IMachineInfoService>.Of(new() { ["GetSystemSummaryBytes"] = _ => "{}"u8.ToArray() }));
+        var feedback = new FeedbackService(files, backend.Agent, backend.ContextService, backend.Api, Logger.None);
 
-        var result = await feedback.SubmitFeedbackAsync(3, new FeedbackRequest
-        {
-            LoginId = "agent@example", FeedbackDetail = new FeedbackDetail { AgentId = 5, Description = "My voice sounds clear" }
-        });
+        // the app's logs are zipped with or without the machine-wide log folder (missing here)
+        var detail = await feedback.CreateFeedbackAsync("My voice sounds clear", 1);
+        logs.Delete(true);
+        var result = await feedback.SubmitFeedbackAsync(3, new FeedbackRequest { LoginId = "agent@example", FeedbackDetail = detail });
 
+        Assert.Contains("app.log", new ZipArchive(new MemoryStream(detail!.Attachment!)).Entries.Select(e => e.Name));
         Assert.True(result.IsSuccess);
         var request = Assert.Single(server.Requests);
         Assert.Equal(("POST /api/Feedback?api-version=1.0", "gzip", "Bearer access"),

@@ -259,11 +259,11 @@ public class CompatibilityTests
             };
         }
 
-        /// <summary>Runs the check on the dispatcher and waits for its telemetry event, the last thing it does.</summary>
-        public async Task<ICPEvent> Run()
+        /// <summary>Runs the check (all checkers, or the given ones) on the dispatcher and waits for its telemetry event, the last thing it does.</summary>
+        public async Task<ICPEvent> Run(IEnumerable<Type>? types = null)
         {
             var before = Events.Count;
-            await Dispatcher.Post(() => Service.Run());
+            await Dispatcher.Post(() => Service.Run(false, types));
             for (var waited = 0; Events.Count == before; waited += 10)
             {
                 Assert.True(waited < 10000, "no ICP event");
@@ -288,6 +288,7 @@ public class CompatibilityTests
         ulong memoryGb, string driver, string cpu, CompatibilityState overall, string critical, string incompatible)
     {
         using var app = new App { Pc = { MemoryGb = memoryGb, Driver = driver, CpuName = cpu } };
+        Assert.NotNull(app.Service.CompatibilityChecklist); // read before any run: fetched then, and once
 
         var icp = await app.Run();
 
@@ -310,8 +311,10 @@ public class CompatibilityTests
         app.Pc.MemoryGb = 3;
         app.Pc.Headset = null;
 
+        var chosen = await app.Run([typeof(SystemMemoryChecker)]); // logs what it checked and leaves the reports to reuse
         var icp = await app.Run();
 
+        Assert.Equal((CriticalIncompatible, "3", None, ""), (chosen.TotalSystemRAMCompatibilityState, chosen.TotalSystemRAM, chosen.HeadsetInUseCompatibilityState, chosen.HeadsetInUse));
         Assert.Equal((CriticalIncompatible, ""), (icp.HeadsetInUseCompatibilityState, icp.HeadsetInUse));
         Assert.Equal((Compatible, "16"), (icp.TotalSystemRAMCompatibilityState, icp.TotalSystemRAM));
         Assert.Equal(CriticalIncompatible, icp.TotalCompatibilityState);

@@ -189,7 +189,7 @@ public sealed class FeedbackFileService : IFeedbackFileService
         var commonLogsDirInfo = new DirectoryInfo(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Elrinex.ai", "Logs"));
-        var commonLogsFilenames = commonLogsDirInfo.GetFiles("*.log")
+        var commonLogsFilenames = (commonLogsDirInfo.Exists ? commonLogsDirInfo.GetFiles("*.log") : [])
             .OrderByDescending(f => f.LastWriteTime)
             .Take(12);
 

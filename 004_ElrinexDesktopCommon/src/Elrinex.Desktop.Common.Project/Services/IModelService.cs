@@ -5,7 +5,8 @@ namespace Elrinex.Desktop.Common.Services
     public interface IModelService
     {
         /// <summary>
-        /// Get the VoiceInfo of the voice currently selected and available for usage.
+        /// Get the VoiceInfo of the voice currently selected and available for usage; with no such voice, an empty
+        /// VoiceInfo of the build's specialization.
         /// </summary>
         VoiceInfo SelectedVoice { get; }
         /// <summary>

@@ -30,12 +30,12 @@ namespace Elrinex.Desktop.Common.Rpc.Client
 
         public async Task ConnectAsync(TimeSpan connectionTimeout)
         {
-            var cts = new CancellationTokenSource(connectionTimeout);
+            using var cts = new CancellationTokenSource(connectionTimeout);
             bool pipeExists = false;
 
             do
             {
-                pipeExists = Directory.GetFiles(@"\\.\pipe\").Any(f => f.Contains("ElrinexDesktopService", StringComparison.OrdinalIgnoreCase));
+                pipeExists = Directory.GetFiles(@"\\.\pipe\").Any(f => f.Equals(@"\\.\pipe\ElrinexDesktopService-NC", StringComparison.OrdinalIgnoreCase));
                 if (pipeExists)
                 {
                     await _pipeClient.ConnectAsync(cts.Token).ConfigureAwait(false);

@@ -124,7 +124,7 @@ public class InstallationProvisioningClient : DisposableObj
             return InstallerIdValidationStatus.Pending;
         }
 
-        if (!string.IsNullOrEmpty(response.Content))
+        if (response.IsSuccess && !string.IsNullOrEmpty(response.Content))
         {
             InstallerIdValidationResponse? verifyInstallationIdResponse = JsonSerializer.Deserialize<InstallerIdValidationResponse>(response.Content);
             if (verifyInstallationIdResponse != null)
@@ -137,10 +137,11 @@ public class InstallationProvisioningClient : DisposableObj
 
                 stageInfo.ActivationMechanism = verifyInstallationIdResponse.ActivationMechanism.ToString() ?? ActivationMechanism.Unknown.ToString();
                 stageInfo.WorkspaceKey = verifyInstallationIdResponse.WorkspaceKey;
+                return InstallerIdValidationStatus.Success;
             }
         }
 
-        return InstallerIdValidationStatus.Success;
+        return InstallerIdValidationStatus.Pending;
     }
 
     private async Task<bool> PublishEventToAppInsights(InstallationProvisioningStageInfo stageInfo, string eventDataName = AppInsightsEventDataNames.InstallSuccessEvent)

@@ -118,8 +118,8 @@ public class MachineInfoService : IMachineInfoService
         string[] keys = new string[] { "Description", "DeviceName", "DeviceID", "DriverDate", "DriverName", "DriverProviderName", "DriverVersion", "FriendlyName", "InfName" };
         List<Dictionary<string, string>> result = new List<Dictionary<string, string>>();
 
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver where ClassGuid = '{4d36e96c-e325-11ce-bfc1-08002be10318}'");
-        ManagementObjectCollection collection = searcher.Get();
+        using ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver where ClassGuid = '{4d36e96c-e325-11ce-bfc1-08002be10318}'");
+        using ManagementObjectCollection collection = searcher.Get();
         foreach (ManagementObject device in collection)
         {
             Dictionary<string, string> info = new Dictionary<string, string>();
@@ -128,6 +128,7 @@ public class MachineInfoService : IMachineInfoService
                 info[key] = device[key]?.ToString() ?? string.Empty;
             }
             result.Add(info);
+            device.Dispose();
         }
 
         return result;

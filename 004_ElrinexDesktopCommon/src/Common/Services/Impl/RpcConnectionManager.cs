@@ -64,10 +64,11 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
         private async Task<IRpcClient> CreateAndConnectAsync()
         {
+            IRpcClient rpcClient = null;
             try
             {
                 _logger.Information("RpcConnectionManager::CreateAndConnectAsync calling ConnectAsync");
-                IRpcClient rpcClient = _rpcClientFactory.Create(this);
+                rpcClient = _rpcClientFactory.Create(this);
                 await rpcClient.ConnectAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
                 return rpcClient;
             }
@@ -84,6 +85,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 _logger.Error(ex, "RpcConnectionManager::CreateAndConnectAsync ConnectAsync failed. ex: " + ex.Message);
             }
 
+            rpcClient?.Dispose();
             return null;
         }
 
@@ -109,7 +111,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                     {
                         _logger.Warning("RpcConnectionManager::EnsureConnectedAsync unable to connect and ping the service.  Will retry.");
 
-                        _rpcClient?.Dispose();
+                        rpcClient?.Dispose();
                         _rpcClient = null;
                     }
                 }
@@ -152,8 +154,10 @@ namespace Elrinex.Desktop.Common.Services.Impl
             {
                 if (disposing)
                 {
+                    _cts.Cancel();
                     _cts.Dispose();
                     _semaphore.Dispose();
+                    _rpcClient?.Dispose();
                 }
 
                 _disposedValue = true;

@@ -14,6 +14,12 @@ public static class WindowsServiceHelper
             if (service.Status == ServiceControllerStatus.Stopped ||
                 service.Status == ServiceControllerStatus.StopPending)
             {
+                /* A stopping service must reach Stopped before it can be started */
+                if (service.Status == ServiceControllerStatus.StopPending)
+                {
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                }
+
                 service.Start();
                 logger.Information("Start request sent to the service " + serviceName + ".");
 

@@ -54,7 +54,7 @@ public class CommonSettings : ICommonSettings
         AgentVad = _modelDefaults[Specialization].Vad;
         AgentVolumeGain = _modelDefaults[Specialization].VolumeGain;
         AgentTao = _modelDefaults[Specialization].Tao;
-        AgentALC = true;
+        AgentALC = _modelDefaults[Specialization].ALC;
     }
 
     public ProductType ProductType

@@ -115,7 +115,7 @@ public static class RegSettings
 
     public static string GetHklmRunValue(string appName)
     {
-        var rkApp = OpenHklmRunFolder();
+        using var rkApp = OpenHklmRunFolder();
         if (rkApp != null)
         {
             return rkApp.GetValue(appName, null) is not { } value ? string.Empty : (string)value;

@@ -297,7 +297,11 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
                     await SendCompatibilityReport(reports, isAutomatedCheck);
                     var icpEvent = CreateIcpEvent(reportCategoryDictionary, overallCompatibilityReportDictionary, isAutomatedCheck);
-                    _lastOverallCompatibilityReportDictionary = overallCompatibilityReportDictionary;
+                    // A run of chosen checkers leaves in place the full set of reports that later runs reuse
+                    if (types == null || isPartialReportRun)
+                    {
+                        _lastOverallCompatibilityReportDictionary = overallCompatibilityReportDictionary;
+                    }
 
                     // Log event to Azure, must be in the following order
                     if (icpEvent != null)
@@ -334,12 +338,12 @@ namespace Elrinex.Desktop.Common.Services.Impl
             return CompatibilityState.Compatible;
         }
 
-        private async void EnsureChecklistInitialized()
+        private void EnsureChecklistInitialized()
         {
             if (_checklist == null)
             {
                 _logger.Information("CompatibilityService.EnsureChecklistInitialized() Fetching checklist...");
-                await InitializeChecklist();
+                Task.Run(InitializeChecklist).GetAwaiter().GetResult();
             }
         }
 
@@ -398,41 +402,41 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 return null;
             }
 
-            var inputDeviceReport = reportsDictionary[nameof(HeadsetReport)];
-            var inputDeviceDefaultReport = reportsDictionary[nameof(DefaultMicReport)];
-            var operatingSystemReport = reportsDictionary[nameof(OperatingSystemReport)];
-            var cpuManufacturerReport = reportsDictionary[nameof(CpuManufacturerAndModelReport)];
-            var cpuCoresReport = reportsDictionary[nameof(CpuCoresReport)];
-            var cpuClockSpeedReport = reportsDictionary[nameof(CpuClockSpeedReport)];
-            var cpuGenerationReport = reportsDictionary[nameof(CpuGenerationReport)];
-            var systemMemoryReport = reportsDictionary[nameof(SystemMemoryReport)];
-            var audioProcessingAppReport = reportsDictionary[nameof(AudioProcessingAppReport)];
+            var inputDeviceReport = reportsDictionary.GetValueOrDefault(nameof(HeadsetReport));
+            var inputDeviceDefaultReport = reportsDictionary.GetValueOrDefault(nameof(DefaultMicReport));
+            var operatingSystemReport = reportsDictionary.GetValueOrDefault(nameof(OperatingSystemReport));
+            var cpuManufacturerReport = reportsDictionary.GetValueOrDefault(nameof(CpuManufacturerAndModelReport));
+            var cpuCoresReport = reportsDictionary.GetValueOrDefault(nameof(CpuCoresReport));
+            var cpuClockSpeedReport = reportsDictionary.GetValueOrDefault(nameof(CpuClockSpeedReport));
+            var cpuGenerationReport = reportsDictionary.GetValueOrDefault(nameof(CpuGenerationReport));
+            var systemMemoryReport = reportsDictionary.GetValueOrDefault(nameof(SystemMemoryReport));
+            var audioProcessingAppReport = reportsDictionary.GetValueOrDefault(nameof(AudioProcessingAppReport));
             var versionParsed = _checklist?.Version?.ToString() ?? string.Empty;
             
             return new ICPEvent(
                 _overallCompatibilityState,
                 isAutomatedCheck,
                 versionParsed,
-                inputDeviceReport.CurrentValue,
-                inputDeviceReport.CompatibilityState,
-                inputDeviceDefaultReport.CurrentValue,
-                inputDeviceDefaultReport.CompatibilityState,
-                operatingSystemReport.CurrentValue,
-                operatingSystemReport.CompatibilityState,
-                cpuManufacturerReport.CurrentValue,
-                cpuManufacturerReport.CompatibilityState,
-                cpuCoresReport.CurrentValue,
-                cpuCoresReport.CompatibilityState,
-                cpuClockSpeedReport.CurrentValue,
-                cpuClockSpeedReport.CompatibilityState,
-                cpuGenerationReport.CurrentValue,
-                cpuGenerationReport.CompatibilityState,
-                systemMemoryReport.CurrentValue,
-                systemMemoryReport.CompatibilityState,
+                inputDeviceReport?.CurrentValue ?? string.Empty,
+                inputDeviceReport?.CompatibilityState ?? CompatibilityState.None,
+                inputDeviceDefaultReport?.CurrentValue ?? string.Empty,
+                inputDeviceDefaultReport?.CompatibilityState ?? CompatibilityState.None,
+                operatingSystemReport?.CurrentValue ?? string.Empty,
+                operatingSystemReport?.CompatibilityState ?? CompatibilityState.None,
+                cpuManufacturerReport?.CurrentValue ?? string.Empty,
+                cpuManufacturerReport?.CompatibilityState ?? CompatibilityState.None,
+                cpuCoresReport?.CurrentValue ?? string.Empty,
+                cpuCoresReport?.CompatibilityState ?? CompatibilityState.None,
+                cpuClockSpeedReport?.CurrentValue ?? string.Empty,
+                cpuClockSpeedReport?.CompatibilityState ?? CompatibilityState.None,
+                cpuGenerationReport?.CurrentValue ?? string.Empty,
+                cpuGenerationReport?.CompatibilityState ?? CompatibilityState.None,
+                systemMemoryReport?.CurrentValue ?? string.Empty,
+                systemMemoryReport?.CompatibilityState ?? CompatibilityState.None,
                 string.Empty,
                 CompatibilityState.None,
-                audioProcessingAppReport.CurrentValue,
-                audioProcessingAppReport.CompatibilityState);
+                audioProcessingAppReport?.CurrentValue ?? string.Empty,
+                audioProcessingAppReport?.CompatibilityState ?? CompatibilityState.None);
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ public class DateTimeService : IDateTimeService
 
     public DateTimeOffset UtcNowOffset
     {
-        get => DateTimeOffset.Now;
+        get => DateTimeOffset.UtcNow;
         set => throw new InvalidOperationException();
     }
 }

@@ -23,11 +23,12 @@ namespace Elrinex.Desktop.Common.Services.Impl
         }
 
         public VoiceInfo SelectedVoice =>
-            GetAvailableVoices().First(x => x.Gender == _commonSettings.AgentGender &&
+            GetAvailableVoices().FirstOrDefault(x => x.Gender == _commonSettings.AgentGender &&
                                             x.ALC == _commonSettings.AgentALC &&
                                             x.VAD == _commonSettings.AgentVad &&
                                             x.VolumeGain == _commonSettings.AgentVolumeGain &&
-                                            x.TAO.Tao == _commonSettings.AgentTao.Tao);
+                                            x.TAO.Tao == _commonSettings.AgentTao.Tao)
+            ?? new VoiceInfo { Specialization = _commonSettings.Specialization };
 
         public string ModelVersion => SelectedVoice.Version;
 
