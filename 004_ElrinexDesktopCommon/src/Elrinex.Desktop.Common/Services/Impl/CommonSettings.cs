@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -319,12 +320,12 @@ public class CommonSettings : ICommonSettings
             var val = RegSettings.GetValue("", nameof(TelemetryFeedbackLastSubmitTimeUtc));
             if (!string.IsNullOrEmpty(val))
             {
-                var result = DateTime.TryParse(val, out var telFeedbackLastSubmitted);
+                var result = DateTime.TryParse(val, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var telFeedbackLastSubmitted);
                 return !result ? null : telFeedbackLastSubmitted;
             }
             return null;
         }
-        set => RegSettings.SetValue(value.ToString() ?? string.Empty, nameof(TelemetryFeedbackLastSubmitTimeUtc));
+        set => RegSettings.SetValue(value?.ToString("o", CultureInfo.InvariantCulture) ?? string.Empty, nameof(TelemetryFeedbackLastSubmitTimeUtc));
     }
     
     /// <summary>
