@@ -106,13 +106,13 @@ internal class ElrinexVadActivator : IDisposable
         return isSuccess;
     }
 
-    public MMDevice? GetMMDeviceByDeviceId(DataFlow dataFlow, string deviceId)
+    public MMDevice? GetMMDeviceByDeviceId(DataFlow dataFlow, string deviceId, DeviceState deviceState = DeviceState.Active)
     {
         if (string.IsNullOrEmpty(deviceId))
         {
             return null;
         }
-        var collection = _enumerator.Value.EnumAudioEndpoints(dataFlow, DeviceState.Active);
+        var collection = _enumerator.Value.EnumAudioEndpoints(dataFlow, deviceState);
         var device = collection.FirstOrDefault(x => string.Equals(x.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
         return device;
     }
@@ -120,8 +120,7 @@ internal class ElrinexVadActivator : IDisposable
     private void OnDeviceStateChanged(object? sender, DeviceStateChangedEventArgs e)
     {
         // the device is looked up in any state: an unplugged one is no longer active
-        using var devices = _enumerator.Value.EnumAudioEndpoints(DataFlow.All, DeviceState.All);
-        var device = devices.FirstOrDefault(x => string.Equals(x.DeviceId, e.DeviceId, StringComparison.OrdinalIgnoreCase));
+        var device = GetMMDeviceByDeviceId(DataFlow.All, e.DeviceId, DeviceState.All);
         if (device != null && device.FriendlyName.Contains(VadName, StringComparison.OrdinalIgnoreCase) &&
             (e.DeviceState == DeviceState.Active || e.DeviceState == DeviceState.Unplugged))
         {
