@@ -34,7 +34,7 @@ public static class WindowsServiceHelper
         }
         catch (Exception ex)
         {
-            logger.Error("Failed to stop the service " + serviceName + ": " + ex.Message);
+            logger.Error("Failed to start the service " + serviceName + ": " + ex.Message);
         }
 
         return Task.CompletedTask;

@@ -437,7 +437,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
         }
         catch (Exception e)
         {
-            _logger.Error("AgentActivationService.OnEnterCheckAndAllowOfflineActivationState() Error", e.Message);
+            _logger.Error(e, "AgentActivationService.OnEnterCheckAndAllowOfflineActivationState() Error");
             ChangeState(ActivationState.WaitingOnUserInput);
         }
         finally
