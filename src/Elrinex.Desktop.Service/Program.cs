@@ -75,9 +75,9 @@ internal class Program
     {
         // We are allowing Serilog to be passed around as an ILogger, because its the default.
         var runAsConsole = Environment.GetCommandLineArgs().ToList().Contains("--console");
-        var comesFromUser = "NC";
+        var productType = "NC";
         Serilog.Log.Logger = LoggerFactory.CreateLogger(ServiceSettings.GetLogsDir(),
-            "Elrinex.Desktop.Service", comesFromUser, runAsConsole);
+            "Elrinex.Desktop.Service", productType, runAsConsole);
         services.AddSingleton(Serilog.Log.Logger);
     }
 }
