@@ -16,7 +16,7 @@ namespace Elrinex.Tests.Service;
 
 /// <summary>
 /// The service's RPC contract over a real named pipe: RpcServerConnection handles the app's calls as RpcServerListener
-/// hands it; the app's end is 004's RpcClient made for RpcConnectionManager as the manager makes it, with AutoUpdateClient
+/// hands it; the app's end is the common library's RpcClient made for RpcConnectionManager as the manager makes it, with AutoUpdateClient
 /// turning the service's pushes into the app's messages. The listener's pipe ACL and the client's pipe listing are
 /// Windows-only, so the test opens the pipe plainly and connects the client's pipe directly.
 /// </summary>
