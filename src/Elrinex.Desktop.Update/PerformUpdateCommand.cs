@@ -106,7 +106,7 @@ public class PerformUpdateCommand : Command
 
                 _telemetryService.LogEvent(new PerformUpdateFailedEvent(msg));
 
-                StarServiceAsync(installerPath);            // Call asynchroniously to prevent slow window message processing
+                StartServiceAsync(installerPath);           // Call asynchroniously to prevent slow window message processing
                 StartAppAfterInstallerFailed();
 
                 Task.Delay(3 * 1000).Wait();
@@ -182,7 +182,7 @@ public class PerformUpdateCommand : Command
         return (int)ProcessExtensions.RunImpersonatedProcess(null, _logger, cmdLine, workingDir);
     }
 
-    private async Task StarServiceAsync(string installerPath)
+    private async Task StartServiceAsync(string installerPath)
     {
         await WindowsServiceHelper.StartService(installerPath.Contains("AccentTranslator", StringComparison.InvariantCultureIgnoreCase) ? "Elrinex.AccentTranslatorService" : "Elrinex.NoiseCancellationService", _logger);
     }
@@ -199,10 +199,10 @@ public class PerformUpdateCommand : Command
             int processId;
             if (isSystemAccount)
             {
-                string applicationPath = $"{Environment.ProcessPath} showtoast --message \"{text}\"";
+                string cmdLine = $"{Environment.ProcessPath} showtoast --message \"{text}\"";
 
-                _logger.Debug($"StartToastWindowProcess cmdLine:{applicationPath}");
-                processId = (int)ProcessExtensions.RunImpersonatedProcess(Environment.ProcessPath!, _logger, applicationPath, workingDir: null);
+                _logger.Debug($"StartToastWindowProcess cmdLine:{cmdLine}");
+                processId = (int)ProcessExtensions.RunImpersonatedProcess(Environment.ProcessPath!, _logger, cmdLine, workingDir: null);
             }
             else
             {
