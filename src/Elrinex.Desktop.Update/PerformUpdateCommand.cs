@@ -19,13 +19,13 @@ public class PerformUpdateCommand : Command
     private readonly UpdateRunner _updateRunner;
     private readonly IMachineInfoService _machineInfoService;
     private readonly ITelemetryService _telemetryService;
-    private readonly IProcessFactory _processRunner;
+    private readonly IProcessFactory _processFactory;
 
-    public PerformUpdateCommand(ILogger logger, UpdateRunner updateRunner, IProcessFactory processRunner, IMachineInfoService machineInfoService, ITelemetryService telemetryService) : base("performupdate", "Perform an auto update")
+    public PerformUpdateCommand(ILogger logger, UpdateRunner updateRunner, IProcessFactory processFactory, IMachineInfoService machineInfoService, ITelemetryService telemetryService) : base("performupdate", "Perform an auto update")
     {
         _logger = logger;
         _updateRunner = updateRunner;
-        _processRunner = processRunner;
+        _processFactory = processFactory;
         _machineInfoService = machineInfoService;
         _telemetryService = telemetryService;
 
@@ -209,7 +209,7 @@ public class PerformUpdateCommand : Command
                 var arguments = new List<string> { "showtoast", "--message", text };
 
                 _logger.Debug($"StartToastWindowProcess arg:{arguments}");
-                var process = _processRunner.CreateProcess(Environment.ProcessPath!, arguments);
+                var process = _processFactory.CreateProcess(Environment.ProcessPath!, arguments);
                 process.Start();
 
                 processId = process.Id;

@@ -10,14 +10,14 @@ public class UpdateRunner
 {
     private readonly ILogger _logger;
     private readonly IUpdateSettings _updateSettings;
-    private readonly IProcessFactory _processRunner;
+    private readonly IProcessFactory _processFactory;
     private readonly ITelemetryService _telemetryService;
 
-    public UpdateRunner(ILogger logger, IUpdateSettings updateSettings, IProcessFactory processRunner, ITelemetryService telemetryService)
+    public UpdateRunner(ILogger logger, IUpdateSettings updateSettings, IProcessFactory processFactory, ITelemetryService telemetryService)
     {
         _logger = logger;
         _updateSettings = updateSettings;
-        _processRunner = processRunner;
+        _processFactory = processFactory;
         _telemetryService = telemetryService;
         _telemetryService.StartSession("Elrinex update start", null);
     }
@@ -50,7 +50,7 @@ public class UpdateRunner
 
         StopServiceAsync(installerPath).Wait(); // the installer must not start before the service has stopped
 
-        var updateProcess = _processRunner.CreateProcess(processName, arguments);
+        var updateProcess = _processFactory.CreateProcess(processName, arguments);
             
         updateProcess.Start();
         var processExitWaitExpiry = DateTime.UtcNow + _updateSettings.UpdateRunnerProcessExecutionTimeSpan;
