@@ -19,13 +19,13 @@ public class PerformUpdateCommand : Command
     private readonly UpdateRunner _updateRunner;
     private readonly IMachineInfoService _machineInfoService;
     private readonly ITelemetryService _telemetryService;
-    private readonly IProcessFactory _processRunner;
+    private readonly IProcessFactory _processFactory;
 
-    public PerformUpdateCommand(ILogger logger, UpdateRunner updateRunner, IProcessFactory processRunner, IMachineInfoService machineInfoService, ITelemetryService telemetryService) : base("performupdate", "Perform an auto update")
+    public PerformUpdateCommand(ILogger logger, UpdateRunner updateRunner, IProcessFactory processFactory, IMachineInfoService machineInfoService, ITelemetryService telemetryService) : base("performupdate", "Perform an auto update")
     {
         _logger = logger;
         _updateRunner = updateRunner;
-        _processRunner = processRunner;
+        _processFactory = processFactory;
         _machineInfoService = machineInfoService;
         _telemetryService = telemetryService;
 
@@ -106,7 +106,7 @@ public class PerformUpdateCommand : Command
 
                 _telemetryService.LogEvent(new PerformUpdateFailedEvent(msg));
 
-                StarServiceAsync(installerPath);            // Call asynchroniously to prevent slow window message processing
+                StartServiceAsync(installerPath);           // Call asynchroniously to prevent slow window message processing
                 StartAppAfterInstallerFailed();
 
                 Task.Delay(3 * 1000).Wait();
@@ -182,7 +182,7 @@ public class PerformUpdateCommand : Command
         return (int)ProcessExtensions.RunImpersonatedProcess(null, _logger, cmdLine, workingDir);
     }
 
-    private async Task StarServiceAsync(string installerPath)
+    private async Task StartServiceAsync(string installerPath)
     {
         await WindowsServiceHelper.StartService(installerPath.Contains("AccentTranslator", StringComparison.InvariantCultureIgnoreCase) ? "Elrinex.AccentTranslatorService" : "Elrinex.NoiseCancellationService", _logger);
     }
@@ -199,17 +199,17 @@ public class PerformUpdateCommand : Command
             int processId;
             if (isSystemAccount)
             {
-                string applicationPath = $"{Environment.ProcessPath} showtoast --message \"{text}\"";
+                string cmdLine = $"{Environment.ProcessPath} showtoast --message \"{text}\"";
 
-                _logger.Debug($"StartToastWindowProcess cmdLine:{applicationPath}");
-                processId = (int)ProcessExtensions.RunImpersonatedProcess(Environment.ProcessPath!, _logger, applicationPath, workingDir: null);
+                _logger.Debug($"StartToastWindowProcess cmdLine:{cmdLine}");
+                processId = (int)ProcessExtensions.RunImpersonatedProcess(Environment.ProcessPath!, _logger, cmdLine, workingDir: null);
             }
             else
             {
                 var arguments = new List<string> { "showtoast", "--message", text };
 
                 _logger.Debug($"StartToastWindowProcess arg:{arguments}");
-                var process = _processRunner.CreateProcess(Environment.ProcessPath!, arguments);
+                var process = _processFactory.CreateProcess(Environment.ProcessPath!, arguments);
                 process.Start();
 
                 processId = process.Id;
