@@ -1,7 +1,6 @@
 using CoreAudioLib.Enums;
 using Microsoft.Win32;
 using Elrinex.Packages.Desktop.Shared.Extensions;
-using Elrinex.Packages.Desktop.Shared.Helpers;
 using Elrinex.Packages.Desktop.Shared.Interfaces;
 using Elrinex.Packages.Desktop.Shared.IoC;
 using Elrinex.Packages.Desktop.Shared.Models;

@@ -1,4 +1,0 @@
-// The helpers namespace that AppSettings imports; it holds no type yet.
-namespace Elrinex.Packages.Desktop.Shared.Helpers
-{
-}
