@@ -53,9 +53,7 @@ public static class Reflection
     public static PropertyInfo? GetProperty(object target, string propertyName)
     {
         if (target == null) throw new ArgumentNullException(nameof(target));
-        var propertyInfo = target.GetType().GetProperty(propertyName);
-
-        return propertyInfo;
+        return target.GetType().GetProperty(propertyName);
     }
 
     public static void SetPropertyValue(object obj, string propertyName, object value)

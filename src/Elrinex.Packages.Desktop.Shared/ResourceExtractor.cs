@@ -11,14 +11,11 @@ public static class ResourceExtractor
 {
     public static string GetExecutingAssemblyFolder()
     {
-
-        var asmPath = AppContext.BaseDirectory;
-        return Path.GetDirectoryName(asmPath)!;
+        return Path.GetDirectoryName(AppContext.BaseDirectory)!;
     }
 
     public static string ExtractAsString(Assembly asm, string resourceName)
     {
-        var allresources = asm.GetManifestResourceNames();
         using Stream stream = asm.GetManifestResourceStream(resourceName);
 
         if (stream == null)
@@ -33,8 +30,6 @@ public static class ResourceExtractor
 
     public static string ExtractToFile(Assembly asm, string resourceName, string? targetPath = null)
     {
-        var allresources = asm.GetManifestResourceNames();
-
         using Stream stream = asm.GetManifestResourceStream(resourceName);
 
         if (stream == null)

@@ -6,19 +6,18 @@ namespace Elrinex.Packages.Desktop.Shared.Extensions
 	{
 		public static string[] GetLines(this string text, bool removeEmptyEntries = true)
 		{
-			string[]? array = text?.Split(new string[1] { Environment.NewLine }, removeEmptyEntries ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
-			if (array == null)
+			string[]? lines = text?.Split(new string[] { Environment.NewLine }, removeEmptyEntries ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
+			if (lines == null)
 			{
 				throw new ArgumentNullException("text");
 			}
 
-			return array;
+			return lines;
 		}
 
 		public static string Extract(this string text, int start, int end)
 		{
-			int startIndex = start;
-			return text.Substring(startIndex, end - start);
+			return text.Substring(start, end - start);
 		}
 	}
 }

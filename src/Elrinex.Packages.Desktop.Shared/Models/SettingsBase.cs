@@ -19,9 +19,9 @@ namespace Elrinex.Packages.Desktop.Shared.Models
 		public virtual void Validate(bool silent = false)
 		{
 			_errors.Clear();
-			foreach (PropertyInfo item in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+			foreach (PropertyInfo property in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
 			{
-				ValidateProperty(item);
+				ValidateProperty(property);
 			}
 
 			if (_errors.Count > 0 && !silent)
@@ -43,14 +43,12 @@ namespace Elrinex.Packages.Desktop.Shared.Models
 
 		private void ValidateProperty(PropertyInfo pi)
 		{
-			List<ValidationResult> list = new List<ValidationResult>(1);
+			List<ValidationResult> results = new List<ValidationResult>(1);
 			ValidationContext validationContext = new ValidationContext(this, null, null);
 			validationContext.MemberName = pi.Name;
-			bool flag = Validator.TryValidateProperty(pi.GetValue(this), validationContext, list);
-			if (!flag)
+			if (!Validator.TryValidateProperty(pi.GetValue(this), validationContext, results))
 			{
-				ValidationResult result = list.First();
-				_errors[pi.Name] = result.ErrorMessage;
+				_errors[pi.Name] = results.First().ErrorMessage;
 			}
 			else if (_errors.ContainsKey(pi.Name))
 			{

@@ -12,6 +12,6 @@ namespace Elrinex.Packages.Desktop.Shared.Models
 		public static string InternalAppName { get; set; } = "DesktopApp";
 
 
-		public static readonly string[] UnsupportedInputDevices = new string[3] { "array", "webcam", "camera" };
+		public static readonly string[] UnsupportedInputDevices = new string[] { "array", "webcam", "camera" };
 	}
 }

@@ -39,8 +39,7 @@ public static class TypeHelper
         var basePath = AppContext.BaseDirectory;
         var path = Path.GetDirectoryName(basePath);
         if (path == null) return result;
-        var allFiles = Directory.GetFiles(path, searchPattern);
-        var binFiles = allFiles.ToList();
+        var binFiles = Directory.GetFiles(path, searchPattern).ToList();
 
         var assemblies = binFiles.Select(Assembly.LoadFrom).ToList();
         var types = LoadTypes(assemblies);
