@@ -20,15 +20,15 @@ namespace Elrinex.Desktop.Common.Models.Authorization
 
         public static Auth0UserInfo FromLoginResult(LoginResult loginResult, string namespaceUrl)
         {
-            var expiryAuth0UserInfo = new Auth0UserInfo();
+            var userInfo = new Auth0UserInfo();
 
             if (loginResult?.User is null)
             {
-                return expiryAuth0UserInfo;
+                return userInfo;
             }
             var claims = loginResult?.User?.Claims ?? throw new ArgumentNullException(nameof(loginResult));
 
-            expiryAuth0UserInfo = new Auth0UserInfo
+            userInfo = new Auth0UserInfo
             {
                 Subject = GetClaimValue(claims, "sub"),
                 Audience = GetClaimValue(claims, "aud"),
@@ -40,16 +40,16 @@ namespace Elrinex.Desktop.Common.Models.Authorization
             var userProfileClaim = claims.FirstOrDefault(c => c.Type == GetUserProfileClaimFromNamespace(namespaceUrl));
             if (!string.IsNullOrEmpty(userProfileClaim?.Value))
             {
-                expiryAuth0UserInfo.UserProfile = JsonSerializer.Deserialize<Auth0UserProfile>(userProfileClaim.Value);
+                userInfo.UserProfile = JsonSerializer.Deserialize<Auth0UserProfile>(userProfileClaim.Value);
             }
             
             var metadataClaim = claims.FirstOrDefault(c => c.Type == GetMetadataClaimNamespace(namespaceUrl));
             if (!string.IsNullOrEmpty(metadataClaim?.Value))
             {
-                expiryAuth0UserInfo.Metadata = JsonSerializer.Deserialize<Auth0UserMetadata>(metadataClaim.Value);
+                userInfo.Metadata = JsonSerializer.Deserialize<Auth0UserMetadata>(metadataClaim.Value);
             }
 
-            return expiryAuth0UserInfo;
+            return userInfo;
         }
 
         
