@@ -53,15 +53,13 @@ namespace Elrinex.Desktop.Common.Rpc.Client
         public async Task<string> SendToServerAsync(string message)
         {
             using var cts = new CancellationTokenSource(_methodCallTimeout);
-            var result = await _pipeClient.InvokeAsync(rpc => rpc.SendToServerAsync(message), cts.Token).ConfigureAwait(false);
-            return result;
+            return await _pipeClient.InvokeAsync(rpc => rpc.SendToServerAsync(message), cts.Token).ConfigureAwait(false);
         }
 
         public async Task<ServiceState> GetServiceStateAsync()
         {
             using var cts = new CancellationTokenSource(_methodCallTimeout);
-            var serviceState = await _pipeClient.InvokeAsync(rpc => rpc.GetServiceStateAsync(), cts.Token).ConfigureAwait(false);
-            return serviceState;
+            return await _pipeClient.InvokeAsync(rpc => rpc.GetServiceStateAsync(), cts.Token).ConfigureAwait(false);
         }
 
         public async Task<Nothing> ResetServiceStatusAsync()

@@ -34,7 +34,7 @@ public class HeadsetChecker : ICompatibilityChecker
             var device = _audioDeviceService.SelectedInputDevice;
             if (device != null && !string.IsNullOrEmpty(device?.DisplayName))
             {
-                report.CurrentValue = device.Name.ToString() ?? string.Empty;
+                report.CurrentValue = device.Name ?? string.Empty;
 
                 if (checklist?.HeadsetBenchmark?.CriticallyIncompatibleHeadsets.Any(d => device.DisplayName.Contains(d, StringComparison.OrdinalIgnoreCase)) == true)
                 {

@@ -34,7 +34,7 @@ public class OperatingSystemChecker : ICompatibilityChecker
             var benchmark = checklist.OperatingSystemBenchmark;
             if (benchmark != null && OperatingSystem.IsOSPlatformVersionAtLeast(benchmark.Platform, benchmark.MajorVersion, benchmark.MinorVersion, benchmark.BuildVersion))
             {
-                report.CompatibilityState = Models.Compatibility.CompatibilityState.Compatible;
+                report.CompatibilityState = CompatibilityState.Compatible;
             }
         }
         catch (Exception e)
