@@ -7,11 +7,11 @@ public class SingleSignOnFailedException : Exception
 {
     /// <param name="message">The failure.</param>
     /// <param name="shouldFireTelemetry">Whether the failure is reported to telemetry.</param>
-    /// <param name="toastNotificationMessage">Whether the message is shown to the user.</param>
-    public SingleSignOnFailedException(string message, bool shouldFireTelemetry, bool toastNotificationMessage) : base(message)
+    /// <param name="shouldFireNotificationMessage">Whether the message is shown to the user.</param>
+    public SingleSignOnFailedException(string message, bool shouldFireTelemetry, bool shouldFireNotificationMessage) : base(message)
     {
         ShouldFireTelemetry = shouldFireTelemetry;
-        ShouldFireNotificationMessage = toastNotificationMessage;
+        ShouldFireNotificationMessage = shouldFireNotificationMessage;
     }
 
     public bool ShouldFireTelemetry { get; }

@@ -742,7 +742,7 @@ public class AgentActivationService : IAgentActivationService, IDisposable
                 _workspaceKey.Contains("[AgentWorkspaceKey]", StringComparison.OrdinalIgnoreCase))
             {
                 _logger.Error("AgentActivationService.OnEnterConfigureSingleSignOnActivationState() workspaceKey was invalid or empty in IDP, backend, and registry, cannot proceed.");
-                throw new SingleSignOnFailedException("workspaceKey is invalid", true, toastNotificationMessage: true);
+                throw new SingleSignOnFailedException("workspaceKey is invalid", true, shouldFireNotificationMessage: true);
             }
             
             _logger.Information("AgentActivationService.OnEnterConfigureSingleSignOnActivationState() Proceeding with workspaceKey `" + _workspaceKey + "`");
