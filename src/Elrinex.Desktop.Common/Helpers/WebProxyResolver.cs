@@ -29,9 +29,9 @@ public class WebProxyResolver : DisposableObj
         WebProxy? res;
         if (currentUser.IsSystem)
         {
-            using var systemUserToken = new SafeAccessTokenHandle(UserTokenHandler.Get(_logger));
+            using var userToken = new SafeAccessTokenHandle(UserTokenHandler.Get(_logger));
             res = WindowsIdentity.RunImpersonated(
-                systemUserToken,
+                userToken,
                 () =>
                 {
                     return GetProxy(destination);
