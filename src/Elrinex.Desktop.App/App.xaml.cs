@@ -92,7 +92,7 @@ namespace Elrinex.Desktop.App
             services.AddSingleton<IUserContextService, UserContextService>();
             services.AddSingleton<IAgentActivationService, AgentActivationService>();
             services.AddSingleton<IOfflineActivationCachingService, OfflineActivationCachingService>();
-            services.AddSingleton<IOfflineActivationTimerService, OfflinerActivationTimerService>();
+            services.AddSingleton<IOfflineActivationTimerService, OfflineActivationTimerService>();
             services.AddSingleton<IAudioDeviceService, AudioDeviceService>();
             services.AddSingleton<IAudioPipelineService, AudioPipelineService>();
             services.AddSingleton<IAppBootstrapperService, AppBootstrapperService>();

@@ -5,7 +5,7 @@ using Serilog;
 
 namespace Elrinex.Desktop.Common.Services.Impl;
 
-public class OfflinerActivationTimerService : IOfflineActivationTimerService
+public class OfflineActivationTimerService : IOfflineActivationTimerService
 {
     private readonly ILogger _logger;
     private readonly int[] _intervalsInMinutes = { 1, 1, 2, 2, 2, 5, 5, 10, 15, 30 };
@@ -15,7 +15,7 @@ public class OfflinerActivationTimerService : IOfflineActivationTimerService
     private bool _isTimerRunning;
     private bool _disposed;
 
-    public OfflinerActivationTimerService(ILogger logger)
+    public OfflineActivationTimerService(ILogger logger)
     {
         _logger = logger;
         _cts = new CancellationTokenSource();
@@ -26,7 +26,7 @@ public class OfflinerActivationTimerService : IOfflineActivationTimerService
 
     public void StartTimer()
     {
-        _logger.Information("OfflinerActivationTimerService.StartTimer() Starting the timer");
+        _logger.Information("OfflineActivationTimerService.StartTimer() Starting the timer");
         if (_cts == null || _cts.IsCancellationRequested)
         {
             _cts?.Dispose();
@@ -35,7 +35,7 @@ public class OfflinerActivationTimerService : IOfflineActivationTimerService
 
         Task.Run(async () =>
         {
-            // Launch the timer async. Otherwise, the RunTimer will be called synchronoisly and block the caller thread
+            // Launch the timer async. Otherwise, the RunTimer will be called synchronously and block the caller thread
             await Task.Delay(2000);
             await RunTimer();
         });
@@ -43,7 +43,7 @@ public class OfflinerActivationTimerService : IOfflineActivationTimerService
 
     public void StopTimer()
     {
-        _logger.Information("OfflinerActivationTimerService.StopTimer() Stopping the timer");
+        _logger.Information("OfflineActivationTimerService.StopTimer() Stopping the timer");
         _cts?.Cancel();
         _currentIntervalIndex = 0;
     }
@@ -57,7 +57,7 @@ public class OfflinerActivationTimerService : IOfflineActivationTimerService
                 TimerTicked?.Invoke(this, EventArgs.Empty);
 
                 var delay = (_intervalsInMinutes[_currentIntervalIndex] * 60 + _random.Next(0, 61)) * 1000; // in milliseconds
-                _logger.Information($"OfflinerActivationTimerService.RunTimer() Next delay = {delay/1000}s. IsCancellationRequested = {_cts.Token.IsCancellationRequested}");
+                _logger.Information($"OfflineActivationTimerService.RunTimer() Next delay = {delay/1000}s. IsCancellationRequested = {_cts.Token.IsCancellationRequested}");
                 try
                 {
                     _isTimerRunning = true;
@@ -79,7 +79,7 @@ public class OfflinerActivationTimerService : IOfflineActivationTimerService
         }
         catch (Exception ex)
         {
-            _logger.Error("OfflinerActivationTimerService.RunTimer() Error " + ex.Message + ". Callstack: " + ex.StackTrace);
+            _logger.Error("OfflineActivationTimerService.RunTimer() Error " + ex.Message + ". Callstack: " + ex.StackTrace);
         }
     }
 
