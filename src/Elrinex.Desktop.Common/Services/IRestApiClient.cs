@@ -9,14 +9,14 @@ public interface IRestApiClient : IDisposable
     Task<AuthenticatedApiResult<TOut>> GetAsync<TOut>(string route, bool authorize = false, RequestAuthenticationType type = RequestAuthenticationType.None);
 
     Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize = false,
-        RequestAuthenticationType type = RequestAuthenticationType.None, Dictionary<string, string>? queryParmeters = null);
+        RequestAuthenticationType type = RequestAuthenticationType.None, Dictionary<string, string>? queryParameters = null);
 
     Task<AuthenticatedApiResult<TOut>> PatchAsync<TIn, TOut>(string route, TIn item, bool authorize,
         RequestAuthenticationType type);
 
-    Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool isR2Auth, RequestAuthenticationType type);
+    Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool authorize, RequestAuthenticationType type);
 
-    Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool isR2Auth = true,
+    Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool authorize = true,
         RequestAuthenticationType authenticationType = RequestAuthenticationType.AccessToken,
         Dictionary<string, string>? additionalHeaders = null, bool useGZipCompression = false);
 

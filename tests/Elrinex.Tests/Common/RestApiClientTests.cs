@@ -24,7 +24,7 @@ public class RestApiClientTests
         using var client = ClientOf(server);
 
         var result = await client.PostAsync<Item, Item>("api/items", new Item(0, "a b"),
-            queryParmeters: new Dictionary<string, string> { ["q"] = "x&y" });
+            queryParameters: new Dictionary<string, string> { ["q"] = "x&y" });
 
         Assert.Equal(ResponseCode.Success, result.StatusCode);
         Assert.Equal(new Item(5, "saved"), result.ResponseData);
@@ -58,7 +58,7 @@ public class RestApiClientTests
         using var server = new LocalHttpServer((_, _) => (202, "accepted"));
         using var client = ClientOf(server);
 
-        var result = await client.PostAsyncWithoutResponseAuth<Item, object>("api/telemetry", new Item(1, "x"), isR2Auth: false,
+        var result = await client.PostAsyncWithoutResponseAuth<Item, object>("api/telemetry", new Item(1, "x"), authorize: false,
             additionalHeaders: new Dictionary<string, string> { ["X-Batch"] = "7" }, useGZipCompression: true);
 
         var request = Assert.Single(server.Requests);

@@ -47,7 +47,7 @@ public class InstallationProvisioningManager : IInstallationProvisioningManager
             // Perform post installation checks
             try
             {
-                provisioningStage = await _provisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync();
+                provisioningStage = await _provisioningClient.PostInstallCheckAndCompleteIfRequiredAsync();
 
                 if (provisioningStage == Common.Models.Installer.InstallationProvisioningStage.ProvisioningCompleted ||
                     provisioningStage == Common.Models.Installer.InstallationProvisioningStage.ProvisioningAlreadyDone)

@@ -38,7 +38,7 @@ public class InstallationProvisioningClient : DisposableObj
         _logger = logger;
     }
 
-    public async Task<InstallationProvisioningStage> PostInstallCheckAndCompeleteIfRequiredAsync()
+    public async Task<InstallationProvisioningStage> PostInstallCheckAndCompleteIfRequiredAsync()
     {
         string? stageInfoJson = string.Empty;
         string provisioningStageInfoRegPath = $"{RegistryRootPath}{AppStringConstants.AppName}";
@@ -60,7 +60,7 @@ public class InstallationProvisioningClient : DisposableObj
             return InstallationProvisioningStage.ProvisioningAlreadyDone;
         }
 
-        _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Current installation provisioning stage: {stageInfo.Stage}");
+        _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompleteIfRequiredAsync Current installation provisioning stage: {stageInfo.Stage}");
 
         if (stageInfo.Stage == InstallationProvisioningStage.InstallerIdValidationPending || stageInfo.Stage == default(InstallationProvisioningStage))
         {
@@ -69,13 +69,13 @@ public class InstallationProvisioningClient : DisposableObj
             {
                 stageInfo.Stage = InstallationProvisioningStage.PublishingEventToAppInsightsPending;
                 await _rpcConnectionManager.CommitInstallationProvisioningStageInfo(provisioningStageInfoRegPath, InstallationProvisioningStageInfo.ToJson(stageInfo));
-                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Installer Id validation completed. Next stage: {stageInfo.Stage}");
+                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompleteIfRequiredAsync Installer Id validation completed. Next stage: {stageInfo.Stage}");
             }
             else if (InstallerIdValidationStatus.Invalid == installerIdValidationStatus)
             {
                 stageInfo.ActivationMechanism = ActivationMechanism.UserKey.ToString();
                 stageInfo.Stage = InstallationProvisioningStage.ProvisioningCompleted;
-                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Sending telemetry event: {AppInsightsEventDataNames.InstallerIdValidationFailed}. Next stage: {stageInfo.Stage}");
+                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompleteIfRequiredAsync Sending telemetry event: {AppInsightsEventDataNames.InstallerIdValidationFailed}. Next stage: {stageInfo.Stage}");
                 await _rpcConnectionManager.CommitInstallationProvisioningStageInfo(provisioningStageInfoRegPath, InstallationProvisioningStageInfo.ToJson(stageInfo));
                 await _rpcConnectionManager.CleanupInstallationProvisioningStageInfo(provisioningStageInfoRegPath);
                 await PublishEventToAppInsights(stageInfo, AppInsightsEventDataNames.InstallerIdValidationFailed);
@@ -90,7 +90,7 @@ public class InstallationProvisioningClient : DisposableObj
             {
                 stageInfo.Stage = InstallationProvisioningStage.PublishingInstallationStatusPending;
                 await _rpcConnectionManager.CommitInstallationProvisioningStageInfo(provisioningStageInfoRegPath, InstallationProvisioningStageInfo.ToJson(stageInfo));
-                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Publish event to App insights completed. Next stage: {stageInfo.Stage}");
+                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompleteIfRequiredAsync Publish event to App insights completed. Next stage: {stageInfo.Stage}");
             }
         }
 
@@ -101,14 +101,14 @@ public class InstallationProvisioningClient : DisposableObj
             {
                 stageInfo.Stage = InstallationProvisioningStage.ProvisioningCompleted;
                 await _rpcConnectionManager.CommitInstallationProvisioningStageInfo(provisioningStageInfoRegPath, InstallationProvisioningStageInfo.ToJson(stageInfo));
-                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Publish installation status completed. Next stage: {stageInfo.Stage}");
+                _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompleteIfRequiredAsync Publish installation status completed. Next stage: {stageInfo.Stage}");
             }
         }
 
         if (stageInfo.Stage == InstallationProvisioningStage.ProvisioningCompleted)
         {
             await _rpcConnectionManager.CleanupInstallationProvisioningStageInfo(provisioningStageInfoRegPath);
-            _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompeleteIfRequiredAsync Cleanup installation provisioning stage info completed. Stage: {stageInfo.Stage}");
+            _logger.Information($"InstallationProvisioningClient.PostInstallCheckAndCompleteIfRequiredAsync Cleanup installation provisioning stage info completed. Stage: {stageInfo.Stage}");
         }
 
         return stageInfo.Stage;
@@ -116,7 +116,7 @@ public class InstallationProvisioningClient : DisposableObj
 
     private async Task<InstallerIdValidationStatus> ValidateInstallerIdAsync(InstallationProvisioningStageInfo stageInfo)
     {
-        RestApiResult response = await _apiClient.GetAsyncWithoutResponseAuth<InstallerIdValidationResponse>($"/api/installers/{stageInfo.InstallerId}/verify?api-version={ApiVersionHelper.GetApiVersion("VerifyInstallerIdAndGetSettingsAsync")}", isR2Auth: true, RequestAuthenticationType.ApiKey);
+        RestApiResult response = await _apiClient.GetAsyncWithoutResponseAuth<InstallerIdValidationResponse>($"/api/installers/{stageInfo.InstallerId}/verify?api-version={ApiVersionHelper.GetApiVersion("VerifyInstallerIdAndGetSettingsAsync")}", authorize: true, RequestAuthenticationType.ApiKey);
 
         if (response.StatusCode == 404)
         {
@@ -180,7 +180,7 @@ public class InstallationProvisioningClient : DisposableObj
             }
         };
 
-        RestApiResult response = await _appInsightsClient.PostAsyncWithoutResponseAuth<AppInsightsPayload, bool>("/v2/track", appInsightsEvent, isR2Auth: true, RequestAuthenticationType.ApiKey);
+        RestApiResult response = await _appInsightsClient.PostAsyncWithoutResponseAuth<AppInsightsPayload, bool>("/v2/track", appInsightsEvent, authorize: true, RequestAuthenticationType.ApiKey);
         return response.IsSuccess;
     }
 
@@ -199,7 +199,7 @@ public class InstallationProvisioningClient : DisposableObj
             { "AppVersion", stageInfo.AppVersion }
         };
 
-        RestApiResult response = await _apiClient.PostAsyncWithoutResponseAuth<PublishInstallationSuccessRequest, bool>(endpoint, publishInstallationSuccessRequest, isR2Auth: true, RequestAuthenticationType.ApiKey, additionalHeaders);
+        RestApiResult response = await _apiClient.PostAsyncWithoutResponseAuth<PublishInstallationSuccessRequest, bool>(endpoint, publishInstallationSuccessRequest, authorize: true, RequestAuthenticationType.ApiKey, additionalHeaders);
         return response.IsSuccess;
     }
 

@@ -30,27 +30,25 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 AddAuthorizationTokens(restApiRequestBuilder, type);
             }
 
-            var requestResult = await RequestAsync<TOut>(restApiRequestBuilder.Build());
-            return requestResult;
+            return await RequestAsync<TOut>(restApiRequestBuilder.Build());
         }
 
         public abstract HttpClient Client { get; init; }
         public abstract ILogger Logger { get; init; }
         public abstract IUserContextService Context { get; init; }
 
-        public async Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool isR2Auth, RequestAuthenticationType type)
+        public async Task<RestApiResult> GetAsyncWithoutResponseAuth<TOut>(string route, bool authorize, RequestAuthenticationType type)
         { 
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Get, route);
-            if (isR2Auth)
+            if (authorize)
             {
                 AddAuthorizationTokens(restApiRequestBuilder, type);
             }
 
-            var requestResult = await RequestAsyncWithoutResponseAuthorization(restApiRequestBuilder.Build());
-            return requestResult;
+            return await RequestAsyncWithoutResponseAuthorization(restApiRequestBuilder.Build());
         }
 
-        public async Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize = false, RequestAuthenticationType type = RequestAuthenticationType.None, Dictionary<string, string> queryParmeters = null)
+        public async Task<AuthenticatedApiResult<TOut>> PostAsync<TIn, TOut>(string route, TIn item, bool authorize = false, RequestAuthenticationType type = RequestAuthenticationType.None, Dictionary<string, string> queryParameters = null)
         {
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Post, route).WithBody(item);
             if (authorize)
@@ -58,22 +56,21 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 AddAuthorizationTokens(restApiRequestBuilder, type);
             }
 
-            if (queryParmeters != null)
+            if (queryParameters != null)
             {
-                foreach (var queryParameter in queryParmeters)
+                foreach (var queryParameter in queryParameters)
                 {
                     restApiRequestBuilder.AddQuery(queryParameter.Key, queryParameter.Value);
                 }
             }
 
-            var requestResult = await RequestAsync<TOut>(restApiRequestBuilder.Build());
-            return requestResult;
+            return await RequestAsync<TOut>(restApiRequestBuilder.Build());
         }
 
-        public async Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool isR2Auth = true, RequestAuthenticationType authenticationType = RequestAuthenticationType.AccessToken, Dictionary<string, string> additionalHeaders = null, bool useGZipCompression = false)
+        public async Task<RestApiResult> PostAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool authorize = true, RequestAuthenticationType authenticationType = RequestAuthenticationType.AccessToken, Dictionary<string, string> additionalHeaders = null, bool useGZipCompression = false)
         {
             var restApiRequestBuilder = new RestApiRequest.Builder(HttpMethod.Post, route).WithBody(item);
-            if (isR2Auth)
+            if (authorize)
             {
                 AddAuthorizationTokens(restApiRequestBuilder, authenticationType);
             }
@@ -87,8 +84,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 }
             }
 
-            var requestResult = await RequestAsyncWithoutResponseAuthorization(request, useGZipCompression);
-            return requestResult;
+            return await RequestAsyncWithoutResponseAuthorization(request, useGZipCompression);
         }
 
         public async Task<AuthenticatedApiResult<TOut>> PatchAsync<TIn, TOut>(string route, TIn item, bool authorize, RequestAuthenticationType type)
@@ -99,8 +95,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 AddAuthorizationTokens(restApiRequestBuilder, type);
             }
 
-            var requestResult = await RequestAsync<TOut>(restApiRequestBuilder.Build());
-            return requestResult;
+            return await RequestAsync<TOut>(restApiRequestBuilder.Build());
         }
 
         public async Task<RestApiResult> PatchAsyncWithoutResponseAuth<TIn, TOut>(string route, TIn item, bool authorize, RequestAuthenticationType type)
@@ -111,8 +106,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 AddAuthorizationTokens(restApiRequestBuilder, type);
             }
 
-            var requestResult = await RequestAsyncWithoutResponseAuthorization(restApiRequestBuilder.Build());
-            return requestResult;
+            return await RequestAsyncWithoutResponseAuthorization(restApiRequestBuilder.Build());
         }
 
         internal void AddAuthorizationTokens(RestApiRequest.Builder builder, RequestAuthenticationType type)
@@ -144,8 +138,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                     requestMessage.Content = await CompressWithGZipAsync(requestMessage.Content);
                 }
 
-                var response = await SendAsync(requestMessage);
-                return response;
+                return await SendAsync(requestMessage);
             }
         }
 
