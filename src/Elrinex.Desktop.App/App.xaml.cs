@@ -465,7 +465,7 @@ namespace Elrinex.Desktop.App
                     machineInfoService.OsVersion,
                     machineInfoService.ProcessorBrand.ToString(),
                     machineInfoService.GetCpuInfo().Name.SubstringStart(150),
-                    machineInfoService.GetAvailableMemory().ToString() ?? "Unknown",
+                    machineInfoService.GetTotalMemory().ToString() ?? "Unknown",
                     instanceCultureInfo,
                     instanceUiCultureInfo);
 

@@ -34,7 +34,7 @@ namespace Elrinex.Desktop.Common.Services
 
         bool GetIsVirtualMachine();
 
-        ulong? GetAvailableMemory();
+        ulong? GetTotalMemory();
 
         long? GetAvailableFreeSpaceOnDisk();
 

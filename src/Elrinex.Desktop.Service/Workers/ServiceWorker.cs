@@ -48,7 +48,7 @@ public class ServiceWorker : BackgroundService
             _machineInfoService.OsVersion,
             _machineInfoService.ProcessorBrand.ToString(),
             _machineInfoService.GetCpuInfo().Name.SubstringStart(150),
-            _machineInfoService.GetAvailableMemory().ToString() ?? "Unknown"));
+            _machineInfoService.GetTotalMemory().ToString() ?? "Unknown"));
 
         _appStartupWaiter.AppStartupCompleted();
 

@@ -52,7 +52,7 @@ public class CompatibilityTests
 
     private static IMachineInfoService Machine(Pc pc) => Stub<IMachineInfoService>.Of(new()
     {
-        ["GetAvailableMemory"] = _ => pc.Fails ? throw new InvalidOperationException("WMI") : pc.MemoryGb * 1024 * 1024, // kB, as WMI gives it
+        ["GetTotalMemory"] = _ => pc.Fails ? throw new InvalidOperationException("WMI") : pc.MemoryGb * 1024 * 1024, // kB, as WMI gives it
         ["QueryAudioDrivers"] = _ => pc.Fails ? throw new InvalidOperationException("WMI") : new[] { new Dictionary<string, string> { ["Name"] = pc.Driver } },
         ["get_OsVersion"] = _ => "10.0.19045",
         ["get_AppVersion"] = _ => "1.2.3",

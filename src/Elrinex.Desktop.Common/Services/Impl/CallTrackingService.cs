@@ -37,7 +37,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
     
     private MMDevice? _device;
     private AudioSessionManager2? _audioSessionManager;
-    private AudioSessionNotification? _audioSessionNotificaton;
+    private AudioSessionNotification? _audioSessionNotification;
     private bool _isDisposed;
     private Debouncer _audioSessionsChangedDebouncer;
     private ObservableCollection<AudioSessionEventsHandler> _sessions = [];
@@ -105,8 +105,8 @@ public class CallTrackingService : ICallTrackingService, IDisposable
             if (_device  != null)
             {
                 _audioSessionManager = AudioSessionManager2.FromDevice(_device);
-                _audioSessionNotificaton = new AudioSessionNotification();
-                _audioSessionManager.RegisterSessionNotification(_audioSessionNotificaton);
+                _audioSessionNotification = new AudioSessionNotification();
+                _audioSessionManager.RegisterSessionNotification(_audioSessionNotification);
                 _audioSessionManager.SessionCreated += OnSessionCreated;
                 _audioSessionsChangedDebouncer.Invoke();
             }
@@ -159,12 +159,12 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                             $"CallTrackingService.RefreshAudioSessionsList() Session process is not running -> PID: {pid}. Cleaning up.");
                         _uiDispatcher.BeginInvoke(() =>
                         {
-                            var session_to_dispose = _sessions.FirstOrDefault(x => x.ProcessId == pid);
-                            if (session_to_dispose != null)
+                            var sessionToRemove = _sessions.FirstOrDefault(x => x.ProcessId == pid);
+                            if (sessionToRemove != null)
                             {
-                                _sessions.Remove(session_to_dispose);
-                                session_to_dispose.AudioSessionChanged -= OnAudioSessionChanged;
-                                session_to_dispose.AudioSessionDisconnected -= OnAudioSessionDisconnected;
+                                _sessions.Remove(sessionToRemove);
+                                sessionToRemove.AudioSessionChanged -= OnAudioSessionChanged;
+                                sessionToRemove.AudioSessionDisconnected -= OnAudioSessionDisconnected;
                             }
                         });
 
@@ -181,7 +181,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                     {
                         _logger.Information("CallTrackingService.RefreshAudioSessionsList() Adding process: " + processName);
                         var sessionEventsHandler = new AudioSessionEventsHandler(_logger, session);
-                        var report = (Models.Compatibility.ICompatibilityReport?) await _compatibilityService.RunSingle(_appSessionChecker, sessionEventsHandler.ProcessName);
+                        var report = await _compatibilityService.RunSingle(_appSessionChecker, sessionEventsHandler.ProcessName);
 
                         if (report != null)
                         {
@@ -230,17 +230,17 @@ public class CallTrackingService : ICallTrackingService, IDisposable
         {
             try
             {
-                // 1) Gather basic info we want to log or send to Telemetry
+                // Gather basic info we want to log or send to Telemetry
                 var isElrinexSpeakerMuted = _audioDeviceService.IsElrinexSpeakerMuted();
                 var isElrinexMicMuted = _audioDeviceService.IsElrinexMicrophoneMuted();
                 var endpointDevice = _audioDeviceService.SelectedInputDevice;
 
                 _audioDeviceService.EnsureElrinexOutputDeviceUnMuted();
 
-                // 3) Notify the rest of the app about the session changes
+                // Notify the rest of the app about the session changes
                 _messenger.Send(new AudioSessionChangedMessage(sessionEventsHandler, state));
 
-                // 4) Log a telemetry event for new/changed session state
+                // Log a telemetry event for new/changed session state
                 _telemetryService.LogEvent(new AudioSessionStateChangedEvent(
                     ProcessName: sessionEventsHandler.ProcessName,
                     State: sessionEventsHandler.State,
@@ -251,7 +251,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                     WasElrinexSpeakerMuted: isElrinexSpeakerMuted,
                     IsInputDeviceMuted: _audioDeviceService.IsSelectedInputDeviceMuted()));
                 
-                // 5) If the session is disconnected, remove it from the UI collection
+                // If the session is disconnected, remove it from the UI collection
                 if (state == AudioSessionState.AudioSessionStateExpired)
                 {
                     _uiDispatcher.BeginInvoke(() =>
@@ -264,9 +264,9 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                 }
 
                 var duration = sessionEventsHandler.GetSessionDuration();
-                var callStartedAt = DateTime.UtcNow;
+                var eventTimeUtc = DateTime.UtcNow;
 
-                // 6) If it’s a real call (≥ 1 minute), log call-specific telemetry
+                // If it’s a real call (≥ 1 minute), log call-specific telemetry
                 if (state != AudioSessionState.AudioSessionStateActive)
                 {
                     if (duration >= TimeSpan.FromSeconds(60))
@@ -281,7 +281,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                             ModelVersion: _modelService.ModelVersion,
                             ModelSpecialization: _modelService.SpecializationDisplay,
                             EngineVersion: _machineInfoService.EngineVersion,
-                            CallEndTimeUtc: callStartedAt);
+                            CallEndTimeUtc: eventTimeUtc);
 
                         _logger.Information($"CallTrackingService.OnAudioSessionChanged() Call ended with ({sessionEventsHandler.DisplayName}): Telemetry: {callEndedEvent}");
                         _telemetryService.LogEvent(callEndedEvent);
@@ -304,7 +304,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
                         ModelVersion: _modelService.ModelVersion,
                         ModelSpecialization: _modelService.SpecializationDisplay,
                         EngineVersion: _machineInfoService.EngineVersion,
-                        CallStartTimeUtc: callStartedAt);
+                        CallStartTimeUtc: eventTimeUtc);
 
                     _telemetryService.LogEvent(callStartedEvent);
                 }
@@ -316,7 +316,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
             }
             finally
             {
-                // 9) Debounce re-check for sessions being added/removed
+                // Debounce re-check for sessions being added/removed
                 _audioSessionsChangedDebouncer?.Invoke();
                 _uiDispatcher.BeginInvoke(() => { Sessions_CollectionChanged(_sessions, _sessionEventArgs); });
             }
@@ -379,7 +379,7 @@ public class CallTrackingService : ICallTrackingService, IDisposable
             if (_audioSessionManager != null)
             {
                 _audioSessionManager.SessionCreated -= OnSessionCreated;
-                _audioSessionManager.UnregisterSessionNotification(_audioSessionNotificaton!);
+                _audioSessionManager.UnregisterSessionNotification(_audioSessionNotification!);
             }
 
             foreach (var session in _sessions)

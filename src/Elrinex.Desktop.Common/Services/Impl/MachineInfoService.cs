@@ -174,7 +174,7 @@ public class MachineInfoService : IMachineInfoService
         return false;
     }
 
-    public ulong? GetAvailableMemory()
+    public ulong? GetTotalMemory()
     {
         var operatingSystemManObject = GetManagementObject("Win32_OperatingSystem");
         if (operatingSystemManObject is not null)
@@ -189,9 +189,7 @@ public class MachineInfoService : IMachineInfoService
         try
         {
             var driveInfo = new DriveInfo(Environment.SystemDirectory);
-            var driveFreeBytes = driveInfo.AvailableFreeSpace;
-
-            return driveFreeBytes;
+            return driveInfo.AvailableFreeSpace;
         }
         catch (Exception)
         {
@@ -262,8 +260,8 @@ public class MachineInfoService : IMachineInfoService
         try
         {
             var queryString = "SELECT * FROM " + queryEndpoint;
-            var win32ProcessorManagementObjectSearcher = new ManagementObjectSearcher(queryString);
-            var collection = win32ProcessorManagementObjectSearcher.Get();
+            var searcher = new ManagementObjectSearcher(queryString);
+            var collection = searcher.Get();
             return collection.Cast<ManagementObject>().FirstOrDefault();
         }
         catch (Exception)
@@ -314,8 +312,8 @@ public class MachineInfoService : IMachineInfoService
     {
         try
         {
-            var winSoundDeviceSearcher = new ManagementObjectSearcher("SELECT * FROM " + queryEndpoint);
-            return winSoundDeviceSearcher.Get();
+            var searcher = new ManagementObjectSearcher("SELECT * FROM " + queryEndpoint);
+            return searcher.Get();
         }
         catch (Exception)
         {
@@ -349,8 +347,7 @@ public class MachineInfoService : IMachineInfoService
 
         foreach (var obj in objects)
         {
-            JObject winSoundDeviceJObj = GetManagementObjectInfo(obj);
-            list.Add(winSoundDeviceJObj);
+            list.Add(GetManagementObjectInfo(obj));
         }
 
         return list;

@@ -330,7 +330,7 @@ public sealed class PerformanceCounterService : IPerformanceCounterService, IDis
 
                 if (IsPerformanceCounterValid(_availableRamSystem))
                 {
-                    var sysRam = Convert.ToDouble(_machineInfoService.GetAvailableMemory()) / 1024;
+                    var sysRam = Convert.ToDouble(_machineInfoService.GetTotalMemory()) / 1024;
                     var nextSysValue = _availableRamSystem!.NextValue();
                     var physicalMemoryWithFreeUsage = (sysRam - nextSysValue) / sysRam * 100;
                     currentSystemRamUsage = Math.Min(100, Math.Round(physicalMemoryWithFreeUsage, 2));

@@ -34,7 +34,7 @@ namespace Elrinex.Desktop.Common.Models.Compatibility.Checkers
 
             try
             {
-                var systemMemory = (int)Math.Ceiling((Convert.ToDouble(_machineInfoService.GetAvailableMemory()) / 1024 /
+                var systemMemory = (int)Math.Ceiling((Convert.ToDouble(_machineInfoService.GetTotalMemory()) / 1024 /
                                                       1024));
 
                 systemMemoryReport.CurrentValue = systemMemory.ToString();
