@@ -65,6 +65,6 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 NextProcess?.Process(item);
         }
 
-        private static int AppInsightsMaxTransmissionStorageCapacity => 2 * 1024 * 1024; // 2 MB
+        private static int AppInsightsMaxTransmissionStorageCapacity => AppInsightsConfig.AppInsightsMaxTransmissionStorageCapacity;
     }
 }

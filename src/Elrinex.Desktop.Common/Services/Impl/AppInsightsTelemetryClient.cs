@@ -19,19 +19,19 @@ namespace Elrinex.Desktop.Common.Services.Impl
             }
         }
 
-        public static void Initialize(ITelemetrySettings telemetrySetings)
+        public static void Initialize(ITelemetrySettings telemetrySettings)
         {
             TelemetryConfiguration configuration = new()
             {
-                ConnectionString = telemetrySetings.AppInsightsConnectionString
+                ConnectionString = telemetrySettings.AppInsightsConnectionString
             };
 
             ServerTelemetryChannel telemetryChannel = new()
             {
-                StorageFolder = telemetrySetings.AppInsightsStorageDir,
-                MaxTelemetryBufferCapacity = telemetrySetings.AppInsightsMaxTelemetryBufferCapacity,
-                MaxTransmissionStorageCapacity = telemetrySetings.AppInsightsMaxTransmissionStorageCapacity,
-                MaxTransmissionBufferCapacity = telemetrySetings.AppInsightsMaxTransmissionBufferCapacity
+                StorageFolder = telemetrySettings.AppInsightsStorageDir,
+                MaxTelemetryBufferCapacity = telemetrySettings.AppInsightsMaxTelemetryBufferCapacity,
+                MaxTransmissionStorageCapacity = telemetrySettings.AppInsightsMaxTransmissionStorageCapacity,
+                MaxTransmissionBufferCapacity = telemetrySettings.AppInsightsMaxTransmissionBufferCapacity
             };
             telemetryChannel.Initialize(configuration);
             configuration.TelemetryChannel = telemetryChannel;

@@ -177,7 +177,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 return;
 
             // Additional logic to customize the data that is sent to App insights for each telemetry data point
-            if (GetTelemetryType(payload, Models.Telemetry.TelemetryType.Event) is EventTelemetry telemetryEvent)
+            if (CreateTelemetry(payload, Models.Telemetry.TelemetryType.Event) is EventTelemetry telemetryEvent)
             {
                 _appInsightsClient.TrackEvent(telemetryEvent);
                 _telemetryFeedbackService.TrackEvent(payload, telemetryEvent);
@@ -195,7 +195,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 exception = new System.Exception(payloadName);
 
             // Additional logic to customize the data that is sent to App insights for each telemetry data point
-            if (GetTelemetryType(payload, Models.Telemetry.TelemetryType.Exception, exception) is ExceptionTelemetry telemetryEvent)
+            if (CreateTelemetry(payload, Models.Telemetry.TelemetryType.Exception, exception) is ExceptionTelemetry telemetryEvent)
             {
                 telemetryEvent.Message = exception.Message;
                 telemetryEvent.SeverityLevel = isUnhandled ? SeverityLevel.Critical : SeverityLevel.Error;
@@ -226,7 +226,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 return;
 
             // Additional logic to customize the data that is sent to App insights for each telemetry data point
-            if (GetTelemetryType(payload, Models.Telemetry.TelemetryType.Trace) is TraceTelemetry telemetryEvent)
+            if (CreateTelemetry(payload, Models.Telemetry.TelemetryType.Trace) is TraceTelemetry telemetryEvent)
             {
                 _appInsightsClient.TrackTrace(telemetryEvent);
             }
@@ -237,7 +237,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
             if (_appInsightsClient == null || !_isSessionRunning)
                 return;
 
-            if (GetTelemetryType(payload, Models.Telemetry.TelemetryType.Dependency) is DependencyTelemetry telemetryEvent)
+            if (CreateTelemetry(payload, Models.Telemetry.TelemetryType.Dependency) is DependencyTelemetry telemetryEvent)
             {
                 telemetryEvent.Type = type;
                 telemetryEvent.Success = success;
@@ -252,7 +252,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
             if (_appInsightsClient == null || !_isSessionRunning)
                 return;
 
-            if (GetTelemetryType(payload, Models.Telemetry.TelemetryType.Operation) is OperationTelemetry operationTelemetry)
+            if (CreateTelemetry(payload, Models.Telemetry.TelemetryType.Operation) is OperationTelemetry operationTelemetry)
             {
                 _appInsightsClient.Track(operationTelemetry);
             }
@@ -269,7 +269,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 _logger?.Error("AppInsightsTelemetryService.ClearAuth0IdOnAgentDeactivated() _appInsightsClient is null");
         }
 
-        private static ITelemetry? GetTelemetryType<T>(T eventPayload, Models.Telemetry.TelemetryType telemetryType, System.Exception? exception = null) where T : class
+        private static ITelemetry? CreateTelemetry<T>(T eventPayload, Models.Telemetry.TelemetryType telemetryType, System.Exception? exception = null) where T : class
         {
             ITelemetry? telemetryEvent = null;
             switch (telemetryType)
@@ -302,9 +302,9 @@ namespace Elrinex.Desktop.Common.Services.Impl
             return telemetryEvent;
         }
 
-        private static string? GetInstallerIDFromRegistryEntry(string installerId, string productName)
+        private static string? GetInstallerIDFromRegistryEntry(string settingName, string productName)
         {
-            return RegSettings.GetHklmValue(string.Empty, installerId, productName);
+            return RegSettings.GetHklmValue(string.Empty, settingName, productName);
         }
     }
 

@@ -36,9 +36,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
         public async Task<ServiceState> GetServiceStateAsync()
         {
-            var serviceStatus = await _rpcConnectionManager.GetServiceStateAsync();
-
-            return serviceStatus;
+            return await _rpcConnectionManager.GetServiceStateAsync();
         }
 
         public async Task ResetServiceStateAsync()

@@ -75,12 +75,11 @@ public class FeedbackService : IFeedbackService
         try
         {
             await _agentService.ValidateOrRequestNewAuthorizationTokens();
-            var result = await _apiClient.PostAsyncWithoutResponseAuth<FeedbackRequest, RestApiResult>(
+            return await _apiClient.PostAsyncWithoutResponseAuth<FeedbackRequest, RestApiResult>(
                 $"/api/Feedback?api-version={ApiVersionHelper.GetApiVersion(nameof(SubmitFeedbackAsync))}",
                 request,
                 useGZipCompression: true,
                 authenticationType: RequestAuthenticationType.AccessToken);
-            return result;
         }
         catch (HttpRequestException ex)
         {

@@ -69,16 +69,14 @@ public class SingleSignOnProviderService : ISingleSignOnProviderService
             var parameters = new Parameters();
             parameters.Add("connection", idpConnectionString);
 
-            var state = await _oidcClient.PrepareLoginAsync(parameters, CancellationToken.None);
-            _authorizeState = state;
+            _authorizeState = await _oidcClient.PrepareLoginAsync(parameters, CancellationToken.None);
 
             // launch the browser to get to the SSO sign in page
             _logger.Information("SingleSignOnProviderService.BeginLoginAsync() Launching browser...");
             await LaunchBrowser(_authorizeState.StartUrl);
 
             // receive the callback and wait for result
-            var result = await ReceiveSignInCallbackAsync();
-            return result;
+            return await ReceiveSignInCallbackAsync();
         }
         catch (Exception ex)
         {
@@ -125,8 +123,7 @@ public class SingleSignOnProviderService : ISingleSignOnProviderService
         // process the URL callback
         if (!string.IsNullOrEmpty(callbackUrl))
         {
-            var tokenResponse = await _oidcClient.ProcessResponseAsync(callbackUrl, _authorizeState);
-            return tokenResponse;
+            return await _oidcClient.ProcessResponseAsync(callbackUrl, _authorizeState);
         }
         else
         {

@@ -11,7 +11,7 @@ public class SingleSignOnService : ISingleSignOnService
 {
 	private readonly ILogger _logger;
 	private readonly IUserContextService _context;
-	private readonly ISingleSignOnProviderService _ssoServiceProvider;
+	private readonly ISingleSignOnProviderService _singleSignOnProviderService;
 	private readonly ICommonSettings _commonSettings;
 
 	private string _idpConnectionString;
@@ -19,11 +19,11 @@ public class SingleSignOnService : ISingleSignOnService
 	private bool _initialized;
 	private bool _isLoggedIn;
 
-	public SingleSignOnService(ILogger logger, IUserContextService context, IMessenger messenger, ISingleSignOnProviderService serviceProvider, ICommonSettings commonSettings)
+	public SingleSignOnService(ILogger logger, IUserContextService context, IMessenger messenger, ISingleSignOnProviderService singleSignOnProviderService, ICommonSettings commonSettings)
 	{
 		_logger = logger;
 		_context = context;
-		_ssoServiceProvider = serviceProvider;
+		_singleSignOnProviderService = singleSignOnProviderService;
 		_commonSettings = commonSettings;
 		Messenger = messenger;
 	}
@@ -48,7 +48,7 @@ public class SingleSignOnService : ISingleSignOnService
 
 		try
 		{
-			_ssoServiceProvider.Initialize();
+			_singleSignOnProviderService.Initialize();
 		}
 		catch (Exception ex)
 		{
@@ -77,7 +77,7 @@ public class SingleSignOnService : ISingleSignOnService
 				return;
 			}
 
-			await _ssoServiceProvider.LogoutAsync();
+			await _singleSignOnProviderService.LogoutAsync();
 		}
 		catch (Exception ex)
 		{
@@ -103,7 +103,7 @@ public class SingleSignOnService : ISingleSignOnService
 			throw new SingleSignOnFailedException("Could not get settings from server", true, true);
 		}
 
-		var loginResult = await _ssoServiceProvider.BeginLoginAsync(_idpConnectionString);
+		var loginResult = await _singleSignOnProviderService.BeginLoginAsync(_idpConnectionString);
 		Messenger.Send(new BringMainWindowToFocusMessage());
 
 		if (loginResult.IsError)
