@@ -233,7 +233,7 @@ public class AudioDeviceService : IAudioDeviceService
 
         if (saveDevice && device != null && device.IsSupported)
         {
-            SaveDevicePreference(device, !device.IsDefault);
+            SaveInputDevicePreference(device, !device.IsDefault);
         }
     }
 
@@ -510,7 +510,7 @@ public class AudioDeviceService : IAudioDeviceService
 
             if (info is not null && info.IsDefault && info.IsSupported)
             {
-                SaveDevicePreference(info, false);
+                SaveInputDevicePreference(info, false);
             }
             SelectedInputDevice = info;
         }
@@ -679,7 +679,7 @@ public class AudioDeviceService : IAudioDeviceService
         });
     }
 
-    private void SaveDevicePreference(AudioDeviceInfo device, bool isPrimary)
+    private void SaveInputDevicePreference(AudioDeviceInfo device, bool isPrimary)
     {
         if (isPrimary)
         {

@@ -442,13 +442,11 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
             using var endpoints = _enumerator.Value.EnumAudioEndpoints(DataFlow.All, DeviceState.Active | DeviceState.Disabled);
 
-            var devices = endpoints.Select(endpoint => new AudioDeviceInfo
+            return endpoints.Select(endpoint => new AudioDeviceInfo
             {
                 Name = endpoint.FriendlyName,
                 DeviceId = endpoint.DeviceId
             }).ToList();
-
-            return devices;
         }
 
         private bool IsDeviceCountSufficient(IEnumerable<AudioDeviceInfo> devices)

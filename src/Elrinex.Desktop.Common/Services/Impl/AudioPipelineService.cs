@@ -219,14 +219,14 @@ namespace Elrinex.Desktop.Common.Services.Impl
                     try
                     {
                         // remember elrinex_stream mute state
-                        var isInputDeviceMuted = _audioDeviceService.IsElrinexMicrophoneMuted();
+                        var wasElrinexMicrophoneMuted = _audioDeviceService.IsElrinexMicrophoneMuted();
                         _logger.Information($"AudioPipelineService.Start() -> Using [InputDevice: {inputDevice?.DisplayName} {inputDeviceId}]");
                         _audioDeviceService.EnsureElrinexInputDeviceUnMuted();
 
-                        var isOutputDeviceMuted = true;
+                        var wasElrinexSpeakerMuted = true;
                         if (canStartIncomingPipeline)
                         {
-                            isOutputDeviceMuted = _audioDeviceService.IsElrinexSpeakerMuted();
+                            wasElrinexSpeakerMuted = _audioDeviceService.IsElrinexSpeakerMuted();
                             _audioDeviceService.EnsureElrinexOutputDeviceUnMuted();
                             _audioDeviceService.ConfigureElrinexSpeakerForVolNotification();
 
@@ -249,8 +249,8 @@ namespace Elrinex.Desktop.Common.Services.Impl
                             selectedVoice,
                             inputDevice,
                             outputDevice,
-                            isInputDeviceMuted,
-                            isOutputDeviceMuted);
+                            wasElrinexMicrophoneMuted,
+                            wasElrinexSpeakerMuted);
 
                         _processSamplesMonitor.Start();
                     }

@@ -348,8 +348,7 @@ public class CommonSettings : ICommonSettings
             return null;
         }
 
-        var obj = JsonSerializer.Deserialize<T>(jsonSerializedValue);
-        return obj;
+        return JsonSerializer.Deserialize<T>(jsonSerializedValue);
     }
 
     internal static void SetSerializedValue<T>(T value, string key) where T : class

@@ -75,8 +75,7 @@ public class CompatibilityCheckerService: ICompatibilityCheckerService
         if (_testFactories.TryGetValue(checkerType, out var checkerFactory) && checkerFactory != null)
         {
             var checker = checkerFactory();
-            var report = checker.PerformCheck(checklist, null, value);
-            return report;
+            return checker.PerformCheck(checklist, null, value);
         }
         return null;
     }

@@ -218,9 +218,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
                 }
 
                 _logger.Information($"CompatibilityService.RunOnce() Running {type}");
-                var ret = _checkerService.PerformSingularCompatibilityCheck(_checklist, type, value);
-
-                return ret;
+                return _checkerService.PerformSingularCompatibilityCheck(_checklist, type, value);
             }
             catch (Exception e)
             {
@@ -595,7 +593,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
 
         private bool IsHeadsetSame()
         {
-            var currentSelectInputDeviceName = _audioDeviceService.SelectedInputDevice?.Name?.ToString() ?? string.Empty;
+            var currentSelectInputDeviceName = _audioDeviceService.SelectedInputDevice?.Name ?? string.Empty;
             return currentSelectInputDeviceName == (_lastOverallCompatibilityReportDictionary?[nameof(HeadsetReport)]?.CurrentValue ?? string.Empty);
         }
         
@@ -603,8 +601,8 @@ namespace Elrinex.Desktop.Common.Services.Impl
         {
             // MS may have internal implementation that causes false negatives.
             // We can safely assume less compatibility in this edge case.
-            _audioDiscoveryService.IsElrinexMicrophoneDefaultInputDevice(out _, out var checkFailed);
-            if (!checkFailed)
+            _audioDiscoveryService.IsElrinexMicrophoneDefaultInputDevice(out _, out var isElrinexDefaultForMultimedia);
+            if (!isElrinexDefaultForMultimedia)
             {
                 // Compare Display Names in case default Port mismatches UI.
                 return _lastOverallCompatibilityReportDictionary?[nameof(DefaultMicReport)].CurrentValue

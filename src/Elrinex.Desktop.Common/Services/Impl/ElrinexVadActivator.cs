@@ -113,8 +113,7 @@ internal class ElrinexVadActivator : IDisposable
             return null;
         }
         var collection = _enumerator.Value.EnumAudioEndpoints(dataFlow, deviceState);
-        var device = collection.FirstOrDefault(x => string.Equals(x.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
-        return device;
+        return collection.FirstOrDefault(x => string.Equals(x.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
     }
 
     private void OnDeviceStateChanged(object? sender, DeviceStateChangedEventArgs e)
@@ -181,22 +180,22 @@ internal class ElrinexVadActivator : IDisposable
 
     private static bool UnJackVirtualMic()
     {
-        var isConnected = false;
+        var isUnjacked = false;
         NativeMethods.Invoke(() =>
         {
-            return NativeMethods.ElrinexVadProxy_UnJackVirtualMic(out isConnected);
+            return NativeMethods.ElrinexVadProxy_UnJackVirtualMic(out isUnjacked);
         });
-        return isConnected;
+        return isUnjacked;
     }
 
     private static bool UnJackVirtualSpeaker()
     {
-        var isConnected = false;
+        var isUnjacked = false;
         NativeMethods.Invoke(() =>
         {
-            return NativeMethods.ElrinexVadProxy_UnJackVirtualSpeaker(out isConnected);
+            return NativeMethods.ElrinexVadProxy_UnJackVirtualSpeaker(out isUnjacked);
         });
-        return isConnected;
+        return isUnjacked;
     }
 
     public void Dispose()

@@ -50,8 +50,7 @@ namespace Elrinex.Desktop.Common.Services.Impl
         {
             get
             {
-                var modelType = SelectedVoice.Specialization;
-                switch (modelType)
+                switch (SelectedVoice.Specialization)
                 {
                     case VoiceProcessingSpecialization.IND:
                         return "(SA)";
