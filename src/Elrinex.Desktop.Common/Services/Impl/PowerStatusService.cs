@@ -43,7 +43,7 @@ public class PowerStatusService : IPowerStatusService
     {
         if (PInvoke.GetSystemPowerStatus(out var powerStatus))
         {
-            if (powerStatus.ACLineStatus == 1 || powerStatus.BatteryFlag == 255 || powerStatus.BatteryFlag == 8)
+            if (powerStatus.ACLineStatus == 1 || (BatteryFlag)powerStatus.BatteryFlag == BatteryFlag.Unknown || powerStatus.BatteryFlag == 8)
             {
                 return true;
             }

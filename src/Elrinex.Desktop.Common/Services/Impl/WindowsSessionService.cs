@@ -19,7 +19,7 @@ public class WindowsSessionService : IWindowsSessionService
     /// <summary>
     /// Initializes a new instance of the <see cref="WindowsSessionService"/> class.
     /// </summary>
-    /// <param name="telemetryService"><see cref="TelemetryService"/></param>
+    /// <param name="telemetryService"><see cref="ITelemetryService"/></param>
     public WindowsSessionService(
         ILogger logger, ITelemetryService telemetryService, IMessenger messenger, ITelemetrySession appRunTelemetrySession)
     {
