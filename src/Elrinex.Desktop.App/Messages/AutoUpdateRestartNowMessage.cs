@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Elrinex.Desktop.Common.Models;
 
-namespace Elrinex.Desktop.Common.Messages
+namespace Elrinex.Desktop.App.Messages
 {
     public sealed record AutoUpdateRestartNowMessage();
 }

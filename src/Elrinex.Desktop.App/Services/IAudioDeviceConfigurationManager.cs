@@ -1,6 +1,6 @@
 using System;
 
-namespace Elrinex.Desktop.Common.Services
+namespace Elrinex.Desktop.App.Services
 {
     public interface IAudioDeviceConfigurationManager : IDisposable
     {

@@ -70,12 +70,12 @@ public partial class AutoUpdateToastViewModel : ObservableObject
     [RelayCommand]
     public void TriggerStartInstall()
     {
-        _messenger.Send(new Common.Messages.AutoUpdateStartInstallMessage(AutoUpdateTriggerReason.UserChoice));
+        _messenger.Send(new AutoUpdateStartInstallMessage(AutoUpdateTriggerReason.UserChoice));
     }
 
     [RelayCommand]
     public void TriggerRestartMachine()
     {
-        _messenger.Send(new Common.Messages.AutoUpdateRestartNowMessage());
+        _messenger.Send(new AutoUpdateRestartNowMessage());
     }
 }

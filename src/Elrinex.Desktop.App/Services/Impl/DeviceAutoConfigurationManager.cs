@@ -6,9 +6,10 @@ using CoreAudioLib;
 using Elrinex.Desktop.Common.Messages;
 using Elrinex.Desktop.Common.Models;
 using Elrinex.Desktop.Common.Models.Telemetry.Events;
+using Elrinex.Desktop.Common.Services;
 using Elrinex.Desktop.App.Messages;
 
-namespace Elrinex.Desktop.Common.Services.Impl
+namespace Elrinex.Desktop.App.Services.Impl
 {
     /// <summary>
     /// This manager is listening to the default device change event.
