@@ -43,7 +43,7 @@ public partial class AboutPageViewModel : ObservableObject
         _environment = commonSettings.ProductEnvironment.ToString();
         _engineVersion = machineInfoService.EngineVersion;
         _algorithmDisplay = modelService.AlgorithmDisplay;
-        _modelInfo = "Elrinex " + _algorithmDisplay.ToString() + " " + modelService.SpecializationDisplay;
+        _modelInfo = "Elrinex " + _algorithmDisplay + " " + modelService.SpecializationDisplay;
         _modelVersion = _algorithmDisplay == "Noise Cancellation"
             ? ModelVersions[modelService.ModelVersion]
             : modelService.ModelVersion;

@@ -52,7 +52,7 @@ public partial class CompatibilityPageViewModel : ObservableObject, IRecipient<C
             try
             {
                 IsBusyIndicatorVisible = true;
-                CompatibilityState securityState;
+                CompatibilityState compatibilityState;
                 var reports = message.Reports;
                 if (reports.Count > 0)
                 {
@@ -69,19 +69,19 @@ public partial class CompatibilityPageViewModel : ObservableObject, IRecipient<C
                     }
                 }
 
-                securityState = CompatibilityState.Compatible;
+                compatibilityState = CompatibilityState.Compatible;
                 if (CriticalIncompatibleItems.Count > 0)
                 {
-                    securityState = CompatibilityState.CriticalIncompatible;
+                    compatibilityState = CompatibilityState.CriticalIncompatible;
                 }
                 else if (IncompatibleItems.Count > 0)
                 {
-                    securityState = CompatibilityState.Incompatible;
+                    compatibilityState = CompatibilityState.Incompatible;
                 }
 
                 IsCriticalIncompatibleGridVisible = CriticalIncompatibleItems.Count > 0;
                 IsIncompatibleGridVisible = IncompatibleItems.Count > 0;
-                Messenger.Send(new CompatibilityStateChangedMessage(securityState));
+                Messenger.Send(new CompatibilityStateChangedMessage(compatibilityState));
             }
             catch (Exception ex)
             {

@@ -1020,9 +1020,9 @@ public partial class HomePageViewModel : ObservableObject,
                 $"reason: {(isElrinexStatePrefUpdate && !(bool)value ? SelectedElrinexDisabledReason : "none")} ");
 
             var reason = string.Empty;
-            if (isElrinexStatePrefUpdate && value is bool value1)
+            if (isElrinexStatePrefUpdate && value is bool isEnabled)
             {
-                if (value1)
+                if (isEnabled)
                 {
                     switch (context)
                     {

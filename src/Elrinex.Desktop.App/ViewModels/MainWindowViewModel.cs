@@ -138,9 +138,9 @@ namespace Elrinex.Desktop.App.ViewModels
 
         private NavigationItemViewModel _selectedNavigationItem;
         private readonly DispatchTimer _notificationTimer;
-        private readonly NavigationItemViewModel _debugPageViewModel;
-        private readonly NavigationItemViewModel _authenticationViewModel;
-        private readonly NavigationItemViewModel _deactivatePageViewModel;
+        private readonly NavigationItemViewModel _debugPageNavigationItem;
+        private readonly NavigationItemViewModel _authenticationNavigationItem;
+        private readonly NavigationItemViewModel _deactivatePageNavigationItem;
         private readonly UpdatePageViewModel _updatePageViewModel;
         private readonly HomePageViewModel _homePageViewModel;
 
@@ -234,30 +234,30 @@ namespace Elrinex.Desktop.App.ViewModels
                                                             true,
                                                             .5d));
 
-            _deactivatePageViewModel = new NavigationItemViewModel("Deactivate Key",
-                                                                   "MainWindow_DeactivatePage_Navigation",
-                                                                   "MainWindow_Navigation_DeactivateDrawingImage",
-                                                                   deactivatePageViewModel,
-                                                                   false,
-                                                                   0);
-            _debugPageViewModel = new NavigationItemViewModel("Debug",
-                                                              "MainWindow_DebugPage_Navigation",
-                                                              "MainWindow_Navigation_DebugDrawingImage",
-                                                              debugPageViewModel,
-                                                              true,
-                                                              .13d);
+            _deactivatePageNavigationItem = new NavigationItemViewModel("Deactivate Key",
+                                                                        "MainWindow_DeactivatePage_Navigation",
+                                                                        "MainWindow_Navigation_DeactivateDrawingImage",
+                                                                        deactivatePageViewModel,
+                                                                        false,
+                                                                        0);
+            _debugPageNavigationItem = new NavigationItemViewModel("Debug",
+                                                                   "MainWindow_DebugPage_Navigation",
+                                                                   "MainWindow_Navigation_DebugDrawingImage",
+                                                                   debugPageViewModel,
+                                                                   true,
+                                                                   .13d);
 
             _updatePageViewModel = updatePageViewModel;
             _homePageViewModel = homePageViewModel;
 
-            _authenticationViewModel = new NavigationItemViewModel(AppStringConstants.AppName,
-                                                                   "MainWindow_ActivatePage_Navigation",
-                                                                   "MainWindow_Navigation_DeactivateDrawingImage",
-                                                                   authenticationPageViewModel,
-                                                                   true,
-                                                                   .13d);
+            _authenticationNavigationItem = new NavigationItemViewModel(AppStringConstants.AppName,
+                                                                        "MainWindow_ActivatePage_Navigation",
+                                                                        "MainWindow_Navigation_DeactivateDrawingImage",
+                                                                        authenticationPageViewModel,
+                                                                        true,
+                                                                        .13d);
 
-            NavigationItems.Add(_authenticationViewModel);
+            NavigationItems.Add(_authenticationNavigationItem);
             _selectedNavigationItem = NavigationItems.Last();
             _currentView = SelectedNavigationItem.ViewModel;
 
@@ -309,7 +309,7 @@ namespace Elrinex.Desktop.App.ViewModels
 
                 if (!_firstLaunch
                     && !IsAgentLoggedIn
-                    && value != _authenticationViewModel)
+                    && value != _authenticationNavigationItem)
                 {
                     Messenger.Send(new NotificationMessage("You need to log in to do that"));
                     return;
@@ -496,10 +496,10 @@ namespace Elrinex.Desktop.App.ViewModels
 
             IsAgentLoggedIn = true;
             IsElrinexControlFooterVisible = true;
-            if (NavigationItems.Contains(_authenticationViewModel))
+            if (NavigationItems.Contains(_authenticationNavigationItem))
             {
-                _authenticationViewModel.IsVisible = false;
-                NavigationItems.Remove(_authenticationViewModel);
+                _authenticationNavigationItem.IsVisible = false;
+                NavigationItems.Remove(_authenticationNavigationItem);
             }
 
             Messenger.Send(new PageNavigationMessage(PageNavigationTarget.Home));
@@ -516,10 +516,10 @@ namespace Elrinex.Desktop.App.ViewModels
 
             _uiDispatcher.BeginInvoke(() =>
             {
-                if (!NavigationItems.Contains(_authenticationViewModel))
+                if (!NavigationItems.Contains(_authenticationNavigationItem))
                 {
-                    _authenticationViewModel.IsVisible = true;
-                    NavigationItems.Add(_authenticationViewModel);
+                    _authenticationNavigationItem.IsVisible = true;
+                    NavigationItems.Add(_authenticationNavigationItem);
                 }
 
                 SelectedNavigationItem = NavigationItems.Last();
@@ -964,9 +964,9 @@ namespace Elrinex.Desktop.App.ViewModels
             {
                 if (value)
                 {
-                    if (!NavigationItems.Contains(_debugPageViewModel))
+                    if (!NavigationItems.Contains(_debugPageNavigationItem))
                     {
-                        NavigationItems.Insert(NavigationItems.Count, _debugPageViewModel);
+                        NavigationItems.Insert(NavigationItems.Count, _debugPageNavigationItem);
                     }
                 }
                 else
@@ -979,12 +979,12 @@ namespace Elrinex.Desktop.App.ViewModels
                         }
                         else
                         {
-                            _authenticationViewModel.IsVisible = true;
-                            SelectedNavigationItem = _authenticationViewModel;
+                            _authenticationNavigationItem.IsVisible = true;
+                            SelectedNavigationItem = _authenticationNavigationItem;
                         }
                     }
 
-                    NavigationItems.Remove(_debugPageViewModel);
+                    NavigationItems.Remove(_debugPageNavigationItem);
                 }
             });
         }
@@ -995,10 +995,10 @@ namespace Elrinex.Desktop.App.ViewModels
             {
                 if (value)
                 {
-                    NavigationItems.Insert((int)PageNavigationTarget.Deactivate, _deactivatePageViewModel);
+                    NavigationItems.Insert((int)PageNavigationTarget.Deactivate, _deactivatePageNavigationItem);
                     NavigationItems[(int)PageNavigationTarget.Deactivate].IsVisible = true;
                     Messenger.Send(new PageNavigationMessage(PageNavigationTarget.Deactivate));
-                    NavigationItems.Remove(_deactivatePageViewModel);
+                    NavigationItems.Remove(_deactivatePageNavigationItem);
                     IsDeactivatePageVisible = !value;
                 }
             });

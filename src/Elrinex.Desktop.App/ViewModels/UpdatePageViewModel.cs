@@ -172,12 +172,12 @@ public partial class UpdatePageViewModel : ObservableObject, IRecipient<AgentLog
 
                 _logger.Debug($"UpdatePageViewModel::HandleAppConfigChange enabled:{_processingConfig.IsEnabled} newCfg:{_processingConfig.LatestVersion}/{_processingConfig.LastModifiedTime} prevVer:{_prevConfig.LatestVersion}/{_prevConfig.LastModifiedTime}");
 
-                bool configEnabled1 = _processingConfig.IsEnabled && !string.IsNullOrEmpty(_processingConfig.LatestVersion);
-                bool latestVerNotEqualLocalVer = configEnabled1 && new Version(_processingConfig.LatestVersion) != new Version(_machineInfoService.AppVersion);
+                bool configEnabled = _processingConfig.IsEnabled && !string.IsNullOrEmpty(_processingConfig.LatestVersion);
+                bool latestVerNotEqualLocalVer = configEnabled && new Version(_processingConfig.LatestVersion) != new Version(_machineInfoService.AppVersion);
                 bool latestVerIsNew = _processingConfig.LatestVersion != _prevConfig.LatestVersion;
                 bool scheduleIsNew = _processingConfig.LastModifiedTime != _prevConfig.LastModifiedTime;
 
-                if (!configEnabled1 || !latestVerNotEqualLocalVer)
+                if (!configEnabled || !latestVerNotEqualLocalVer)
                 {
                     CancelUpdate("UpdatePageViewModel::HandleAppConfigChange Update disabled");
                 }
@@ -250,8 +250,7 @@ public partial class UpdatePageViewModel : ObservableObject, IRecipient<AgentLog
             AuthenticatedApiResult<CheckAutoUpdateResponse>? res = null;
             try
             {
-                IRestApiClient client = _apiClient;
-                res = await client.GetAsync<CheckAutoUpdateResponse>(
+                res = await _apiClient.GetAsync<CheckAutoUpdateResponse>(
                     $"/api/app-updates/app-version-details?api-version={ApiVersionHelper.GetApiVersion("SubmitVersionDetailsRequest")}&loginId={loginId}&workspaceKey={_userContext.Context.WorkspaceKey}&appVersion={latestVersion}&modelType={_commonSettings.SpecializationToFilenameDisplay(_modelService.SelectedVoice.Specialization).ToString()}");
 
                 _uiDispatcher.BeginInvoke(() =>

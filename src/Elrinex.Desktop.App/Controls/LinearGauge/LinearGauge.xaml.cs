@@ -16,9 +16,9 @@ public partial class LinearGauge : UserControl
     private readonly SolidColorBrush _backgroundBrush;
     private readonly SolidColorBrush _foregroundBrush;
 
-    private readonly SolidColorBrush _foregroundBrush1;
+    private readonly SolidColorBrush _redForegroundBrush;
 
-    private readonly SolidColorBrush _foregroundBrush2;
+    private readonly SolidColorBrush _yellowForegroundBrush;
 
     public LinearGauge()
     {
@@ -31,10 +31,10 @@ public partial class LinearGauge : UserControl
         _foregroundBrush = new SolidColorBrush(Color.FromArgb((byte)(1 * 255), 71, 203, 25));
 
         // 203, 68, 25 Red brush
-        _foregroundBrush1 = new SolidColorBrush(Color.FromArgb((byte)(1 * 255), 203, 68, 25));
+        _redForegroundBrush = new SolidColorBrush(Color.FromArgb((byte)(1 * 255), 203, 68, 25));
 
         // 203, 153, 25 Yellow brush
-        _foregroundBrush2 = new SolidColorBrush(Color.FromArgb((byte)(1 * 255), 203, 153, 25));
+        _yellowForegroundBrush = new SolidColorBrush(Color.FromArgb((byte)(1 * 255), 203, 153, 25));
 
         for (var i = 0; i < BordersContainer.Children.Count; i++)
         {
@@ -79,9 +79,9 @@ public partial class LinearGauge : UserControl
             {
                 // Yellow
                 if (i == BordersContainer.Children.Count - 2)
-                    _borders[i].Background = _foregroundBrush2;
+                    _borders[i].Background = _yellowForegroundBrush;
                 else if (i == BordersContainer.Children.Count - 1)
-                    _borders[i].Background = _foregroundBrush1;
+                    _borders[i].Background = _redForegroundBrush;
                 else
                     _borders[i > _borders.Count - 1 ? ^1 : i].Background = _foregroundBrush;
             }

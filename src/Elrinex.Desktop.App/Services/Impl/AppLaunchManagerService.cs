@@ -59,8 +59,8 @@ public class AppLaunchManagerService : IAppLaunchManagerService
             {
                 if (otherProductExists)
                 {
-                    var ncPath = GetApplicationExecutablePath(ProductType.AT);
-                    if (!string.IsNullOrEmpty(ncPath) && File.Exists(ncPath))
+                    var atPath = GetApplicationExecutablePath(ProductType.AT);
+                    if (!string.IsNullOrEmpty(atPath) && File.Exists(atPath))
                     {
                         _logger.Information($"{nameof(AppLaunchManagerService)}.{nameof(Initialize)}() NC app will shutdown " +
                                             $"since AT exists on the system, and NC was auto-launched.");

@@ -385,14 +385,14 @@ public sealed class NpsSurveyManagerService : INpsSurveyManagerService, IDisposa
 
         return new NpsSurveyDetailsDto
         {
-            Question = ToQuestionDtoDto(model.Question),
+            Question = ToQuestionDto(model.Question),
             SurveyId = model.SurveyId,
             Title = model.Title,
             IsSkippable = model.IsSkippable
         };
     }
 
-    private static NpsSurveyQuestionDto ToQuestionDtoDto(NpsSurveyQuestion model)
+    private static NpsSurveyQuestionDto ToQuestionDto(NpsSurveyQuestion model)
     {
         ArgumentNullException.ThrowIfNull(model);
 
