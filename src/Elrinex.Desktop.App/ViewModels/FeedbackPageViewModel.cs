@@ -186,7 +186,7 @@ public partial class FeedbackPageViewModel :
           if (response.IsSuccess)
           {
             FeedbackSubmitted = true;
-            this._telemetryService?.LogEvent(new FeedbackEvent ((int)feedbackDetail.SentimentType, feedbackDetail.AttachmentName, SelectedFeedbackItem.FeedbackDisplay, false));
+            this._telemetryService?.LogEvent(new FeedbackEvent (feedbackDetail.SentimentType, feedbackDetail.AttachmentName, SelectedFeedbackItem.FeedbackDisplay, false));
           }
           else
           {

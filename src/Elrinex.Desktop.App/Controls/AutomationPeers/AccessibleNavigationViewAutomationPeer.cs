@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using Elrinex.Desktop.App.Controls.NavigationView;
@@ -35,7 +34,7 @@ public class AccessibleNavigationViewAutomationPeer : RadNavigationViewAutomatio
         var headerGrid = ((AccessibleNavigationView)Owner).HeaderGrid;
         if (headerGrid is not null)
         {
-            var button = ((FrameworkElement)headerGrid).FindName("MainWindow__PageNavigationButton") as RadToggleButton;
+            var button = headerGrid.FindName("MainWindow__PageNavigationButton") as RadToggleButton;
 
             if (button is not null)
             {
