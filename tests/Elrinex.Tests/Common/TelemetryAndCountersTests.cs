@@ -30,7 +30,7 @@ public class TelemetryAndCountersTests
         await telemetry.FlushTelemetryAsync();
 
         string Sent() { lock (server.Requests) return string.Concat(server.Requests.Select(r => r.Body)); }
-        for (var i = 0; i < 50 && !Sent().Contains(nameof(AudioPipelineStopFailedEvent)); i++) await Task.Delay(100);
+        for (var i = 0; i < 50 && !(Sent().Contains(nameof(AudioPipelineStartFailedEvent)) && Sent().Contains(nameof(AudioPipelineStopFailedEvent))); i++) await Task.Delay(100);
         Assert.Contains(nameof(AudioPipelineStartFailedEvent), Sent()); // an event
         Assert.Contains(nameof(AudioPipelineStopFailedEvent), Sent()); // an operation
         storage.Delete(true);
